@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the solution and runs the tests under Mono.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build AutoTraq.slnx -v q -nologo
+dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo
