@@ -15,7 +15,22 @@ namespace PeldaZo.DBO
         Finished,
         Cancelled,
         Error,
-        Pending
+        Pending,
+        // Other names of the values above, used by the export providers and the progress dialog.
+        Success = Finished,
+        Cancel = Cancelled,
+        FatalError = Error,
+        Failure = Error,
+        ErrorSaving = Error
+    }
+
+    /// <summary>
+    /// Levels for the Action&lt;int, string&gt; loggers of the data object factories (1 = error
+    /// up to 5 = most verbose).
+    /// </summary>
+    public enum SeverityType
+    {
+        Debug = 5
     }
 
     /// <summary>

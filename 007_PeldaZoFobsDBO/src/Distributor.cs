@@ -73,6 +73,7 @@ namespace PeldaZo.Fobs.DBO
             this.Address = "";
             this.Contact = "";
             this.Phone = "";
+            _cachedToStringValue = string.Format(_displayFormat, this.Code, this.Name);
         }
 
         /// <summary>

@@ -26,7 +26,26 @@ namespace PeldaZo.DBO.Audit
         BatteryRemoved = 0x00000008,
         LowBattery = 0x00000010,
         BadRoute = 0x00000020,
-        Visited = 0x00000040
+        Visited = 0x00000040,
+
+        // The outcomes the lock records (three bits of an audit trail timestamp) in terms of the
+        // flags above; the remaining outcomes and the fob safe / switch results get bits of their own.
+        Accepted = Valid,
+        Success = Valid,
+        Denied = Unauthorized,
+        BatteryLowAccept = Valid | LowBattery,
+        BatteryOutAccept = Valid | BatteryRemoved,
+        BatteryOutDenied = Unauthorized | BatteryRemoved,
+        Test = 0x00000080,
+        ClearValidationPeriod = 0x00000100,
+        NextOpenAccepted = 0x00000200,
+        DefaultPasswordResent = 0x00000400,
+        Button = 0x00000800,
+        Lock = 0x00001000,
+        Unlock = 0x00002000,
+        BadRequestFormat = 0x00004000,
+        BadAccess = 0x00008000,
+        LockBusy = 0x00010000
     }
 
 

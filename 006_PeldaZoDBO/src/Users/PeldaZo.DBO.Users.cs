@@ -300,7 +300,7 @@ namespace PeldaZo.DBO.Users
             if (!String.IsNullOrEmpty(street))
             {
                 // The street section exists
-                if (cityLine != null)
+                if (!String.IsNullOrEmpty(cityLine))
                     street = String.Format("{0}, {1}", street, cityLine);
             }
             else
@@ -355,7 +355,7 @@ namespace PeldaZo.DBO.Users
             if (!String.IsNullOrEmpty(street))
             {
                 // The street section exists
-                if (cityLine != null)
+                if (!String.IsNullOrEmpty(cityLine))
                     street = String.Format("{0}\r\n{1}", street, cityLine);
             }
             else
@@ -543,6 +543,9 @@ namespace PeldaZo.DBO.Users
                     // Ignore this result, because only the first one would survive
                     if (strictSubset)
                         return this;
+
+                    if (result._privileges.Count == 0)
+                        return Privilege.NONE;
 
                     return result;
                 }
