@@ -27,9 +27,9 @@ namespace PeldaZo.Fobs.DBO
         /// <summary>
         /// The registered distributor factory, else the default one.
         /// </summary>
-        public DistributorFactory DistributorFactory
+        private static DistributorFactory GetDistributorFactory()
         {
-            get { return (Repository.GetFactory(typeof(DistributorFactory)) as DistributorFactory) ?? DefaultDistributorFactory.Instance; }
+            return (Repository.GetFactory(typeof(DistributorFactory)) as DistributorFactory) ?? DefaultDistributorFactory.Instance;
         }
 
         public override IFobInfo CreateFobInfo(IDistributor distributor, IFobType fobtype, int keycode, int keyindex)
@@ -55,7 +55,7 @@ namespace PeldaZo.Fobs.DBO
         {
             int bits = ((bytes[1] & 0x7F) << 16) | (bytes[2] << 8) | bytes[3];
             int distributorID = bits >> 12;
-            DistributorFactory distributors = this.DistributorFactory;
+            DistributorFactory distributors = GetDistributorFactory();
             IDistributor distributor = (distributorID == 0 || distributorID == 2047)
                 ? distributors.GetBlankDistributor()
                 : distributors.CreateDistributor(distributorID);
