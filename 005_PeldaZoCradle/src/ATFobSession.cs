@@ -588,6 +588,7 @@ namespace PeldaZo.Cradle
                     FobInfoParts.ATEvents);
 
                 _sessionHost.SESSION_HOST_NOTIFY_COMMAND_COMPLETE(this, base.CurrentCommand, CommandCompleteMode.Success, CradleCommand.ClearAT);
+                return;
             }
             else
             {

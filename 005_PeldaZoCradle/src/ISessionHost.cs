@@ -21,7 +21,7 @@ namespace PeldaZo.Cradle
 		/// </summary>
 		void SESSION_HOST_ENDSESSION(Session session, SessionEndingMode mode);
 		void SESSION_HOST_NOTIFY_FOBINFORMATION_AVAILABLE(
-			Session session, FobInfoParts newFobInfoParts, object data);
+			Session session, FobInfoParts newFobInfoParts, object data = null);
 		void SESSION_HOST_NOTIFY_COMMAND_COMPLETE(
 			Session session, CradleCommand currentCommand, CommandCompleteMode mode,
 			CradleCommand nextCommand);

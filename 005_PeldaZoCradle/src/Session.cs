@@ -163,15 +163,15 @@ namespace PeldaZo.Cradle
         {
             if (!_factoriesInitialized)
             {
-                _fobTypeFactory = (Factories.Repository.GetFactory(typeof(FobTypeFactory)) as FobTypeFactory);
+                _fobTypeFactory = (PeldaZo.DBO.Factories.Repository.GetFactory(typeof(FobTypeFactory)) as FobTypeFactory);
                 if (_fobTypeFactory == null)
                     throw new FactoryNotConfiguredException("The fob type factory was not configured by the application, or it was not of the correct type (required type is PeldaZo.DBO.Fobs.FobTypeFactory)", typeof(FobTypeFactory));
 
-                _fobFactory = (Factories.Repository.GetFactory(typeof(FobFactory)) as FobFactory);
+                _fobFactory = (PeldaZo.DBO.Factories.Repository.GetFactory(typeof(FobFactory)) as FobFactory);
                 if (_fobFactory == null)
                     throw new FactoryNotConfiguredException("The fob factory was not configured by the application, or it was not of the correct type (required type is PeldaZo.DBO.Fobls.FobFactory)", typeof(FobFactory));
 
-                _timeProvider = (Factories.Repository.GetFactory(typeof(TimeProvider)) as TimeProvider);
+                _timeProvider = (PeldaZo.DBO.Factories.Repository.GetFactory(typeof(TimeProvider)) as TimeProvider);
                 if (_timeProvider == null)
                     throw new FactoryNotConfiguredException("The time provider was not configured by the application, or it was not of the correct type (required type is PeldaZo.DBO.Time.TimeProvider)", typeof(TimeProvider));
 

@@ -7,6 +7,10 @@ namespace PeldaZo.Cradle.AuditTrails
 	{
 		Good,
 		Temporary,
-		Adjusted
+		Adjusted,
+		// not read from a fob: demo data, events read back from the server or the local database
+		Unknown,
+		ServerTime,
+		Calculated
 	}
 }

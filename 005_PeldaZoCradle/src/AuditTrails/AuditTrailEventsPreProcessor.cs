@@ -191,7 +191,7 @@ namespace PeldaZo.Cradle.AuditTrails
 			IAuditEvent topEvent = null;
 
 			// This is only here to ensure our factories are nicely initialized
-			DateTime now = TimeProvider.GetLocalTime();
+			var now = TimeProvider.GetLocalTime();
 
 			int lockVersionNumber = rawAT[24];
 			int airAddress = rawAT[49];
@@ -345,7 +345,7 @@ namespace PeldaZo.Cradle.AuditTrails
 			}
 
 			// This is only here to ensure out factories are nicely initialized
-			DateTime finally_now = TimeProvider.GetLocalTime();
+			var finally_now = TimeProvider.GetLocalTime();
 
 			return generatedEvents;
 		}
