@@ -3,4 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build AutoTraq.slnx -v q -nologo
-dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo
+# the preload library that lets Mono open the simulated cradle's PTY as a serial port (stubs/ptyserial)
+gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
+LD_PRELOAD="$PWD/stubs/ptyserial/libptyserial.so" dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo

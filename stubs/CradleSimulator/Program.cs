@@ -111,6 +111,7 @@ namespace CradleSimulator
         internal void Run(Stream input, Stream output)
         {
             _output = output;
+            Console.Error.WriteLine("simulator: ready");
             List<byte> received = new List<byte>();
             byte[] buffer = new byte[256];
             int read;
