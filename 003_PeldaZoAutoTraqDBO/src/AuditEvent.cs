@@ -88,6 +88,11 @@ namespace PeldaZo.AutoTraq.DBO
             return _factory;
         }
 
+        PeldaZo.DBO.Audit.AuditTrailFactory IAuditEvent.GetFactory()
+        {
+            return _factory;
+        }
+
         public string FobName { get; set; }
 
         public bool IsAutoTraq

@@ -31,7 +31,7 @@ namespace PeldaZo.AutoTraq.DBO
             hashAlgo = SHA256.Create();
         }
 
-        static public PeldaZo.DBO.Audit.AuditTrailFactory Instance
+        static public AuditTrailFactory Instance
         {
             get
             {

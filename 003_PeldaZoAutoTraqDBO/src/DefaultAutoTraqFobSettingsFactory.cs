@@ -13,13 +13,13 @@ namespace PeldaZo.AutoTraq.DBO
     {
         #region Constructor
 
-        static private AutoTraqFobSettingsFactory _instance = new DefaultAutoTraqFobSettingsFactory();
+        static private DefaultAutoTraqFobSettingsFactory _instance = new DefaultAutoTraqFobSettingsFactory();
 
         protected DefaultAutoTraqFobSettingsFactory()
         {
         }
 
-        static public AutoTraqFobSettingsFactory Instance
+        static public DefaultAutoTraqFobSettingsFactory Instance
         {
             get
             {

@@ -3,7 +3,6 @@ namespace PeldaZo.AutoTraq.DBO
     using System;
     using System.Diagnostics;
     using PeldaZo.DBO;
-    using PeldaZo.DBO.Utility.Collections;
 
     /// <summary>
     /// Class that can be considered as a container of parameters to be used in auto generation of a fob.

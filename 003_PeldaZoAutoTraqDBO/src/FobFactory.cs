@@ -16,7 +16,7 @@ using PeldaZo.DBO.Fobs;
         /// Static initializer runs once per type, so every caller of Instance shares this one
         /// object and its fob dictionary.
         /// </summary>
-        private static PeldaZo.DBO.Fobs.FobFactory _instance = new FobFactory();
+        private static FobFactory _instance = new FobFactory();
         /// <summary>
         /// Guarded by Monitor on the dictionary itself in every method; Dictionary is not
         /// thread-safe, so any new access must take the same lock.
@@ -25,7 +25,7 @@ using PeldaZo.DBO.Fobs;
 
         protected FobFactory() {}
 
-        public static PeldaZo.DBO.Fobs.FobFactory Instance
+        public static FobFactory Instance
         {
             get { return _instance; }
         }

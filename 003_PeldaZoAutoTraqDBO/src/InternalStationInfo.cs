@@ -74,6 +74,9 @@ namespace PeldaZo.AutoTraq.DBO
         /// </summary>
         public DateTimeOffset DisableDate { get; set; }
 
+        /// <summary>Gets whether the station is registered: an empty station id means it is not.</summary>
+        public bool IsRegistered { get { return this.StationID != Guid.Empty; } }
+
         /// <summary>Gets or Sets the Operating system.</summary>
         public string OperatingSystem { get; set; }
 

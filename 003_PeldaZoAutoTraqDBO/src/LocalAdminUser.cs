@@ -9,7 +9,7 @@ using PeldaZo.DBO.Users;
     /// </summary>
     internal class LocalAdminUser : User, ILocalAdminUser
     {
-        protected internal LocalAdminUser(IComparable userID, string firstName, string lastName, IPhysicalAddress address, string phone, string email, bool deleted, UserTimingInfo uti, PeldaZo.DBO.Users.UserFactory factory, Guid dbInstanceID, Action<int, string> logger) : 
+        protected internal LocalAdminUser(IComparable userID, string firstName, string lastName, IPhysicalAddress address, string phone, string email, bool deleted, UserTimingInfo uti, UserFactory factory, Guid dbInstanceID, Action<int, string> logger) : 
             base(userID, firstName, lastName, address, phone, email, deleted, uti, factory, dbInstanceID, logger) {}
     }
 }

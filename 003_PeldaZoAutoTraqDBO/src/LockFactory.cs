@@ -12,7 +12,7 @@ namespace PeldaZo.AutoTraq.DBO
     {
         protected LockFactory() {}
 
-        public static PeldaZo.DBO.Locks.LockFactory Instance
+        public static LockFactory Instance
         {
             get { return _instance; }
         }
@@ -31,7 +31,7 @@ namespace PeldaZo.AutoTraq.DBO
         /// Declared after Instance but still a static field initializer, so it is set before
         /// Instance can first be read.
         /// </summary>
-        private static PeldaZo.DBO.Locks.LockFactory _instance = new LockFactory();
+        private static LockFactory _instance = new LockFactory();
 
         /// <summary>
         /// Encoded bytes are decoded by the base factory before Lock sees them; the other encoded

@@ -4,7 +4,6 @@ namespace PeldaZo.AutoTraq.DBO
     using System.Diagnostics;
     using PeldaZo.DBO;
     using PeldaZo.DBO.Fobs;
-    using PeldaZo.DBO.Utility.Collections;
 
     /// <summary>
     /// A singleton intented to be used as an instance object to track various global parameters

@@ -12,12 +12,12 @@ namespace PeldaZo.AutoTraq.DBO
     /// </summary>
     public class UserFactory : PeldaZo.DBO.Users.UserFactory
     {
-        private static PeldaZo.DBO.Users.UserFactory _instance = new UserFactory();
+        private static UserFactory _instance = new UserFactory();
 
         protected UserFactory() {}
 
 
-        public static PeldaZo.DBO.Users.UserFactory Instance
+        public static UserFactory Instance
         {
             get { return _instance; }
         }

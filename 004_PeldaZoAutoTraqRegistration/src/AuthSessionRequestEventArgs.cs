@@ -1,5 +1,4 @@
 using System;
-using PeldaZo.Cradle;
 using PeldaZo.AutoTraq.Registration;
 
 namespace PeldaZo.AutoTraq.Registration
