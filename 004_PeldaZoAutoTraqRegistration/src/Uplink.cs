@@ -9,7 +9,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using System.Threading;
-using PeldaZo.Cradle;
 
 namespace PeldaZo.AutoTraq.Registration
 {
