@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.DBO.Users;
+using UserFactory = PeldaZo.AutoTraq.DBO.UserFactory;
 using Xunit;
 
 namespace PeldaZo.AutoTraq.Tests.AutoTraqDBO
@@ -27,6 +28,8 @@ namespace PeldaZo.AutoTraq.Tests.AutoTraqDBO
         [MemberData(nameof(Roles))]
         public void EachRoleGetsItsClassAndTheRolesBelowIt(string role, bool global, bool local, bool supervisor)
         {
+            // The program's fixed database instance (Program.Main sets it the same way).
+            DatabaseInstanceIDProvider.Current.SetID(new Guid(1, 0, 0, new byte[8]));
             var f = UserFactory.Instance;
             IUser u;
             switch (role)
@@ -43,7 +46,7 @@ namespace PeldaZo.AutoTraq.Tests.AutoTraqDBO
             Assert.Equal("a@b", u.GetPrimaryEmailAddress());
             Assert.Equal("1", u.GetPrimaryPhoneNumber());
             // Only global admins belong to no database instance.
-            Assert.Equal(global, ((User)u).DBInstanceID == Guid.Empty);
+            Assert.Equal(global ? Guid.Empty : new Guid(1, 0, 0, new byte[8]), ((User)u).DBInstanceID);
         }
 
         [Fact]
