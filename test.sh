@@ -2,5 +2,6 @@
 # Builds the solution and runs the tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
+gcc -shared -fPIC -O2 -o stubs/kernel32/libkernel32.so stubs/kernel32/kernel32.c
 dotnet build AutoTraq.slnx -v q -nologo
 dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo
