@@ -11,9 +11,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using PeldaZo.DBO;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.DBO.Lot;
-using PeldaZo.DBO.Machinery;
-using PeldaZo.DBO.OpCos;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
 
@@ -293,7 +290,7 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch ( Exception ex )
             {
-                LogFailure( "Error getting fob categories from the local database. {0}: {1} at {2}", ex.GetType(), ex.Message, ex.TargetSite );
+                LogFailure( "Error getting distributors from the local database. {0}: {1} at {2}", ex.GetType(), ex.Message, ex.TargetSite );
                 throw;
             }
             finally
@@ -605,7 +602,7 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch ( Exception ex )
             {
-                LogFailure( "Error confirming application shutdown in the local database. {0}: {1} at {2}", ex.GetType(), ex.Message, ex.TargetSite );
+                LogFailure( "Error marking the application session interactive in the local database. {0}: {1} at {2}", ex.GetType(), ex.Message, ex.TargetSite );
                 throw;
             }
             finally

@@ -92,7 +92,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     // and new.
                                     if (settingsID == Guid.Empty)
                                         command.CommandText = "INSERT INTO Fobs (FobType, DistributorID, FobCode, FobIndex, FobVersion, LowBattery, FobTimezoneOffset, SettingsID, FirstApplied, LastApplied, Category, Route, ConstraintsMode, AccessesAllowed, StartHour, StopHour, ValidDOW, DaysUntilExpiration, AssignedUserID, AssignedUserFullName, TimeLastChangedUTC, TimeLastUploadedConstraintsUTC, ReportedExpirationDateUTC) VALUES (@FobType, @DistributorID, @FobCode, @FobIndex, @FobVersion, @LowBattery, @FobTimezoneOffset, @SettingsID, @FirstApplied, @LastApplied, @Category, @Route, @ConstraintsMode, @AccessesAllowed, @StartHour, @StopHour, @ValidDOW, @DaysUntilExpiration, @AssignedUserID, @AssignedUserFullName, @TimeLastChangedUTC, @TimeLastUploadedConstraintsUTC, @ReportedExpirationDateUTC)";
-                                    else if (settingsID != atfobsettings.UniqueId)
+                                    else if (!atfobsettings.UniqueId.Equals(settingsID))
                                         command.CommandText = "UPDATE Fobs SET FobVersion = @FobVersion, LowBattery = @LowBattery, FobTimezoneOffset = @FobTimezoneOffset, Category = @Category, Route = @Route, ConstraintsMode = @ConstraintsMode, AccessesAllowed = @AccessesAllowed, StartHour = @StartHour, StopHour = @StopHour, ValidDOW = @ValidDOW, DaysUntilExpiration = @DaysUntilExpiration, AssignedUserID = @AssignedUserID, AssignedUserFullName = @AssignedUserFullName, SettingsID = @SettingsID, FirstApplied = @FirstApplied, LastApplied = @LastApplied, TimeLastChangedUTC = @TimeLastChangedUTC, TimeLastUploadedConstraintsUTC = @TimeLastUploadedConstraintsUTC, ReportedExpirationDateUTC = @ReportedExpirationDateUTC WHERE FobType = @FobType AND DistributorID = @DistributorID AND FobCode = @FobCode AND FobIndex = @FobIndex";
                                     else
                                         command.CommandText = "UPDATE Fobs SET FobVersion = @FobVersion, LowBattery = @LowBattery, FobTimezoneOffset = @FobTimezoneOffset, Category = CASE WHEN @Category IS NULL THEN Category ELSE @Category END, Route = @Route, ConstraintsMode = @ConstraintsMode, AccessesAllowed = @AccessesAllowed, StartHour = @StartHour, StopHour = @StopHour, ValidDOW = @ValidDOW, DaysUntilExpiration = @DaysUntilExpiration, AssignedUserID = @AssignedUserID, AssignedUserFullName = @AssignedUserFullName, SettingsID = @SettingsID, FirstApplied = MAX(FirstApplied, @FirstApplied), LastApplied = MAX(LastApplied, @LastApplied), TimeLastChangedUTC = MAX(@TimeLastChangedUTC, TimeLastChangedUTC), TimeLastUploadedConstraintsUTC = MAX(@TimeLastUploadedConstraintsUTC, TimeLastUploadedConstraintsUTC), ReportedExpirationDateUTC = MAX(@ReportedExpirationDateUTC, ReportedExpirationDateUTC) WHERE FobType = @FobType AND DistributorID = @DistributorID AND FobCode = @FobCode AND FobIndex = @FobIndex";
@@ -143,10 +143,9 @@ namespace PeldaZo.AutoTraq.DBO
                                     // comparisons in the merge statement numeric.
                                     command.Parameters[8].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenFirstApplied);
                                     command.Parameters[9].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenLastApplied);
-                                    // A null category is written as NULL. On the merge path the
-                                    // CASE expression then leaves the stored category unchanged;
-                                    // on the other paths NULL replaces it.
-                                    command.Parameters[10].Value = atfobsettings.Category == null ? null : atfobsettings.Category.CategoryID;
+                                    // A missing category is written as 0, since the column is
+                                    // NOT NULL.
+                                    command.Parameters[10].Value = atfobsettings.Category == null ? 0 : atfobsettings.Category.CategoryID;
                                     command.Parameters[11].Value = atfobsettings.RouteNumber;
                                     command.Parameters[12].Value = atfobsettings.ConstraintsMode;
                                     command.Parameters[13].Value = atfobsettings.AccessesAllowed;
@@ -283,7 +282,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     command.Parameters[3].Value = fob.KeyIndex;
                                     command.Parameters[4].Value = fob.FirmwareVersion;
                                     command.Parameters[5].Value = fob.LowBatteryCount;
-                                    command.Parameters[6].Value = (decimal)fob.FobTimezoneOffset.TotalHours;
+                                    command.Parameters[6].Value = fob.FobTimezoneOffset != TimeSpan.MinValue ? (decimal)fob.FobTimezoneOffset.TotalHours : -999;
                                     // A pair with null settings is skipped entirely. Since the
                                     // table was just cleared, that fob has no row after the
                                     // resync.
@@ -292,7 +291,7 @@ namespace PeldaZo.AutoTraq.DBO
                                         command.Parameters[7].Value = atfobsettings.UniqueId;
                                         command.Parameters[8].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenFirstApplied);
                                         command.Parameters[9].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenLastApplied);
-                                        command.Parameters[10].Value = atfobsettings.Category == null ? null : atfobsettings.Category.CategoryID;
+                                        command.Parameters[10].Value = atfobsettings.Category == null ? 0 : atfobsettings.Category.CategoryID;
                                         command.Parameters[11].Value = atfobsettings.RouteNumber;
                                         command.Parameters[12].Value = atfobsettings.ConstraintsMode;
                                         command.Parameters[13].Value = atfobsettings.AccessesAllowed;

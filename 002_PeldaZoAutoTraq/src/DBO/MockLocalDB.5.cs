@@ -116,9 +116,9 @@ namespace PeldaZo.AutoTraq.DBO
                         command.Parameters["MarginLeft"].Value = reportPrintSettings.MarginLeft != null ? (object)reportPrintSettings.MarginLeft : System.DBNull.Value;
                         command.Parameters["MarginRight"].Value = reportPrintSettings.MarginRight != null ? (object)reportPrintSettings.MarginRight : System.DBNull.Value;
                         command.Parameters["UseColor"].Value = reportPrintSettings.UseColor == null ? System.DBNull.Value : (object)(reportPrintSettings.UseColor.Value ? 1 : 0);
-                        command.Parameters["Quality"].Value = reportPrintSettings.PaperSize == null ? System.DBNull.Value : (object)reportPrintSettings.Quality;
-                        command.Parameters["Duplex"].Value = reportPrintSettings.PaperSize == null ? System.DBNull.Value : (object)reportPrintSettings.Duplex;
-                        command.Parameters["PaperSource"].Value = reportPrintSettings.PaperSize == null ? System.DBNull.Value : (object)reportPrintSettings.PaperSource;
+                        command.Parameters["Quality"].Value = reportPrintSettings.Quality == null ? System.DBNull.Value : (object)reportPrintSettings.Quality;
+                        command.Parameters["Duplex"].Value = reportPrintSettings.Duplex == null ? System.DBNull.Value : (object)reportPrintSettings.Duplex;
+                        command.Parameters["PaperSource"].Value = reportPrintSettings.PaperSource == null ? System.DBNull.Value : (object)reportPrintSettings.PaperSource;
                         command.Parameters["Fields"].Value = reportPrintSettings.Fields.Count <= 0 ? System.DBNull.Value : (object)string.Join(",", reportPrintSettings.Fields);
 
                         command.ExecuteNonQuery();
@@ -402,7 +402,7 @@ namespace PeldaZo.AutoTraq.DBO
                 settingsHash[i] = (byte)(settingsHash[i] ^ hash[i]);
 
             var timezone = TimeZoneInfo.Local;
-            if (oldSettings.ContainsKey("Timezone") && oldSettings["Settings.Timezone"] is TimeZoneInfo)
+            if (oldSettings.ContainsKey("Settings.Timezone") && oldSettings["Settings.Timezone"] is TimeZoneInfo)
                 timezone = (TimeZoneInfo)oldSettings["Settings.Timezone"];
             intBytes = Encoding.UTF8.GetBytes(timezone.ToSerializedString());
             hash = sha256Managed.ComputeHash(intBytes);

@@ -4,11 +4,8 @@ using System.Data.SQLite;
 
 using PeldaZo.DBO;
 using PeldaZo.AutoTraq.DBO;
-using PeldaZo.AutoTraq.DBO.DTO.LocalDBRecord;
 using System.Security.Cryptography;
-using PeldaZo.AutoTraq.DBO.DTO;
 using PeldaZo.Cradle;
-using PeldaZo.Locks.DBO.DTO;
 
 
 namespace PeldaZo.AutoTraq.DBO
@@ -253,7 +250,7 @@ namespace PeldaZo.AutoTraq.DBO
         /// </summary>
         private static readonly MockLocalDB _instance = 
             new MockLocalDB(
-                Path.Combine(Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData), "PeldaZo\\AutoTraq\\v3\\LocalDB.s3db")
+                Path.Combine(Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData), "PeldaZo", "AutoTraq", "v3", "LocalDB.s3db")
             );
         #endregion
     }

@@ -6,9 +6,7 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Data.SQLite;
 
-using PeldaZo.AutoTraq.TransmissionObjects.Data;
 using PeldaZo.DBO;
-using PeldaZo.DBO.Logging;
 using PeldaZo.DBO.Time;
 using PeldaZo.Locks.DBO;
 
@@ -156,10 +154,10 @@ namespace PeldaZo.AutoTraq.DBO
                         }
 
                         //save remote database information
-                        _remoteDBServer = GetInitialString(initialData, "Settings.RemoteDBServer");
-                        _remoteDBName = GetInitialString(initialData, "Settings.RemoteDBName");
-                        _remoteDBKind = GetInitialString(initialData, "Settings.RemoteDBKind");
-                        _remoteDBInstanceName = GetInitialString(initialData, "Settings.InstanceName");
+                        _remoteDBServer = GetInitialString(initialData, "Settings.RemoteDBServer") ?? "";
+                        _remoteDBName = GetInitialString(initialData, "Settings.RemoteDBName") ?? "";
+                        _remoteDBKind = GetInitialString(initialData, "Settings.RemoteDBKind") ?? "";
+                        _remoteDBInstanceName = GetInitialString(initialData, "Settings.InstanceName") ?? "";
                     }
 
                     // The CRC is recomputed after the Settings row has been written, so it covers
@@ -212,7 +210,7 @@ namespace PeldaZo.AutoTraq.DBO
                         List<String> allPrintSettings = new List<String>() { "AuditTrails" };
                         // Report names are given as a comma-separated list. Blank entries, such as
                         // those from a trailing comma, are skipped below.
-                        String[] reportNames = GetInitialString(initialData, "PrintSettings.ReportNames").Split(new char[] { ',' });
+                        String[] reportNames = (GetInitialString(initialData, "PrintSettings.ReportNames") ?? "").Split(new char[] { ',' });
                         if (reportNames.Length > 0)
                         {
                             foreach (String reportName in reportNames)
@@ -396,6 +394,7 @@ namespace PeldaZo.AutoTraq.DBO
                         _remoteDBInstanceName = instanceName;
                         _remoteDBServer = server;
                         _remoteDBKind = remoteDBKind;
+                        _numberOfIsolatedRestartsAllowed = 0;
 
                         // The process-wide instance ID is switched only after the row has been
                         // updated, so the two stay in step.
