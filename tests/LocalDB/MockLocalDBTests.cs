@@ -61,13 +61,17 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             return db;
         }
 
-        private void Execute(string sql)
+        private void Execute(string sql, params object[] values)
         {
             using (var connection = new SQLiteConnection("Data Source=" + _file + ";Version=3;"))
             using (var command = connection.CreateCommand())
             {
                 connection.Open();
                 command.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                }
                 command.ExecuteNonQuery();
             }
         }
@@ -79,7 +83,7 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             builder.SetStationName("Dock 4");
             builder.SetCradleLabel("CR-0042");
             builder.SetSoftwareLabel("SW-7");
-            builder.SetMachineID(MockLocalDB.GetFirstDiskVolumeLabel());
+            builder.SetMachineID("M-0042");
             builder.SetTimezone(TimeZoneInfo.Utc);
             builder.SetAutoPrint(true);
             builder.SetExecuteUnattended(true);
@@ -157,7 +161,7 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             using (var sha = SHA256.Create())
             {
                 byte[] current = sha.ComputeHash(BitConverter.GetBytes(36)), previous = sha.ComputeHash(BitConverter.GetBytes(35));
-                Execute("UPDATE Settings SET DBVersion = 35, SettingsCRC = '" + Convert.ToBase64String(crc.Select((b, i) => (byte)(b ^ current[i] ^ previous[i])).ToArray()) + "'");
+                Execute("UPDATE Settings SET DBVersion = 35, SettingsCRC = @p0", Convert.ToBase64String(crc.Select((b, i) => (byte)(b ^ current[i] ^ previous[i])).ToArray()));
             }
 
             var upgraded = Open(InitResult.InitSuccess | InitResult.Upgraded);
@@ -192,10 +196,10 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             Assert.Equal(new[] { 501, 502, 503 }, queued.Select(e => e.AccessedLock.LockID));
             Assert.Equal(start.AddMinutes(2), queued[1].AccessTime);
 
-            foreach (var evt in queued)
-            {
-                db.DeleteAuditTrailEvent(evt.EventID);
-            }
+            db.DeleteAuditTrailEvent(queued[1].EventID);
+            Assert.Equal(new[] { queued[0].EventID, queued[2].EventID }, db.GetAuditTrails().Select(e => e.EventID));
+            db.DeleteAuditTrailEvent(queued[0].EventID);
+            db.DeleteAuditTrailEvent(queued[2].EventID);
             Assert.False(db.HasAuditTrailsToUpload());
         }
 
