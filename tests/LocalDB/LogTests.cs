@@ -10,9 +10,12 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
     public class LogTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "logs-" + Guid.NewGuid().ToString("N"));
+        private readonly string _marker = Guid.NewGuid().ToString("N");
+        private readonly int _cradleLevel = CradleManager.LogLevel;
 
         public void Dispose()
         {
+            CradleManager.LogLevel = _cradleLevel;
             Directory.Delete(_folder, true);
         }
 
@@ -31,10 +34,10 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             Log.SetCradleLogLevel(level);
             CradleManager.LogLevel = int.MaxValue;
 
-            Log.LogMessageVerbose(kept, "TEST", "verbose {0}", "kept");
-            Log.LogMessageVerbose(dropped, "TEST", "verbose {0}", "dropped");
-            CradleManager.LogCradleMessage(Guid.Empty, "ttyUSB0", CradleState.NotConnected, "TEST", (LogLevel)kept, "cradle {0}", "kept");
-            CradleManager.LogCradleMessage(Guid.Empty, "ttyUSB0", CradleState.NotConnected, "TEST", (LogLevel)dropped, "cradle {0}", "dropped");
+            Log.LogMessageVerbose(kept, "TEST", "verbose kept {0}", _marker);
+            Log.LogMessageVerbose(dropped, "TEST", "verbose dropped {0}", _marker);
+            CradleManager.LogCradleMessage(Guid.Empty, "ttyUSB0", CradleState.NotConnected, "TEST", (LogLevel)kept, "cradle kept {0}", _marker);
+            CradleManager.LogCradleMessage(Guid.Empty, "ttyUSB0", CradleState.NotConnected, "TEST", (LogLevel)dropped, "cradle dropped {0}", _marker);
 
             var files = Log.GetLogFiles().ToList();
             Assert.Equal(older, files.Last());
@@ -43,9 +46,9 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             {
                 text = reader.ReadToEnd();
             }
-            Assert.Contains("verbose kept", text);
-            Assert.Contains("cradle kept", text);
-            Assert.DoesNotContain("dropped", text);
+            Assert.Contains("verbose kept " + _marker, text);
+            Assert.Contains("cradle kept " + _marker, text);
+            Assert.DoesNotContain("dropped " + _marker, text);
         }
     }
 }
