@@ -842,6 +842,9 @@ BEGIN
         AND sp.RouteFobDistributor <=> rDist AND sp.RouteFobCode <=> rCode AND sp.RouteFobIndex <=> rIndex
         AND sp.RouteFobType <=> rType AND sp.ZoneFobDistributor <=> zDist AND sp.ZoneFobCode <=> zCode
         AND sp.ZoneFobIndex <=> zIndex AND sp.ZoneFobType <=> zType) THEN
+    -- The span in force ends where the new one starts; the new one is the last statement, so the
+    -- CALL reports one row changed (no span started: none).
+    UPDATE TT_AT_LockSpans sp SET sp.EndDate = ServiceDate WHERE sp.SpanID = cur;
     INSERT INTO TT_AT_LockSpans (DBInstanceID, LockID, DateInService, EndDate, RouteFobDistributor, RouteFobCode,
            RouteFobIndex, RouteFobType, ZoneFobDistributor, ZoneFobCode, ZoneFobIndex, ZoneFobType, AssetTag, CustomerTag,
            AssignedUser, SalesRouteNumber, ZoneRouteNumber, Location, Address, AddressLine2, City, State, Zip, Country,
@@ -853,7 +856,6 @@ BEGIN
            c.SalesRouteNumber, c.ZoneRouteNumber, c.Location, c.Address, c.AddressLine2, c.City, c.State, c.Zip, c.Country,
            c.AuthorizedBy, COALESCE(trusted, 1), COALESCE(src, '')
     FROM (SELECT 1 AS one) d LEFT JOIN TT_AT_LockSpans c ON c.SpanID = cur;
-    UPDATE TT_AT_LockSpans sp SET sp.EndDate = ServiceDate WHERE sp.SpanID = cur;
   END IF;
 END//
 

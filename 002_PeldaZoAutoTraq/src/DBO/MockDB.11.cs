@@ -450,7 +450,7 @@ namespace PeldaZo.AutoTraq.DBO
             {
                 // Any SQL failure is treated as a possible loss of the remote connection before it
                 // is rethrown.
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to update the user fob categories: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
@@ -459,7 +459,7 @@ namespace PeldaZo.AutoTraq.DBO
             {
                 // Non-SQL failures also hint a lost connection. This includes a failed cast of the
                 // user to IDBInstanceObject.
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to update the user fob categories: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
@@ -553,14 +553,14 @@ namespace PeldaZo.AutoTraq.DBO
             {
                 // Any exception is logged, hinted to the connection monitor as a lost connection,
                 // and rethrown. The lock is still released in the finally block.
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a Login Audit: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
             catch (Exception ex)
             {
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a Login Audit: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
@@ -718,7 +718,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     cmd.CommandType = CommandType.StoredProcedure;
                                     // The bracketed procedure name is passed to SQL Server as
                                     // written.
-                                    cmd.CommandText = "[TT_AT_recordFailedLoginAudit]";
+                                    cmd.CommandText = "TT_AT_recordFailedLoginAudit";
 
                                     var paramDBInstanceID = CreateParameter(cmd, "DBInstanceID", DbType.Guid);
                                     var paramUserID = CreateParameter(cmd, "UserID", DbType.Guid);
@@ -747,14 +747,14 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch (SqlException ex)
             {
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a Failed Login Audit: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
             catch (Exception ex)
             {
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a Failed Login Audit: {0}", Log.LinePrintException(ex));
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;

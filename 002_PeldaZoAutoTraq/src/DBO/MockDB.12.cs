@@ -34,7 +34,7 @@ namespace PeldaZo.AutoTraq.DBO
             // user without guarding.
             if (user == null)
             {
-                Log.LogError("RemoteDB", "Attempted to record a login audit for a NULL user!");
+                Log.LogError("RemoteDB", "Attempted to record user history for a NULL user!");
                 return;
             }
             // Initialization must complete before the instance and station IDs are read and before
@@ -66,7 +66,7 @@ namespace PeldaZo.AutoTraq.DBO
                                 using (IDbCommand insertUH = connection.CreateCommand())
                                 {
                                     insertUH.CommandType = CommandType.StoredProcedure;
-                                    insertUH.CommandText = "[TT_AT_insertUserHistory]";
+                                    insertUH.CommandText = "TT_AT_insertUserHistory";
                                     IDataParameter paramDBInstanceID = CreateParameter(insertUH, "DBInstanceID", DbType.Guid);
                                     IDataParameter paramUserID = CreateParameter(insertUH, "UserID", DbType.Guid);
                                     IDataParameter paramUserType = CreateParameter(insertUH, "UserType", DbType.String);
@@ -140,7 +140,7 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch (SqlException sqlEx)
             {
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(sqlEx));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to record user history: {0}", Log.LinePrintException(sqlEx));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 // A bare throw rethrows the original exception with its stack trace, after the
                 // monitor has been told the connection may be lost.
@@ -148,7 +148,7 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch (Exception ex)
             {
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to record user history: {0}", Log.LinePrintException(ex));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
@@ -187,7 +187,7 @@ namespace PeldaZo.AutoTraq.DBO
                                 using (IDbCommand selectLA = connection.CreateCommand())
                                 {
                                     selectLA.CommandType = CommandType.StoredProcedure;
-                                    selectLA.CommandText = "[TT_AT_getUserHistory]";
+                                    selectLA.CommandText = "TT_AT_getUserHistory";
                                     IDataParameter paramDBInstanceID = CreateParameter(selectLA, "DBInstanceID", DbType.Guid);
                                     IDataParameter paramUserID = CreateParameter(selectLA, "UserID", DbType.Guid, true); //May be null
                                     IDataParameter paramMinDateUTC = CreateParameter(selectLA, "MinDateUTC", DbType.Int32);
@@ -268,13 +268,13 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch (SqlException sqlEx)
             {
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(sqlEx));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to get the user history: {0}", Log.LinePrintException(sqlEx));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
             catch (Exception ex)
             {
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to get the user history: {0}", Log.LinePrintException(ex));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
@@ -316,7 +316,7 @@ namespace PeldaZo.AutoTraq.DBO
                                 using (IDbCommand selectLA = connection.CreateCommand())
                                 {
                                     selectLA.CommandType = CommandType.StoredProcedure;
-                                    selectLA.CommandText = "[TT_AT_getLoginAudits]";
+                                    selectLA.CommandText = "TT_AT_getLoginAudits";
                                     IDataParameter paramDBInstanceID = CreateParameter(selectLA, "DBInstanceID", DbType.Guid);
                                     IDataParameter paramUserID = CreateParameter(selectLA, "UserID", DbType.Guid, true); //May be null
                                     IDataParameter paramStationID = CreateParameter(selectLA, "StationID", DbType.Guid, true); //May be null
@@ -379,13 +379,13 @@ namespace PeldaZo.AutoTraq.DBO
             }
             catch (SqlException sqlEx)
             {
-                Log.LogError("RemoteDB", "A SQL Error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(sqlEx));
+                Log.LogError("RemoteDB", "A SQL Error occured while trying to get the logon audits: {0}", Log.LinePrintException(sqlEx));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }
             catch (Exception ex)
             {
-                Log.LogError("RemoteDB", "An unexpected error occured while trying to record a LogOff Audit: {0}", Log.LinePrintException(ex));
+                Log.LogError("RemoteDB", "An unexpected error occured while trying to get the logon audits: {0}", Log.LinePrintException(ex));
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 throw;
             }

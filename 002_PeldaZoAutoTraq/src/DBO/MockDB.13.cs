@@ -64,10 +64,10 @@ namespace PeldaZo.AutoTraq.DBO
 
                     try
                     {
-                        _queryCommand.Parameters["countLimit"]
+                        ((IDataParameter)_queryCommand.Parameters["countLimit"])
                                    .Value = countLimit;
 
-                        _queryCommand.Parameters["startOffset"]
+                        ((IDataParameter)_queryCommand.Parameters["startOffset"])
                                    .Value = offset;
                         
                         if (cancellationToken.IsCancellationRequested == false)
@@ -425,7 +425,7 @@ namespace PeldaZo.AutoTraq.DBO
                     _checkCommand = _connection.CreateCommand();
 
                     _checkCommand.CommandType = CommandType.StoredProcedure;
-                    _checkCommand.CommandText = "[TT_AT_checkAuditTrailsEventExists]";
+                    _checkCommand.CommandText = "TT_AT_checkAuditTrailsEventExists";
                     
                     CreateParameter(_checkCommand, "DBInstanceID", DbType.Guid, false);
                     CreateParameter(_checkCommand, "AccessLockID", DbType.Int32, false);
@@ -454,10 +454,10 @@ namespace PeldaZo.AutoTraq.DBO
                 {
                     PrepareBulkCommand();
                 }
-                _checkCommand.Parameters["DBInstanceID"].Value =
+                ((IDataParameter)_checkCommand.Parameters["DBInstanceID"]).Value =
                     DatabaseInstanceIDProvider.Current.GetID();
 
-                _checkCommand.Parameters["AccessLockID"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessLockID"]).Value =
                     auditevent.AccessedLock.LockID;
                 DateTimeOffset epochTime = new DateTimeOffset(
                     2000, 1, 1, 0, 0, 0,
@@ -466,22 +466,22 @@ namespace PeldaZo.AutoTraq.DBO
                 // event's own offset, so a local wall-clock time maps to the same count whatever
                 // its offset. For example, 2000-01-02 00:30 gives 88200. The cast drops fractions
                 // of a second, and an Int32 only holds times up to early 2068.
-                _checkCommand.Parameters["AccessTimestamp"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessTimestamp"]).Value =
                     (Int32)(auditevent.AccessTime - epochTime).TotalSeconds;
-                _checkCommand.Parameters["AccessFobDistributorID"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessFobDistributorID"]).Value =
                     auditevent.AccessFob.Distributor.DistributorID;
-                _checkCommand.Parameters["AccessFobCode"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessFobCode"]).Value =
                     auditevent.AccessFob.KeyCode;
-                _checkCommand.Parameters["AccessFobIndex"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessFobIndex"]).Value =
                     auditevent.AccessFob.KeyIndex;
-                _checkCommand.Parameters["AccessFobType"].Value =
+                ((IDataParameter)_checkCommand.Parameters["AccessFobType"]).Value =
                     auditevent.AccessFob.Type.TypeName;
 
                 // This mirrors the parameter set created in PrepareBulkCommand. Setting AccessType
                 // on 29.1 or older would fail because that parameter was never added.
                 if (_remoteDBVersion > Version29_1)
                 {
-                    _checkCommand.Parameters["AccessType"].Value =
+                    ((IDataParameter)_checkCommand.Parameters["AccessType"]).Value =
                     auditevent.AccessType;
                 }
 
@@ -517,42 +517,42 @@ namespace PeldaZo.AutoTraq.DBO
                         throw new Exception("Error determining whether the current Audit Event is recent enough to add..");
                     }
                 
-                _insertCommand.Parameters["DBInstanceID"].Value =
+                ((IDataParameter)_insertCommand.Parameters["DBInstanceID"]).Value =
                     DatabaseInstanceIDProvider.Current.GetID();
 
-                _insertCommand.Parameters["EventID"].Value =
+                ((IDataParameter)_insertCommand.Parameters["EventID"]).Value =
                     auditevent.EventID;
                 DateTimeOffset epoch = new DateTimeOffset(
                     2000, 1, 1, 0, 0, 0,
                     auditevent.AccessTime.Offset);
                 // This must use the same seconds-since-2000 rule as the existence check above, or
                 // the duplicate check and the stored row would disagree.
-                _insertCommand.Parameters["AccessTimestamp"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessTimestamp"]).Value =
                     (Int32)(auditevent.AccessTime - epoch).TotalSeconds;
-                _insertCommand.Parameters["AccessFobDistributorID"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessFobDistributorID"]).Value =
                     auditevent.AccessFob.Distributor.DistributorID;
-                _insertCommand.Parameters["AccessFobCode"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessFobCode"]).Value =
                     auditevent.AccessFob.KeyCode;
-                _insertCommand.Parameters["AccessFobIndex"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessFobIndex"]).Value =
                     auditevent.AccessFob.KeyIndex;
-                _insertCommand.Parameters["AccessFobType"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessFobType"]).Value =
                     auditevent.AccessFob.Type.TypeName;
 
                 // A null user is stored as DBNull instead of failing the insert.
                 if (accessUser != null)
                 {
-                    _insertCommand.Parameters["AccessUserID"].Value =
+                    ((IDataParameter)_insertCommand.Parameters["AccessUserID"]).Value =
                         accessUser.UserID;
                 }
                 else
                 {
-                    _insertCommand.Parameters["AccessUserID"].Value =
+                    ((IDataParameter)_insertCommand.Parameters["AccessUserID"]).Value =
                         DBNull.Value;
                 }
 
-                _insertCommand.Parameters["AccessedLockID"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessedLockID"]).Value =
                     auditevent.AccessedLock.LockID;
-                _insertCommand.Parameters["AccessType"].Value =
+                ((IDataParameter)_insertCommand.Parameters["AccessType"]).Value =
                     auditevent.AccessType;
 
                 var preprocInfo = auditevent.PreProcessingInfo as CustomAuditEventPreProcessingInfo;
@@ -561,43 +561,43 @@ namespace PeldaZo.AutoTraq.DBO
                 // carry CustomAuditEventPreProcessingInfo.
                 if (preprocInfo != null)
                 {
-                    _insertCommand.Parameters["SessionID"].Value = preprocInfo.SessionID;
-                    _insertCommand.Parameters["SequenceID"].Value = preprocInfo.EventSequenceID;
-                    _insertCommand.Parameters["UploadTimestamp"].Value =
+                    ((IDataParameter)_insertCommand.Parameters["SessionID"]).Value = preprocInfo.SessionID;
+                    ((IDataParameter)_insertCommand.Parameters["SequenceID"]).Value = preprocInfo.EventSequenceID;
+                    ((IDataParameter)_insertCommand.Parameters["UploadTimestamp"]).Value =
                         _timeProvider.ConvertToSeconds2KUTC(preprocInfo.UploadTime);
                     var uploadFob = preprocInfo.UploadFob;
                     // Without an upload fob, all four upload fob columns are written as DBNull.
                     // The reader only rebuilds an upload fob when all four are present.
                     if (uploadFob != null)
                     {
-                        _insertCommand.Parameters["UploadFobDistributorID"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobDistributorID"]).Value =
                             uploadFob.Distributor.DistributorID;
-                        _insertCommand.Parameters["UploadFobCode"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobCode"]).Value =
                             uploadFob.KeyCode;
-                        _insertCommand.Parameters["UploadFobIndex"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobIndex"]).Value =
                             uploadFob.KeyIndex;
-                        _insertCommand.Parameters["UploadFobType"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobType"]).Value =
                             uploadFob.Type.TypeName;
                     }
                     else
                     {
-                        _insertCommand.Parameters["UploadFobDistributorID"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobDistributorID"]).Value =
                             DBNull.Value;
-                        _insertCommand.Parameters["UploadFobCode"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobCode"]).Value =
                             DBNull.Value;
-                        _insertCommand.Parameters["UploadFobIndex"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobIndex"]).Value =
                             DBNull.Value;
-                        _insertCommand.Parameters["UploadFobType"].Value =
+                        ((IDataParameter)_insertCommand.Parameters["UploadFobType"]).Value =
                             DBNull.Value;
                     }
 
                     // Guid.Empty is written as DBNull, matching how the reader treats a missing
                     // upload user.
-                    _insertCommand.Parameters["UploadUserID"].Value =
+                    ((IDataParameter)_insertCommand.Parameters["UploadUserID"]).Value =
                         preprocInfo.UploadUserID != Guid.Empty ? (object)preprocInfo.UploadUserID : DBNull.Value;
-                    _insertCommand.Parameters["Connected"].Value = preprocInfo.WasConnected ? 1 : 0;
+                    ((IDataParameter)_insertCommand.Parameters["Connected"]).Value = preprocInfo.WasConnected ? 1 : 0;
                     // The Trusted column takes its value from IsTop, stored as 1 or 0.
-                    _insertCommand.Parameters["Trusted"].Value = preprocInfo.IsTop ? 1 : 0;
+                    ((IDataParameter)_insertCommand.Parameters["Trusted"]).Value = preprocInfo.IsTop ? 1 : 0;
                 }
         
                 _insertCommand.ExecuteNonQuery();

@@ -77,8 +77,11 @@ namespace PeldaZo.AutoTraq.DBO
                                 cmd.CommandType = CommandType.StoredProcedure;
                                 cmd.CommandText = "TT_AT_getFobs";
                                 CreateParameter( cmd, "DBInstanceID", DbType.Guid );
-                                // The value is assigned after Prepare. DBInstanceID is the only
-                                // parameter, so index 0 refers to it.
+                                // The time bounds stay unset (DBNull): all fobs, whatever their
+                                // change time. The value is assigned after Prepare; index 0 is
+                                // DBInstanceID.
+                                CreateParameter( cmd, "MinTimeChangedUTC", DbType.Int32, true );
+                                CreateParameter( cmd, "MaxTimeChangedUTC", DbType.Int32, true );
                                 cmd.Prepare();
                                 ( ( IDataParameter )cmd.Parameters[ 0 ] ).Value = DatabaseInstanceIDProvider.Current.GetID();
 

@@ -548,7 +548,7 @@ namespace PeldaZo.AutoTraq.DBO
 			// Reads low-battery fobs for the current DB instance and rebuilds each fob's
 			// uploaded-constraints time, firmware version, battery count and timezone offset from
 			// the row.
-			LogMessageVerbose("Getting fobs assigned to a specific user");
+			LogMessageVerbose("Getting fobs with a low battery");
 			EnsureInitialized();
 
 			ICollection<IAutoTraqFob> fobs = new List<IAutoTraqFob>();

@@ -410,7 +410,7 @@ namespace PeldaZo.AutoTraq.DBO
                 return;
             }
 
-            LogMessageVerbose("Inserting a fob refresh record for fob: ", refreshRecord.Fob, refreshRecord.Fob != null ? refreshRecord.Fob.KeyIndex : 0);
+            LogMessageVerbose("Inserting a fob refresh record for fob: {0} (index {1})", refreshRecord.Fob, refreshRecord.Fob != null ? refreshRecord.Fob.KeyIndex : 0);
 
             EnsureInitialized();
 

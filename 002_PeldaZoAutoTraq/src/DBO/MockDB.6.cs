@@ -67,19 +67,19 @@ namespace PeldaZo.AutoTraq.DBO
                                     // created in here must match the index assignments exactly.
                                     // Inserting or reordering a parameter shifts every later value
                                     // onto the wrong name.
-                                    this.CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
-                                    this.CreateParameter(command, "StationID", System.Data.DbType.Guid, true);
-                                    this.CreateParameter(command, "FobDistributorID", System.Data.DbType.Int32, true);
-                                    this.CreateParameter(command, "FobCode", System.Data.DbType.Int32, true);
-                                    this.CreateParameter(command, "FobIndex", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "FobType", System.Data.DbType.String, true, 128);
+                                    CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
+                                    CreateParameter(command, "StationID", System.Data.DbType.Guid, true);
+                                    CreateParameter(command, "FobDistributorID", System.Data.DbType.Int32, true);
+                                    CreateParameter(command, "FobCode", System.Data.DbType.Int32, true);
+                                    CreateParameter(command, "FobIndex", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "FobType", System.Data.DbType.String, true, 128);
                                     // The dates are sent as Int32 second counts from
                                     // ConvertToSeconds2KUTC, not as date types, so these must stay
                                     // Int32 to match the values assigned at index 6 and 7.
-                                    this.CreateParameter(command, "StartDate", System.Data.DbType.Int32, true);
-                                    this.CreateParameter(command, "EndDate", System.Data.DbType.Int32, true);
-                                    this.CreateParameter(command, "startOffset", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "countLimit", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "StartDate", System.Data.DbType.Int32, true);
+                                    CreateParameter(command, "EndDate", System.Data.DbType.Int32, true);
+                                    CreateParameter(command, "startOffset", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "countLimit", System.Data.DbType.Int32, false);
 
                                     // Prepare runs before the values are set; the parameter types
                                     // and sizes declared above are what it uses.
@@ -297,8 +297,8 @@ namespace PeldaZo.AutoTraq.DBO
                                     command.CommandText = "TT_AT_getDefaultFobSettings";
                                     // Values are assigned by index below, so this creation order
                                     // must match them.
-                                    this.CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
-                                    this.CreateParameter(command, "SettingsID", System.Data.DbType.Int32, true);
+                                    CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
+                                    CreateParameter(command, "SettingsID", System.Data.DbType.Int32, true);
                                     command.Prepare();
                                     ((IDataParameter)command.Parameters[0]).Value = DatabaseInstanceIDProvider.Current.GetID();
                                     ((IDataParameter)command.Parameters[1]).Value = (settingsid.HasValue) ? settingsid.Value : (object)DBNull.Value;
@@ -395,13 +395,13 @@ namespace PeldaZo.AutoTraq.DBO
                                     // The six limit parameters are filled by index in
                                     // route-then-zone order, so that order must match the
                                     // assignments below.
-                                    this.CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
-                                    this.CreateParameter(command, "RouteTotalAccesses", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "RouteVendorsPerDay", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "RouteDaysUntilExpiration", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "ZoneTotalAccesses", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "ZoneVendorsPerDay", System.Data.DbType.Int32, false);
-                                    this.CreateParameter(command, "ZoneDaysUntilExpiration", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "DBInstanceID", System.Data.DbType.Guid, false);
+                                    CreateParameter(command, "RouteTotalAccesses", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "RouteVendorsPerDay", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "RouteDaysUntilExpiration", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "ZoneTotalAccesses", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "ZoneVendorsPerDay", System.Data.DbType.Int32, false);
+                                    CreateParameter(command, "ZoneDaysUntilExpiration", System.Data.DbType.Int32, false);
 
                                     command.Prepare();
 

@@ -16,6 +16,9 @@ using PeldaZo.Utilities;
 
 namespace PeldaZo.AutoTraq.DBO
 {
+    using Locks = PeldaZo.DBO.Locks;
+    using Fobs = PeldaZo.DBO.Fobs;
+
     partial class MockDB
     {
         #region IAutoTraqDB Implementation

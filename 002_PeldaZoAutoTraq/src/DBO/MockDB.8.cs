@@ -405,7 +405,6 @@ namespace PeldaZo.AutoTraq.DBO
 
          // sync lock
          bool synced = false;
-         // Nothing in the method assigns to result after this line.
          bool result = false;
 
          // deadlock control
@@ -498,7 +497,7 @@ namespace PeldaZo.AutoTraq.DBO
                         sourceParam.Value = "AUTOTRAQ-FOB";
 
                         // execute
-                        command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery() > 0;
                      }
                   }
 
@@ -534,7 +533,6 @@ namespace PeldaZo.AutoTraq.DBO
                LogFailure("Unable to acquire lock!", true);
             }
          }
-         // Callers cannot take a false result to mean that nothing changed in the database.
          return result;
       }
 

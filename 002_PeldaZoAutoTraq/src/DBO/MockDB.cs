@@ -585,7 +585,7 @@ namespace PeldaZo.AutoTraq.DBO
                                 using (var command = conn.CreateCommand())
                                 {
                                     command.CommandType = CommandType.StoredProcedure;
-                                    command.CommandText = "[TT_AT_insertOrUpdateDistributor]";
+                                    command.CommandText = "TT_AT_insertOrUpdateDistributor";
                                     CreateParameter(command, "DBInstanceID", DbType.Guid, false);
                                     CreateParameter(command, "DistributorID", DbType.Int32, false);
                                     CreateParameter(command, "Name", DbType.String, false, 512);

@@ -188,7 +188,7 @@ namespace PeldaZo.AutoTraq.Providers
             }
             else if (sortColumn == AuditTrailsSortColumns.User)
             {
-                return MockDB.Instance.CreateRetriveAuditTrailsOrderedByFobToken(
+                return MockDB.Instance.CreateRetriveAuditTrailsOrderedByUserToken(
                     start, end,
                     onlyATandP1,
                     filterOnlyValid,
