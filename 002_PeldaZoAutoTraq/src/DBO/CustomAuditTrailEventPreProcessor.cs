@@ -7,18 +7,10 @@ using PeldaZo.DBO;
 
 using PeldaZo.Cradle;
 using PeldaZo.Cradle.AuditTrails;
-using PeldaZo.AutoTraq.AuditTrails.DataObjects;
-
-using PeldaZo.AutoTraq.ATExceptions;
-
-using NSLogger = PeldaZo.DBO.NSLogger;
 
 
-using PeldaZo.AutoTraq.DBO.ALXLib.Conversion;
-using ALXLibShared = PeldaZo.AutoTraq.DBO.ALXLib.Shared;
-using ALXLibParsing = PeldaZo.AutoTraq.DBO.ALXLib.Parsing;
-using ALXLibConvert = PeldaZo.AutoTraq.DBO.ALXLib.Conversion;
-using ALXLibProcessing = PeldaZo.AutoTraq.DBO.ALXLib.Processing;
+
+
 
 namespace PeldaZo.AutoTraq.DBO
 {

@@ -3,15 +3,10 @@ using System.Collections.Generic;
 using PeldaZo.DBO;
 using PeldaZo.AutoTraq.Logging;
 using System.Data;
-using PeldaZo.DBO.Security;
 using PeldaZo.DBO.Users;
 using System.Data.SqlClient;
 using PeldaZo.AutoTraq.Providers;
-using PeldaZo.DBO.AutoTraq;
 using System.Threading;
-using PeldaZo.DBO.Utility;
-using MELNERA.DBUtility;
-using CP = PeldaZo.AutoTraq.Providers.ConfigurationProvider;
 using PeldaZo.AutoTraq.Registration;
 
 

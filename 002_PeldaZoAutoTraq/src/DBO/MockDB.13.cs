@@ -11,14 +11,7 @@ using PeldaZo.DBO;
 using PeldaZo.DBO.Users;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.DBO.ABStractions;
-using PeldaZo.DBO.TSender;
-using PeldaZo.DBO.Security;
-using PeldaZo.DBO.Providers;
-using PeldaZo.DBO.OpCodes;
-using PeldaZo.DBO.SerialNumbers;
 using PeldaZo.DBO.Audit;
-using PeldaZo.DBO.TimeSynchronizers;
 using PeldaZo.DBO.Time;
 using PeldaZo.Cradle.AuditTrails;
 

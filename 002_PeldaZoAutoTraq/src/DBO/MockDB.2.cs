@@ -4,17 +4,11 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
-using PeldaZo.AutoTraq.Lib.Device;
-using PeldaZo.AutoTraq.Lib.Device.DBO;
-using PeldaZo.AutoTraq.Lib.Device.Sync;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.AutoTraq.Registration;
 using PeldaZo.DBO;
-using PeldaZo.DBO.Common;
-using PeldaZo.DBO.Exceptions;
 using PeldaZo.DBO.Factories;
 using PeldaZo.DBO.Fobs;
-using PeldaZo.DBO.Fobs.CustomConstraints;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
 

@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
-using PeldaZo.AutoTraq.DBO.Providers;
 using PeldaZo.AutoTraq.Providers;
-using DBProv = PeldaZo.DBO.Databases.Providers.Provider;
-using PeldaZo.DBO.Databases;
 using System.Data;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Factories;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
-using PeldaZo.DBO.Utils;
 using PeldaZo.DBO;
-using PeldaZo.AutoTraq.DBO.Utils;
-using PeldaZo.AutoTraq.DBO.Fobs;
 
 namespace PeldaZo.AutoTraq.DBO
 {

@@ -9,7 +9,6 @@ using System.Data.SQLite;
 using PeldaZo.AutoTraq.Logging;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.DBO;
-using PeldaZo.DBO.DataAccess;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
-using PeldaZo.AutoTraq.Base;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.DBO;
 using PeldaZo.DBO.Fobs;

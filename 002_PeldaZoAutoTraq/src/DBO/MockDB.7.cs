@@ -4,15 +4,11 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
-using PeldaZo.AutoTraq.Dto;
 using PeldaZo.AutoTraq.Providers;
-using PeldaZo.DBO.Diagnostics;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.DBO.Registry;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
-using PeldaZo.Utilities;
 
 namespace PeldaZo.AutoTraq.DBO
 {

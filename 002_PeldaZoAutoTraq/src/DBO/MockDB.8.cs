@@ -6,13 +6,10 @@ using System.Data;
 using System.Net.NetworkInformation;
 using System.Threading;               // spinwait
 using PeldaZo.DBO;
-using PeldaZo.DBO.SQLite;
 using PeldaZo.DBO.Time;
-using PeldaZo.DBO.Processes;
 using PeldaZo.DBO.Users;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.AutoTraq.DBO.Updates;
 
 namespace PeldaZo.AutoTraq.DBO
 {

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading;
-using PeldaZo.AutoTraq.DBO.Implementation.Helper;
-using PeldaZo.AutoTraq.DBO.Implementation.Mock;
 using PeldaZo.DBO;
-using PeldaZo.DBO.Security;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
 

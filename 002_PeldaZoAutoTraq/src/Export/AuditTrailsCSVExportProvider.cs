@@ -7,7 +7,6 @@ using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.DBO.Fobs;
-using PeldaZo.AutoTraq.DBO.Fobs;
 using PeldaZo.DBO.Locks;
 using PeldaZo.AutoTraq.Providers;
 

@@ -54,8 +54,8 @@ namespace PeldaZo.AutoTraq.Providers
         private AuditTrailsProvider()
             : base(new string[] { "AuditTrailsProviderStateChanged", "AuditTrailsProviderUploadError" }, Log)
         {
-            this.LockFactory = (AutoTraq.DBO.LockFactory)Factories.Repository.GetFactory(typeof(AutoTraq.DBO.LockFactory));
-            this.AuditTrailFactory = (PeldaZo.DBO.Audit.AuditTrailFactory)Factories.Repository.GetFactory(typeof(AutoTraq.DBO.AuditTrailFactory));
+            this.LockFactory = (AutoTraq.DBO.LockFactory)PeldaZo.DBO.Factories.Repository.GetFactory(typeof(AutoTraq.DBO.LockFactory));
+            this.AuditTrailFactory = (PeldaZo.DBO.Audit.AuditTrailFactory)PeldaZo.DBO.Factories.Repository.GetFactory(typeof(AutoTraq.DBO.AuditTrailFactory));
         }
 
         private static void Log(int level, string message)

@@ -79,7 +79,7 @@ namespace PeldaZo.AutoTraq.Providers
 
 		public IEnumerable<IFobInfo> GetActiveFobs()
 		{
-			FobFactory fobFactory = (FobFactory)Repository.GetFactory(typeof(FobFactory));
+			var fobFactory = (PeldaZo.AutoTraq.DBO.FobFactory)Repository.GetFactory(typeof(PeldaZo.AutoTraq.DBO.FobFactory));
 			var activeFobs = new List<IFobInfo>();
 			lock (_SYNCH_OBJECT)
 			{
