@@ -77,6 +77,9 @@ namespace PeldaZo.AutoTraq.Providers
 			return null;
 		}
 
+		/// <summary>
+		/// The fobs neither deleted nor carrying a delete record as their latest settings.
+		/// </summary>
 		public IEnumerable<IFobInfo> GetActiveFobs()
 		{
 			var fobFactory = (PeldaZo.AutoTraq.DBO.FobFactory)Repository.GetFactory(typeof(PeldaZo.AutoTraq.DBO.FobFactory));
@@ -85,7 +88,7 @@ namespace PeldaZo.AutoTraq.Providers
 			{
 				foreach (IAutoTraqFob fob in _fobs.Values)
 				{
-					if (!fobFactory.IsFobDeleted(fob))
+					if (!fobFactory.IsFobDeleted(fob) && !AutoTraqFobSettingsFactory.IsFobDeleteRecord(fobFactory.GetMostRecentFobSettings(fob)))
 					{
 						activeFobs.Add(fob);
 					}
