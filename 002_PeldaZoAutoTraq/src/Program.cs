@@ -475,6 +475,9 @@ namespace PeldaZo.AutoTraq
                     case "MSSQL":
                         testCon = MockDB.AttemptConnectAndVerifyStructueMSSQL(MockLocalDB.Instance.RemoteDBServer, MockLocalDB.Instance.RemoteDBName, true);
                         break;
+                    case "MySQL":
+                        testCon = MockDB.AttemptConnectAndVerifyStructueMySQL(MockLocalDB.Instance.RemoteDBServer, MockLocalDB.Instance.RemoteDBName, true);
+                        break;
                     default:
                         testCon = null;
                         break;
