@@ -78,6 +78,27 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
             Assert.True(MockDB.Instance.RegisterStation(station).AutoPrint);
         }
 
+        [Fact]
+        public void DatabaseOfTheExpectedMajorVersionIsAcceptedAndListsTheInstance()
+        {
+            Assert.Contains("MariaDB", MockDB.AttemptConnectAndGetVersionMySQL(RemoteDBFixture.Server));
+            Assert.Contains("AutoTraq", MockDB.AttemptGetDatabaseNamesMySQL(RemoteDBFixture.Server));
+            using (var connection = MockDB.AttemptConnectAndVerifyStructueMySQL(RemoteDBFixture.Server, "AutoTraq", false))
+            {
+                Assert.Contains(MockDB.GetInstances(connection), i => i.Item1 == new Guid(1, 0, 0, new byte[8]));
+            }
+            Assert.Null(MockDB.AttemptConnectAndVerifyStructueMySQL(RemoteDBFixture.Server, "mysql", false));
+            RemoteDBFixture.Sql("UPDATE TT_AT_GlobalSettings SET DBVersion = @p0", "30.0");
+            try
+            {
+                Assert.Null(MockDB.AttemptConnectAndVerifyStructueMySQL(RemoteDBFixture.Server, "AutoTraq", false));
+            }
+            finally
+            {
+                RemoteDBFixture.Sql("UPDATE TT_AT_GlobalSettings SET DBVersion = @p0", "29.7");
+            }
+        }
+
         public static IEnumerable<object[]> Checksums()
         {
             yield return new object[] { "FobCategoriesCRC", (Func<bool>)MockDB.Instance.EnsureFobCategoriesCRCInSyncWithTableData, (Action)(() => MockDB.Instance.CreateNewCategory("Checksum " + Guid.NewGuid(), "", Now)) };
