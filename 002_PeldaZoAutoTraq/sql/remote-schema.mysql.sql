@@ -913,8 +913,6 @@ CREATE OR REPLACE PROCEDURE TT_AT_markLockDeleted(DBInstanceID CHAR(36), LockID 
 BEGIN
   UPDATE TT_AT_Locks l SET l.Deleted = DateDeleted, l.DeletedBy = AuthorizedByUserID, l.DeletedSource = Source
   WHERE l.DBInstanceID = DBInstanceID AND l.LockID = LockID;
-  UPDATE TT_AT_LockSpans sp SET sp.EndDate = DateDeleted
-  WHERE sp.DBInstanceID = DBInstanceID AND sp.LockID = LockID AND sp.EndDate = 0 AND sp.DateInService < DateDeleted;
 END//
 
 CREATE OR REPLACE PROCEDURE TT_AT_getLockFirstDateInService(DBInstanceID CHAR(36), LockID INT)
