@@ -6,13 +6,10 @@ using System.Data;
 using System.Net.NetworkInformation;
 using System.Threading;               // spinwait
 using PeldaZo.DBO;
-using PeldaZo.DBO.SQLite;
 using PeldaZo.DBO.Time;
-using PeldaZo.DBO.Processes;
 using PeldaZo.DBO.Users;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.AutoTraq.DBO.Updates;
 
 namespace PeldaZo.AutoTraq.DBO
 {
@@ -405,7 +402,6 @@ namespace PeldaZo.AutoTraq.DBO
 
          // sync lock
          bool synced = false;
-         // Nothing in the method assigns to result after this line.
          bool result = false;
 
          // deadlock control
@@ -498,7 +494,7 @@ namespace PeldaZo.AutoTraq.DBO
                         sourceParam.Value = "AUTOTRAQ-FOB";
 
                         // execute
-                        command.ExecuteNonQuery();
+                        result = command.ExecuteNonQuery() > 0;
                      }
                   }
 
@@ -534,7 +530,6 @@ namespace PeldaZo.AutoTraq.DBO
                LogFailure("Unable to acquire lock!", true);
             }
          }
-         // Callers cannot take a false result to mean that nothing changed in the database.
          return result;
       }
 
