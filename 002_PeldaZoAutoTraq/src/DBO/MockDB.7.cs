@@ -4,18 +4,17 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
-using PeldaZo.AutoTraq.Dto;
 using PeldaZo.AutoTraq.Providers;
-using PeldaZo.DBO.Diagnostics;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
-using PeldaZo.DBO.Registry;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
-using PeldaZo.Utilities;
 
 namespace PeldaZo.AutoTraq.DBO
 {
+    using Locks = PeldaZo.DBO.Locks;
+    using Fobs = PeldaZo.DBO.Fobs;
+
     partial class MockDB
     {
         #region IAutoTraqDB Implementation
