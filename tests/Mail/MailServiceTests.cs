@@ -22,33 +22,19 @@ namespace PeldaZo.AutoTraq.Tests.Mail
 
         public MailServiceTests()
         {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "AutoTraq.slnx")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            string exe = Path.Combine(root, "stubs", "WebServices", "bin", "Debug", "net48", "WebServices.exe");
-            _standIn = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, port, _folder)) { UseShellExecute = false, RedirectStandardOutput = true });
-            _standIn.OutputDataReceived += (s, e) => { };
-            _standIn.BeginOutputReadLine();
-            for (int i = 0; ; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", port)) { }
-                    break;
-                }
-                catch (SocketException)
-                {
-                    Assert.True(i < 100, "The mail API stand-in did not start.");
-                    Thread.Sleep(100);
-                }
-            }
+            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(MailServiceTests).Assembly.Location), "../../../.."));
+            var start = new ProcessStartInfo("mono", string.Format("{0}/stubs/WebServices/bin/Debug/net48/WebServices.exe {1} {2}", root, port, _folder));
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            _standIn = Process.Start(start);
+            Assert.StartsWith("Listening", _standIn.StandardOutput.ReadLine());
+            ThreadPool.QueueUserWorkItem(_ => _standIn.StandardOutput.ReadToEnd());
+
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
         }
 
