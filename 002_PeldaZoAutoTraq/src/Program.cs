@@ -7,7 +7,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using PeldaZo.AutoTraq.Properties;
 using System.Diagnostics;
 using PeldaZo.Fobs.DBO;
-using PeldaZo.Cradle;
 using System.IO;
 using PeldaZo.AutoTraq.Registration;
 using PeldaZo.AutoTraq.DBO;
@@ -474,6 +473,9 @@ namespace PeldaZo.AutoTraq
                 {
                     case "MSSQL":
                         testCon = MockDB.AttemptConnectAndVerifyStructueMSSQL(MockLocalDB.Instance.RemoteDBServer, MockLocalDB.Instance.RemoteDBName, true);
+                        break;
+                    case "MySQL":
+                        testCon = MockDB.AttemptConnectAndVerifyStructueMySQL(MockLocalDB.Instance.RemoteDBServer, MockLocalDB.Instance.RemoteDBName, true);
                         break;
                     default:
                         testCon = null;
