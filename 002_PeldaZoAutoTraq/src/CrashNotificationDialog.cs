@@ -34,7 +34,7 @@ namespace PeldaZo.AutoTraq
                 this.bugNumber = value ?? "";
                 this.lblBugNumber.Text = this.bugNumber.Length > 0
                                             ? "Report number: " + this.bugNumber
-                                            : "The report was sent, but no report number came back.";
+                                            : "No report number came back.";
             }
         }
 
@@ -60,21 +60,21 @@ namespace PeldaZo.AutoTraq
             // 
             this.lblMessage.Location = new Point(80, 16);
             this.lblMessage.Name = "lblMessage";
-            this.lblMessage.Size = new Size(360, 72);
+            this.lblMessage.Size = new Size(404, 100);
             this.lblMessage.Text = "AutoTraq ran into an unexpected problem and has to close.\r\n\r\n" +
                                    "A report of the problem was sent to PeldaZo. Please quote its number when you contact PeldaZo Technical Support.";
             // 
             // lblBugNumber
             // 
             this.lblBugNumber.Font = new Font("Segoe UI", 9.75F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
-            this.lblBugNumber.Location = new Point(80, 96);
+            this.lblBugNumber.Location = new Point(80, 124);
             this.lblBugNumber.Name = "lblBugNumber";
-            this.lblBugNumber.Size = new Size(360, 22);
+            this.lblBugNumber.Size = new Size(404, 22);
             // 
             // btnClose
             // 
             this.btnClose.DialogResult = DialogResult.OK;
-            this.btnClose.Location = new Point(340, 132);
+            this.btnClose.Location = new Point(384, 160);
             this.btnClose.Name = "btnClose";
             this.btnClose.Size = new Size(100, 30);
             this.btnClose.TabIndex = 0;
@@ -88,7 +88,7 @@ namespace PeldaZo.AutoTraq
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.BackColor = SystemColors.Window;
             this.CancelButton = this.btnClose;
-            this.ClientSize = new Size(456, 176);
+            this.ClientSize = new Size(500, 204);
             this.Controls.Add(this.picRobot);
             this.Controls.Add(this.lblMessage);
             this.Controls.Add(this.lblBugNumber);

@@ -59,12 +59,12 @@ namespace PeldaZo.AutoTraq.Dialogs
             // 
             this.lblMessage.Location = new Point(80, 16);
             this.lblMessage.Name = "lblMessage";
-            this.lblMessage.Size = new Size(360, 96);
+            this.lblMessage.Size = new Size(404, 104);
             // 
             // btnOK
             // 
             this.btnOK.DialogResult = DialogResult.OK;
-            this.btnOK.Location = new Point(340, 124);
+            this.btnOK.Location = new Point(384, 132);
             this.btnOK.Name = "btnOK";
             this.btnOK.Size = new Size(100, 30);
             this.btnOK.TabIndex = 0;
@@ -78,7 +78,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.BackColor = SystemColors.Window;
             this.CancelButton = this.btnOK;
-            this.ClientSize = new Size(456, 168);
+            this.ClientSize = new Size(500, 176);
             this.Controls.Add(this.picWarning);
             this.Controls.Add(this.lblMessage);
             this.Controls.Add(this.btnOK);

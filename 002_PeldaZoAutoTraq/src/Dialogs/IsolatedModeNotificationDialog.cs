@@ -82,7 +82,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             // 
             this.lblMessage.Location = new Point(80, 16);
             this.lblMessage.Name = "lblMessage";
-            this.lblMessage.Size = new Size(400, 96);
+            this.lblMessage.Size = new Size(464, 112);
             this.lblMessage.Text = "The remote database saved for this station could not be reached.\r\n\r\n" +
                                    "AutoTraq can start in isolated mode: fobs are still read and their audit trails kept on this computer " +
                                    "until the remote database can be reached again. Only a limited number of isolated starts is allowed.";
@@ -90,25 +90,25 @@ namespace PeldaZo.AutoTraq.Dialogs
             // lblIsolatedNotAllowed
             // 
             this.lblIsolatedNotAllowed.ForeColor = Color.DarkRed;
-            this.lblIsolatedNotAllowed.Location = new Point(80, 116);
+            this.lblIsolatedNotAllowed.Location = new Point(80, 134);
             this.lblIsolatedNotAllowed.Name = "lblIsolatedNotAllowed";
-            this.lblIsolatedNotAllowed.Size = new Size(400, 22);
+            this.lblIsolatedNotAllowed.Size = new Size(464, 22);
             this.lblIsolatedNotAllowed.Text = "This station has no isolated starts left.";
             // 
             // btnContinueIsolated
             // 
-            this.btnContinueIsolated.Location = new Point(16, 150);
+            this.btnContinueIsolated.Location = new Point(16, 172);
             this.btnContinueIsolated.Name = "btnContinueIsolated";
-            this.btnContinueIsolated.Size = new Size(180, 30);
+            this.btnContinueIsolated.Size = new Size(204, 30);
             this.btnContinueIsolated.TabIndex = 0;
             this.btnContinueIsolated.Text = "Continue In Isolated Mode";
             this.btnContinueIsolated.UseVisualStyleBackColor = true;
             // 
             // btnConfigure
             // 
-            this.btnConfigure.Location = new Point(204, 150);
+            this.btnConfigure.Location = new Point(228, 172);
             this.btnConfigure.Name = "btnConfigure";
-            this.btnConfigure.Size = new Size(180, 30);
+            this.btnConfigure.Size = new Size(216, 30);
             this.btnConfigure.TabIndex = 1;
             this.btnConfigure.Text = "Configure Another Database";
             this.btnConfigure.UseVisualStyleBackColor = true;
@@ -116,7 +116,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             // btnExit
             // 
             this.btnExit.DialogResult = DialogResult.Cancel;
-            this.btnExit.Location = new Point(392, 150);
+            this.btnExit.Location = new Point(452, 172);
             this.btnExit.Name = "btnExit";
             this.btnExit.Size = new Size(88, 30);
             this.btnExit.TabIndex = 2;
@@ -129,7 +129,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             this.AutoScaleMode = AutoScaleMode.Dpi;
             this.BackColor = SystemColors.Window;
             this.CancelButton = this.btnExit;
-            this.ClientSize = new Size(496, 196);
+            this.ClientSize = new Size(560, 218);
             this.Controls.Add(this.picWarning);
             this.Controls.Add(this.lblMessage);
             this.Controls.Add(this.lblIsolatedNotAllowed);
