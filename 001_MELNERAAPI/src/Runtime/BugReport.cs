@@ -322,8 +322,15 @@ namespace MELNERA.API.Runtime
                 sb.AppendLine();
                 sb.AppendFormat("Monitor Count: {0}", System.Windows.Forms.SystemInformation.MonitorCount);
                 sb.AppendLine();
-                sb.AppendFormat("Computer Power State: {0} - Battery Charge Status = {1}", System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus, System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus);
-                sb.AppendLine();
+                // Mono's Windows Forms has no power status (NotImplementedException); the report goes without it.
+                try
+                {
+                    sb.AppendFormat("Computer Power State: {0} - Battery Charge Status = {1}", System.Windows.Forms.SystemInformation.PowerStatus.PowerLineStatus, System.Windows.Forms.SystemInformation.PowerStatus.BatteryChargeStatus);
+                    sb.AppendLine();
+                }
+                catch (NotImplementedException)
+                {
+                }
                 sb.AppendFormat("Main Monitor Size: {0}", System.Windows.Forms.SystemInformation.PrimaryMonitorSize);
                 sb.AppendLine();
 
