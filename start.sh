@@ -1,34 +1,42 @@
 #!/usr/bin/env bash
 # Starts AutoTraq on this machine: builds it, starts MariaDB with the remote schema on 127.0.0.1:3306
-# (database AutoTraq, kept between starts), the stand-ins for the hosts this machine lacks (stubs/:
-# registration server, bug tracker, mail, reached through http_proxy) and the simulated cradle with one
-# AutoTraq fob on the first free /dev/ttyUSB<n>, then runs the program under Mono, in a virtual display
-# (Xvfb) when there is none. What it started is stopped again when the program ends.
+# (database AutoTraq, kept between starts), the web services stand-in (stubs/WebServices: registration
+# server, bug tracker, mail API; the program reaches it through http_proxy) and the simulated cradle with
+# one AutoTraq fob (stubs/CradleSimulator) on the first free /dev/ttyUSB<n>, then runs the program under
+# Mono, in a virtual display (Xvfb) when there is none. What it started stops again when the program ends.
 #   ./start.sh                the whole station
-#   ./start.sh --no-database  the same without MariaDB: the saved database cannot be reached
+#   ./start.sh --no-database  the same without MariaDB (the saved database cannot be reached)
 set -euo pipefail
 cd "$(dirname "$0")"
 root="$PWD"
-export MARIADB_DIR="${MARIADB_DIR:-/var/tmp/autotraq-start/mariadb}" MARIADB_PORT="${MARIADB_PORT:-3306}"
+run="${AUTOTRAQ_RUN:-/var/tmp/autotraq-start}"
+web_port="${AUTOTRAQ_WEB_PORT:-8099}"
+export MARIADB_DIR="${MARIADB_DIR:-$run/mariadb}" MARIADB_PORT="${MARIADB_PORT:-3306}"
+database=1; [ "${1:-}" = "--no-database" ] && database=0
 pids=()
 cleanup() {
   for p in "${pids[@]}"; do kill "$p" 2>/dev/null || true; done
-  [ "${1:-}" = "--no-database" ] || scripts/mariadb.sh halt >/dev/null 2>&1 || true
+  [ "$database" = 0 ] || "$root/scripts/mariadb.sh" halt >/dev/null 2>&1 || true
 }
-trap 'cleanup "$@"' EXIT
+trap cleanup EXIT
 
-# native stand-ins (kernel32's GetVolumeInformation; the PTY as a serial port), then the solution
+# the native stand-ins (kernel32's GetVolumeInformation, the PTY as a serial port), then the solution
 gcc -shared -fPIC -O2 -o stubs/kernel32/libkernel32.so stubs/kernel32/kernel32.c
 gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
 dotnet build AutoTraq.slnx -v q -nologo
-# Mono has the .NET 4 framework the program checks for in the registry at start
+# Mono is the .NET 4 framework the program looks for in the registry at its start
 csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\NET Framework Setup\NDP\v4\Full").SetValue("Install", 1);'
 
-[ "${1:-}" = "--no-database" ] || scripts/mariadb.sh resume
+[ "$database" = 0 ] || scripts/mariadb.sh resume
+
+# the registration server's public key goes where the program reads it: its working folder
+mkdir -p "$run"
+mono stubs/WebServices/bin/Debug/net48/WebServices.exe "$web_port" "$run/web" "$run/server_pubkey.pem" >"$run/web.log" 2>&1 &
+pids+=($!)
 
 n=0; while [ -e "/dev/ttyUSB$n" ]; do n=$((n + 1)); done
 stubs/CradleSimulator/start.sh "$n" --fob autotraq-route --key 13456789 \
-  --record 51525354/202612100830/Accepted --record 51525354/202612101715/Accepted >/dev/null 2>&1 &
+  --record 51525354/202612100830/Accepted --record 51525354/202612101715/Accepted >"$run/cradle.log" 2>&1 &
 pids+=($!)
 
 if [ -z "${DISPLAY:-}" ]; then
@@ -36,9 +44,11 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb ":$d" -screen 0 1280x1024x24 >/dev/null 2>&1 &
   pids+=($!)
   export DISPLAY=":$d"
-  echo "AutoTraq runs in the virtual display $DISPLAY (e.g. import -display $DISPLAY -window root shot.png)"
+  echo "AutoTraq shows in the virtual display $DISPLAY (look: import -display $DISPLAY -window root shot.png)"
 fi
+for _ in $(seq 1 50); do [ -f "$run/server_pubkey.pem" ] && [ -e "/dev/ttyUSB$n" ] && break; sleep 0.2; done
 
-echo "Remote database: kind MySQL, server 127.0.0.1, database AutoTraq; cradle on /dev/ttyUSB$n"
-LD_PRELOAD="$root/stubs/ptyserial/libptyserial.so" \
+echo "Remote database: kind MySQL, server 127.0.0.1, database AutoTraq. Cradle: /dev/ttyUSB$n. Bug reports: $run/web/bugs"
+cd "$run"
+http_proxy="http://127.0.0.1:$web_port" LD_PRELOAD="$root/stubs/ptyserial/libptyserial.so" \
   mono "$root/002_PeldaZoAutoTraq/bin/Debug/net48/PeldaZo.AutoTraq.exe"
