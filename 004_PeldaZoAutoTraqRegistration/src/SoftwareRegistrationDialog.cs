@@ -107,7 +107,7 @@ namespace PeldaZo.AutoTraq.Registration
                 {
                     device = null;
                 }
-                this.BeginInvoke(new Action<CradleDevice>(this.CradleFound), device);
+                this.WhenOpen(() => this.CradleFound(device));
             });
         }
 
@@ -176,7 +176,18 @@ namespace PeldaZo.AutoTraq.Registration
         /// </summary>
         private void uplink_RequestComplete(object sender, RequestCompleteEventArgs e)
         {
-            this.BeginInvoke(new Action<RequestCompleteEventArgs>(this.RequestCompleted), e);
+            this.WhenOpen(() => this.RequestCompleted(e));
+        }
+
+        /// <summary>
+        /// Runs the step on the dialog's thread, unless the dialog was closed meanwhile.
+        /// </summary>
+        private void WhenOpen(Action step)
+        {
+            if (this.IsHandleCreated && !this.IsDisposed)
+            {
+                this.BeginInvoke(step);
+            }
         }
 
         private void RequestCompleted(RequestCompleteEventArgs e)
