@@ -8,4 +8,6 @@ dotnet build AutoTraq.slnx -v q -nologo
 gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
 scripts/mariadb.sh start   # the remote database (MariaDB) for tests/RemoteDB
 trap 'scripts/mariadb.sh stop' EXIT
-LD_PRELOAD="$PWD/stubs/ptyserial/libptyserial.so" dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo
+# the windows some tests open (the crash dialog) need a display: a virtual one when there is none
+display=(); [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)
+LD_PRELOAD="$PWD/stubs/ptyserial/libptyserial.so" "${display[@]}" dotnet test tests/PeldaZo.AutoTraq.Tests.csproj --no-build -v q -nologo
