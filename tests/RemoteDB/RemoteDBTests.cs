@@ -202,7 +202,7 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
             Assert.True(RemoteConnectionMonitor.Instance.IsConnected);
             try
             {
-                Assert.False(MockDB.Initialize("MySQL", "127.0.0.1:1", "AutoTraq"));
+                Assert.True(MockDB.Initialize("MySQL", "127.0.0.1:1", "AutoTraq"));
                 Assert.False(MockDB.Instance.CheckDBConnection());
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();

@@ -41,7 +41,8 @@ namespace PeldaZo.AutoTraq.DBO
 
         /// <summary>
         /// Connects to the remote database of the given kind ("MSSQL" or "MySQL") and reads its
-        /// schema version. False when the kind is not served or the database cannot be read.
+        /// schema version. False when the kind is not served; a database that cannot be reached still
+        /// counts, so the station can start isolated (the connection monitor sees it come back).
         /// </summary>
         public static bool Initialize(string remoteDBKind, string server, string dbName)
         {
@@ -53,6 +54,7 @@ namespace PeldaZo.AutoTraq.DBO
             {
                 using (IDbConnection connection = Instance.GetDBConnection())
                 {
+                    _isInitialized = true;
                     connection.Open();
                     using (IDbCommand command = connection.CreateCommand())
                     {
@@ -61,7 +63,6 @@ namespace PeldaZo.AutoTraq.DBO
                         Instance._dbVersion = new Version((string)command.ExecuteScalar());
                     }
                 }
-                _isInitialized = true;
                 Log.LogMessage("RemoteDB", "Connected to the remote database {0} (version {1}, expected {2}).", Instance.PhysicalLocation, Instance._dbVersion, _currentDBVersion);
             }
             catch (Exception ex)
