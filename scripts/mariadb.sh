@@ -3,6 +3,8 @@
 #   scripts/mariadb.sh start   - new data folder, server on $MARIADB_PORT (default 33306), database
 #                                $MARIADB_DB (default AutoTraq) loaded with 002_PeldaZoAutoTraq/sql/remote-schema.mysql.sql
 #   scripts/mariadb.sh stop    - stops that server and removes its data folder
+#   scripts/mariadb.sh resume  - starts the server on the data folder an earlier start left (start when there is none)
+#   scripts/mariadb.sh halt    - stops the server and keeps its data folder (for ./start.sh)
 # The state (data folder, pid) lives in $MARIADB_DIR (default /tmp/autotraq-mariadb).
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -11,20 +13,20 @@ port="${MARIADB_PORT:-33306}"
 db="${MARIADB_DB:-AutoTraq}"
 sock="$dir/mysqld.sock"
 
-stop() {
+halt() {
   if [ -f "$dir/mysqld.pid" ]; then
     pid="$(cat "$dir/mysqld.pid")"
     kill "$pid" 2>/dev/null || true
     for _ in $(seq 1 50); do kill -0 "$pid" 2>/dev/null || break; sleep 0.2; done
   fi
+}
+
+stop() {
+  halt
   rm -rf "$dir"
 }
 
-start() {
-  stop
-  mkdir -p "$dir/data"
-  mariadb-install-db --no-defaults --user="$(id -un)" --datadir="$dir/data" \
-    --auth-root-authentication-method=socket --skip-test-db >"$dir/install.log" 2>&1
+launch() {
   mariadbd --no-defaults --user="$(id -un)" --datadir="$dir/data" --socket="$sock" \
     --pid-file="$dir/mysqld.pid" --port="$port" --bind-address=127.0.0.1 \
     --log-error="$dir/error.log" --skip-name-resolve >/dev/null 2>&1 &
@@ -32,6 +34,14 @@ start() {
     mariadb-admin --no-defaults --socket="$sock" -uroot ping >/dev/null 2>&1 && break
     sleep 0.2
   done
+}
+
+start() {
+  stop
+  mkdir -p "$dir/data"
+  mariadb-install-db --no-defaults --user="$(id -un)" --datadir="$dir/data" \
+    --auth-root-authentication-method=socket --skip-test-db >"$dir/install.log" 2>&1
+  launch
   mariadb --no-defaults --socket="$sock" -uroot -e "CREATE DATABASE \`$db\`"
   mariadb --no-defaults --socket="$sock" -uroot "$db" < 002_PeldaZoAutoTraq/sql/remote-schema.mysql.sql
   echo "MariaDB on 127.0.0.1:$port, database $db"
@@ -40,5 +50,7 @@ start() {
 case "${1:-}" in
   start) start ;;
   stop) stop ;;
-  *) echo "usage: $0 start|stop" >&2; exit 2 ;;
+  resume) if [ -d "$dir/data" ]; then halt; launch; echo "MariaDB on 127.0.0.1:$port, database $db"; else start; fi ;;
+  halt) halt ;;
+  *) echo "usage: $0 start|stop|resume|halt" >&2; exit 2 ;;
 esac
