@@ -10,7 +10,7 @@ namespace PeldaZo.AutoTraq
     /// BeforeFirstActivation once, just before it is first activated; Program closes the splash
     /// there. Closing it ends the session.
     /// </summary>
-    public class frmMain : Form
+    public partial class frmMain : Form
     {
         private MenuStrip mnuMain;
         private ToolStripMenuItem mnuFile;
