@@ -7,7 +7,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using PeldaZo.AutoTraq.Properties;
 using System.Diagnostics;
 using PeldaZo.Fobs.DBO;
-using PeldaZo.Cradle;
 using System.IO;
 using PeldaZo.AutoTraq.Registration;
 using PeldaZo.AutoTraq.DBO;
