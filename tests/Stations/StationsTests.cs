@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.AutoTraq.Tests.RemoteDB;
@@ -23,11 +24,10 @@ namespace PeldaZo.AutoTraq.Tests.Stations
             {
                 StationSettings.CurrentSettings.UpdateRegistration(new CradleID(0x51A7), "CR-51A7", "Stations test", "SL-TEST", "");
             }
-            if (!RemoteConnectionMonitor.Instance.IsConnected)
-            {
-                RemoteConnectionMonitor.Instance.HintConnectionLost();
-            }
-            Assert.True(RemoteConnectionMonitor.Instance.IsConnected);
+            // The first hint connects the monitor; after a test that lost the connection, its own
+            // timer finds the database again within its check period.
+            RemoteConnectionMonitor.Instance.HintConnectionLost();
+            Assert.True(SpinWait.SpinUntil(() => RemoteConnectionMonitor.Instance.IsConnected, TimeSpan.FromSeconds(40)));
             // The first sync registers the station in the remote database.
             StationSettings.CurrentSettings.SyncRemotely();
         }
