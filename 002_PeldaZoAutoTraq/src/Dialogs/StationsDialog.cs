@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.AutoTraq.Logging;
@@ -134,7 +135,7 @@ namespace PeldaZo.AutoTraq.Dialogs
 			this.dtpDisableDate.Checked = hasDisableDate;
 
 			this.cboTimeZone.Items.Clear();
-			foreach (TimeZoneInfo zone in TimeZoneInfo.GetSystemTimeZones())
+			foreach (TimeZoneInfo zone in TimeZoneInfo.GetSystemTimeZones().OrderBy(z => z.BaseUtcOffset).ThenBy(z => z.Id))
 			{
 				this.cboTimeZone.Items.Add(new TimeZoneItem(zone));
 				if (zone.Id == station.TimeZone.Id)
@@ -196,7 +197,8 @@ namespace PeldaZo.AutoTraq.Dialogs
 		}
 
 		/// <summary>
-		/// A time zone as the combo box lists it.
+		/// A time zone as the combo box lists it, by offset and ID (for example "(UTC+01:00)
+		/// Europe/Berlin"); Mono's display names are only abbreviations.
 		/// </summary>
 		private class TimeZoneItem
 		{
@@ -209,7 +211,8 @@ namespace PeldaZo.AutoTraq.Dialogs
 
 			public override string ToString()
 			{
-				return this.Zone.DisplayName;
+				TimeSpan offset = this.Zone.BaseUtcOffset;
+				return string.Format("(UTC{0}{1:hh\\:mm}) {2}", offset < TimeSpan.Zero ? "-" : "+", offset, this.Zone.Id);
 			}
 		}
 
