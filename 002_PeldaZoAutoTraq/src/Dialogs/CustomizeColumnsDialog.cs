@@ -31,7 +31,8 @@ namespace PeldaZo.AutoTraq.Dialogs {
 		private void chkAddress_CheckedChanged(object sender, EventArgs e) {
 			// Without the flag, unchecking Address clears Street while City is still ticked.
 			// Street's handler then sets Address to Indeterminate, which reads as Checked and
-			// re-enters this handler.
+			// re-enters this handler. Indeterminate is set by the parts, so it copies nothing.
+			if (this.chkAddress.CheckState == CheckState.Indeterminate) return;
 			this.updatingAddressParts = true;
 			this.chkAddressStreet.Checked = this.chkAddress.Checked;
 			this.chkAddressCity.Checked = this.chkAddress.Checked;

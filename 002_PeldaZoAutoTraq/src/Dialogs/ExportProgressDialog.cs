@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using PeldaZo.AutoTraq.Export;
 using PeldaZo.DBO;
 
 namespace PeldaZo.AutoTraq.Dialogs
@@ -189,6 +190,58 @@ namespace PeldaZo.AutoTraq.Dialogs
             this.exportPending = false;
         }
         
+        /// <summary>
+        /// Starts the export through startExport and shows its progress until the user closes
+        /// the dialog; closing it while the export is pending cancels the export. Returns once the
+        /// provider has finished.
+        /// </summary>
+        internal static void ShowExport<T>(IWin32Window owner, ExportProviderBase<T> provider, Func<ExportOperation> startExport)
+        {
+            object sync = new object();
+            ExportProgressDialog shown = null;
+            ExportResult? earlyResult = null;
+            var finished = new System.Threading.ManualResetEvent(false);
+
+            // The provider reports from its worker thread; the dialog marshals the calls itself.
+            provider.ItemExported += count =>
+            {
+                ExportProgressDialog dialog;
+                lock (sync) dialog = shown;
+                if (dialog != null) dialog.UpdateProgress(count);
+            };
+            provider.ExportFinished += result =>
+            {
+                ExportProgressDialog dialog;
+                lock (sync)
+                {
+                    dialog = shown;
+                    if (dialog == null) earlyResult = result;
+                }
+                if (dialog != null) dialog.NotifyComplete(result);
+                finished.Set();
+            };
+
+            ExportOperation op = startExport();
+            using (var dialog = new ExportProgressDialog(op.AvailableItemsCount))
+            {
+                // A handle now lets the worker's Invoke calls wait for the dialog's message loop.
+                dialog.CreateHandle();
+                lock (sync)
+                {
+                    shown = dialog;
+                }
+                if (earlyResult.HasValue)
+                    dialog.NotifyComplete(earlyResult.Value);
+
+                if (dialog.ShowDialog(owner) == DialogResult.Cancel)
+                    provider.Cancel();
+
+                // The dialog stays alive (hidden) until the provider's last report has reached it.
+                while (!finished.WaitOne(20))
+                    Application.DoEvents();
+            }
+        }
+
         private void btnCancel_Click(object sender, EventArgs e)
         {
             this.stopWatch.Stop();

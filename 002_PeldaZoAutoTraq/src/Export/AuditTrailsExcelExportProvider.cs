@@ -12,7 +12,6 @@ using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.DBO.Fobs;
-using PeldaZo.AutoTraq.DBO.Fobs;
 using PeldaZo.DBO.Locks;
 using PeldaZo.AutoTraq.Logging;
 using PeldaZo.AutoTraq.Providers;
@@ -183,9 +182,8 @@ namespace PeldaZo.AutoTraq.Export
     /// </summary>
     public override void NotifyExportStarted(ExportOperation op) {
 
-      // First, create a new Excel Sheet. Use reflection to make sure COM objects are properly 
-      // released.  Use reflection so that the COM object isn't work until we need it.
-      this.xcl = (MSExcel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+      // First, create a new Excel Sheet.
+      this.xcl = new MSExcel.Application();
       // With alerts off, Excel does not stop for prompts during automation, such as the
       // confirmation when a sheet is deleted.
       this.xcl.DisplayAlerts = false;

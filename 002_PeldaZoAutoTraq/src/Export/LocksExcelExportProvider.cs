@@ -4,10 +4,8 @@ using System.Linq;
 
 using PeldaZo.AutoTraq.DBO;
 using Excel = Microsoft.Office.Interop.Excel;
-using PeldaZo.Cradle.BaseClasses;
 using Microsoft.Office.Interop.Excel;
 using System.Reflection;
-using PeldaZo.AutoTraq.DBO.SysConfig;
 using PeldaZo.DBO.Locks;
 using System.Threading;
 using PeldaZo.AutoTraq.Logging;
@@ -91,7 +89,7 @@ namespace PeldaZo.AutoTraq.Export
 					}
 					catch ( Exception ex )
 					{
-						Log.LogError( "AuditTrailsExcelExportProvider", "Error closing exported file: {0}", Log.LinePrintException( ex ) );
+						Log.LogError( "LocksExcelExportProvider", "Error closing exported file: {0}", Log.LinePrintException( ex ) );
 					}
 
                     Marshal.ReleaseComObject( wbk );
@@ -108,7 +106,7 @@ namespace PeldaZo.AutoTraq.Export
 				}
 				catch ( Exception ex )
 				{
-					Log.LogError( "AuditTrailsExcelExportProvider", "Error restoring Excel settings: {0}", Log.LinePrintException( ex ) );
+					Log.LogError( "LocksExcelExportProvider", "Error restoring Excel settings: {0}", Log.LinePrintException( ex ) );
 				}
 
 				try
@@ -117,7 +115,7 @@ namespace PeldaZo.AutoTraq.Export
 				}
 				catch ( Exception ex )
 				{
-					Log.LogError( "AuditTrailsExcelExportProvider", "Error closing Excel application: {0}", Log.LinePrintException( ex ) );
+					Log.LogError( "LocksExcelExportProvider", "Error closing Excel application: {0}", Log.LinePrintException( ex ) );
 				}
 
                 // The Application object is released last, after Quit, once the sheet and workbook
@@ -289,7 +287,7 @@ namespace PeldaZo.AutoTraq.Export
                 // COLUMNS only holds A to Z, so this and every other COLUMNS lookup needs 1 to 26
                 // columns; with no columns selected, columnCount - 1 is -1 and indexing throws.
                 // Example: 12 columns gives the range A6:L6.
-                wsRange = sht[ String.Format( "A{0}:{1}{2}", reportStartRow - 1, COLUMNS[ columnCount -1 ], reportStartRow - 1 ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A{0}:{1}{2}", reportStartRow - 1, COLUMNS[ columnCount -1 ], reportStartRow - 1 ), Missing.Value );
 
                 Excel.Font font = wsRange.Font;
                 font.Bold = true;
@@ -297,7 +295,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 Marshal.ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A1:{0}2", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A1:{0}2", COLUMNS[ columnCount - 1 ] ), Missing.Value );
                 wsRange.Merge( Missing.Value );
                 wsRange.Value2 = String.Format( "AutoTraq v{0} - Locks", Assembly.GetEntryAssembly().GetName().Version );
                 // -4108 is the Excel value for centered horizontal alignment.
@@ -309,7 +307,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 Marshal.ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A3:{0}3", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A3:{0}3", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 Range row = wsRange.EntireRow;
                 // Rows 3 and 5 are made thin spacer rows between the title, the date and the
@@ -319,7 +317,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 Marshal.ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A4:{0}4", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A4:{0}4", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 wsRange.Merge( Missing.Value );
                 wsRange.set_Value( Missing.Value, String.Format(
@@ -332,7 +330,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 Marshal.ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A5:{0}5", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A5:{0}5", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 row = wsRange.EntireRow;
                 row.RowHeight = 5;
@@ -399,7 +397,7 @@ namespace PeldaZo.AutoTraq.Export
             try
             {
                 string addr = String.Format( "{0}{1}", COLUMNS[ column - 1 ], row );
-                cell = sht[ addr, addr ] as Excel.Range;
+                cell = sht.get_Range( addr, addr ) as Excel.Range;
                 cell.Value2 = value;
             }
             finally
@@ -425,7 +423,7 @@ namespace PeldaZo.AutoTraq.Export
                 // must hold between 1 and 26 entries.
                 string to = String.Format( "{0}{1}", COLUMNS[ values.Length - 1 ], row );
 
-                cell = sht[ from, to ] as Excel.Range;
+                cell = sht.get_Range( from, to ) as Excel.Range;
                 cell.Value2 = values;
             }
             finally
