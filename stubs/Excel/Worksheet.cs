@@ -62,14 +62,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         /// <summary>
-        /// The same range as get_Range(Cell1, Cell2); the locks exporter addresses its ranges this way.
-        /// </summary>
-        public Range this[object Cell1, object Cell2]
-        {
-            get { return get_Range(Cell1, Cell2); }
-        }
-
-        /// <summary>
         /// Removes the sheet from its workbook.
         /// </summary>
         public void Delete()

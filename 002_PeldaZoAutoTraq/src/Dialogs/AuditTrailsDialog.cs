@@ -471,14 +471,14 @@ namespace PeldaZo.AutoTraq.Dialogs
             // 
             // lblCustomerTag
             // 
-            this.lblCustomerTag.Location = new Point(408, 49);
+            this.lblCustomerTag.Location = new Point(404, 49);
             this.lblCustomerTag.Name = "lblCustomerTag";
-            this.lblCustomerTag.Size = new Size(120, 23);
+            this.lblCustomerTag.Size = new Size(132, 23);
             this.lblCustomerTag.Text = "Customer Number:";
             // 
             // txtCustomerTag
             // 
-            this.txtCustomerTag.Location = new Point(530, 46);
+            this.txtCustomerTag.Location = new Point(538, 46);
             this.txtCustomerTag.Name = "txtCustomerTag";
             this.txtCustomerTag.Size = new Size(120, 25);
             this.txtCustomerTag.TabIndex = 5;
