@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
-using PeldaZo.AutoTraq.DBO.Providers;
 using PeldaZo.AutoTraq.Providers;
-using DBProv = PeldaZo.DBO.Databases.Providers.Provider;
-using PeldaZo.DBO.Databases;
 using System.Data;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Factories;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
-using PeldaZo.DBO.Utils;
 using PeldaZo.DBO;
-using PeldaZo.AutoTraq.DBO.Utils;
-using PeldaZo.AutoTraq.DBO.Fobs;
 
 namespace PeldaZo.AutoTraq.DBO
 {
@@ -77,8 +71,11 @@ namespace PeldaZo.AutoTraq.DBO
                                 cmd.CommandType = CommandType.StoredProcedure;
                                 cmd.CommandText = "TT_AT_getFobs";
                                 CreateParameter( cmd, "DBInstanceID", DbType.Guid );
-                                // The value is assigned after Prepare. DBInstanceID is the only
-                                // parameter, so index 0 refers to it.
+                                // The time bounds stay unset (DBNull): all fobs, whatever their
+                                // change time. The value is assigned after Prepare; index 0 is
+                                // DBInstanceID.
+                                CreateParameter( cmd, "MinTimeChangedUTC", DbType.Int32, true );
+                                CreateParameter( cmd, "MaxTimeChangedUTC", DbType.Int32, true );
                                 cmd.Prepare();
                                 ( ( IDataParameter )cmd.Parameters[ 0 ] ).Value = DatabaseInstanceIDProvider.Current.GetID();
 
