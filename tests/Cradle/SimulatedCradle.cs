@@ -28,7 +28,7 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
             }
             this.Port = "/dev/ttyUSB" + n;
 
-            string root = AppDomain.CurrentDomain.BaseDirectory;
+            string root = Path.GetDirectoryName(typeof(SimulatedCradle).Assembly.Location);
             while (!File.Exists(Path.Combine(root, "AutoTraq.slnx")))
             {
                 root = Path.GetDirectoryName(root.TrimEnd('/'));

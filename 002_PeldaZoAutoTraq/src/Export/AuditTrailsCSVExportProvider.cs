@@ -43,8 +43,10 @@ namespace PeldaZo.AutoTraq.Export {
     {
 
       // Closing flushes whatever is still buffered to disk, so rows written by
-      // ProcessExportedItemOverride only land fully in the file after this call.
-      this._writer.Close();
+      // ProcessExportedItemOverride only land fully in the file after this call. There is no
+      // writer when the file could not be created.
+      if (this._writer != null)
+        this._writer.Close();
 
 
       return result;

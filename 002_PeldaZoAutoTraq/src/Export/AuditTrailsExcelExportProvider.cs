@@ -93,7 +93,7 @@ namespace PeldaZo.AutoTraq.Export
         if (this.sht != null) {
 
           // Release
-          Marshal.ReleaseComObject(this.sht);
+          ReleaseComObject(this.sht);
           this.sht = null;
 
         }
@@ -116,7 +116,7 @@ namespace PeldaZo.AutoTraq.Export
 
 
           // Release
-          Marshal.ReleaseComObject(this.wbk);
+          ReleaseComObject(this.wbk);
 
         }
 
@@ -160,7 +160,7 @@ namespace PeldaZo.AutoTraq.Export
         }
 
         // Release comobject
-        Marshal.ReleaseComObject(this.xcl);
+        ReleaseComObject(this.xcl);
 
       }
 
@@ -206,7 +206,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (wbs != null)
-          Marshal.ReleaseComObject(wbs);
+          ReleaseComObject(wbs);
         wbs = null;
 
       }
@@ -232,7 +232,7 @@ namespace PeldaZo.AutoTraq.Export
 
             // Cleanup
             if (this.sht != null)
-              Marshal.ReleaseComObject(this.sht);
+              ReleaseComObject(this.sht);
             this.sht = null;
 
           }
@@ -249,7 +249,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (wshs != null)
-          Marshal.ReleaseComObject(wshs);
+          ReleaseComObject(wshs);
         wshs = null;
 
       }
@@ -355,8 +355,8 @@ namespace PeldaZo.AutoTraq.Export
       // Set up
       MSExcel.Font fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
 
       // Put the title on the top
@@ -373,8 +373,8 @@ namespace PeldaZo.AutoTraq.Export
       // Now configure to be 1 row taller
       fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
       // Set the height of the next row to be a bit smaller
       rng = this.sht.get_Range(
@@ -383,8 +383,8 @@ namespace PeldaZo.AutoTraq.Export
       MSExcel.Range rng2 = rng.EntireRow;
       // A height of 5 makes row 3 a thin spacer between the title and the date.
       rng2.RowHeight = 5;
-      Marshal.ReleaseComObject(rng2);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(rng2);
+      ReleaseComObject(rng);
 
 
       // Put the date next
@@ -397,8 +397,8 @@ namespace PeldaZo.AutoTraq.Export
           DateTimeHelper.GetLocalizedShortDateString(TimeProvider.GetLocalTime())));
       fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
       // Set the height of the next row to be a bit smaller
       rng = this.sht.get_Range(
@@ -406,8 +406,8 @@ namespace PeldaZo.AutoTraq.Export
         Missing.Value);
       rng2 = rng.EntireRow;
       rng2.RowHeight = 5;
-      Marshal.ReleaseComObject(rng2);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(rng2);
+      ReleaseComObject(rng);
 
 
 
@@ -437,7 +437,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -456,7 +456,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -481,7 +481,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -515,7 +515,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }

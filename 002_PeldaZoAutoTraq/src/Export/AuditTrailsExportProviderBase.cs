@@ -1,91 +1,15 @@
-using System;
 using System.Collections.Generic;
-using System.Threading;
 
-using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
-using PeldaZo.DBO.Factories;
-using PeldaZo.DBO.Time;
 
 namespace PeldaZo.AutoTraq.Export {
   /// <summary>
-  /// Base of the audit trails exporters: keeps the fields in the user's order, counts the exported
-  /// items, reports progress and completion, and carries the cancellation of the export.
+  /// Base of the audit trails exporters; AuditTrailsProvider.ExportAuditTrails feeds it the events.
   /// </summary>
-  public abstract class AuditTrailsExportProviderBase : IExportProvider<IAuditEvent> {
+  public abstract class AuditTrailsExportProviderBase : ExportProviderBase<IAuditEvent> {
 
-    private readonly List<ExportField> _fields;
-    private readonly CancellationTokenSource _cancellation = new CancellationTokenSource();
-    private int _currentCount;
-
-    protected AuditTrailsExportProviderBase(IEnumerable<ExportField> fields) {
-      this._fields = new List<ExportField>(fields);
-      this.TimeProvider = (TimeProvider)Repository.GetFactory(typeof(TimeProvider));
-    }
-
-    /// <summary>
-    /// Raised after each exported item with the number of items exported so far.
-    /// </summary>
-    public event Action<int> ItemExported;
-
-    /// <summary>
-    /// Raised when the export has finished, with its result.
-    /// </summary>
-    public event Action<ExportResult> ExportFinished;
-
-    public CancellationToken CancellationToken {
-      get { return this._cancellation.Token; }
-    }
-
-    protected TimeProvider TimeProvider { get; private set; }
-
-    /// <summary>
-    /// Asks the running export to stop; no further item is processed.
-    /// </summary>
-    public void Cancel() {
-      this._cancellation.Cancel();
-    }
-
-    public abstract void NotifyExportStarted(ExportOperation op);
-
-    /// <summary>
-    /// Exports the item; false (nothing exported) once the export was cancelled.
-    /// </summary>
-    public bool ProcessExportedItem(ExportOperation op, IAuditEvent dataItem) {
-      if (this._cancellation.IsCancellationRequested)
-        return false;
-
-      this.ProcessExportedItemOverride(op, dataItem);
-      int count = Interlocked.Increment(ref this._currentCount);
-
-      Action<int> itemExported = this.ItemExported;
-      if (itemExported != null)
-        itemExported(count);
-      return true;
-    }
-
-    public ExportResult NotifyExportFinished(ExportOperation op, ExportResult result) {
-      result = this.NotifyExportFinishedOverride(op, result);
-
-      Action<ExportResult> exportFinished = this.ExportFinished;
-      if (exportFinished != null)
-        exportFinished(result);
-      return result;
-    }
-
-    protected abstract void ProcessExportedItemOverride(ExportOperation op, IAuditEvent dataItem);
-
-    protected abstract ExportResult NotifyExportFinishedOverride(ExportOperation op, ExportResult result);
-
-    protected IEnumerable<ExportField> GetSelectedExportFields() {
-      return this._fields;
-    }
-
-    /// <summary>
-    /// Items exported so far (0 while the first item is processed).
-    /// </summary>
-    protected int GetCurrentCount() {
-      return this._currentCount;
+    protected AuditTrailsExportProviderBase(IEnumerable<ExportField> fields)
+      : base(fields) {
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 using PeldaZo.DBO;
@@ -78,6 +79,15 @@ namespace PeldaZo.AutoTraq.Export {
 
     protected IEnumerable<ExportField> GetSelectedExportFields() {
       return this._fields;
+    }
+
+    /// <summary>
+    /// Releases the COM reference the Excel exporters hold on an Excel object; the objects of the
+    /// Excel stand-in (stubs/Excel) are not COM objects and hold none.
+    /// </summary>
+    protected static void ReleaseComObject(object o) {
+      if (Marshal.IsComObject(o))
+        Marshal.ReleaseComObject(o);
     }
 
     /// <summary>

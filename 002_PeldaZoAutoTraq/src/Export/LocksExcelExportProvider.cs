@@ -74,7 +74,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 if ( sht != null )
                 {
-                    Marshal.ReleaseComObject( sht );
+                    ReleaseComObject( sht );
                     sht = null;
                 }
 
@@ -92,7 +92,7 @@ namespace PeldaZo.AutoTraq.Export
 						Log.LogError( "LocksExcelExportProvider", "Error closing exported file: {0}", Log.LinePrintException( ex ) );
 					}
 
-                    Marshal.ReleaseComObject( wbk );
+                    ReleaseComObject( wbk );
                 }
 
 				wbk = null;
@@ -120,7 +120,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 // The Application object is released last, after Quit, once the sheet and workbook
                 // references are gone.
-                Marshal.ReleaseComObject( xcl );
+                ReleaseComObject( xcl );
             }
 
             xcl = null;
@@ -152,7 +152,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( books != null )
                 {
-                    Marshal.ReleaseComObject( books );
+                    ReleaseComObject( books );
                 }
                 books = null;
             }
@@ -176,7 +176,7 @@ namespace PeldaZo.AutoTraq.Export
                     {
                         if ( sht != null )
                         {
-                            Marshal.ReleaseComObject( sht );
+                            ReleaseComObject( sht );
                         }
                         sht = null;
                     }
@@ -197,7 +197,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( shts != null )
                 {
-                    Marshal.ReleaseComObject( shts );
+                    ReleaseComObject( shts );
                 }
                 shts = null;
             }
@@ -291,9 +291,9 @@ namespace PeldaZo.AutoTraq.Export
 
                 Excel.Font font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 wsRange = sht.get_Range( String.Format( "A1:{0}2", COLUMNS[ columnCount - 1 ] ), Missing.Value );
                 wsRange.Merge( Missing.Value );
@@ -303,9 +303,9 @@ namespace PeldaZo.AutoTraq.Export
 
                 font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 wsRange = sht.get_Range( String.Format( "A3:{0}3", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
@@ -313,9 +313,9 @@ namespace PeldaZo.AutoTraq.Export
                 // Rows 3 and 5 are made thin spacer rows between the title, the date and the
                 // headers.
                 row.RowHeight = 5;
-                Marshal.ReleaseComObject( row );
+                ReleaseComObject( row );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 wsRange = sht.get_Range( String.Format( "A4:{0}4", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
@@ -326,17 +326,17 @@ namespace PeldaZo.AutoTraq.Export
 
                 font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 wsRange = sht.get_Range( String.Format( "A5:{0}5", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 row = wsRange.EntireRow;
                 row.RowHeight = 5;
-                Marshal.ReleaseComObject( row );
+                ReleaseComObject( row );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 Thread.Sleep( 1000 );
 
@@ -363,7 +363,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -380,7 +380,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -404,7 +404,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -430,7 +430,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;

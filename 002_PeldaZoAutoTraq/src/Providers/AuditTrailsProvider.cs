@@ -858,11 +858,11 @@ namespace PeldaZo.AutoTraq.Providers
                 return;
             }
 
-            provider.NotifyExportStarted(_currentExportOperation);
             ExportResult result = ExportResult.FatalError;
 
             try
             {
+                provider.NotifyExportStarted(_currentExportOperation);
                 bool continueExport = true;
 
                 AuditTrailsSortColumns orderBy = AuditTrailsSortColumns.AccessTime;

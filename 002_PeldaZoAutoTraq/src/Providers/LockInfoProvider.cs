@@ -1,5 +1,9 @@
 using System;
+using System.Threading;
 using PeldaZo.AutoTraq.DBO;
+using PeldaZo.AutoTraq.Export;
+using PeldaZo.AutoTraq.Logging;
+using PeldaZo.DBO;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Locks;
 
@@ -35,6 +39,44 @@ namespace PeldaZo.AutoTraq.Providers
 		public bool CheckLockInActiveService(ILock lockInfo, DateTimeOffset asOf)
 		{
 			return GetLockInformation(lockInfo.LockID, asOf) != null;
+		}
+
+		/// <summary>
+		/// Exports every lock of the remote database to the provider on a worker thread; the
+		/// operation counts the locks.
+		/// </summary>
+		public ExportOperation ExportLocks(LocksExportProviderBase exportProvider)
+		{
+			ExportOperation op = ExportOperation.Create(MockDB.Instance.CountLocks());
+			ThreadPool.QueueUserWorkItem(state => PerformExport(op, exportProvider));
+			return op;
+		}
+
+		private static void PerformExport(ExportOperation op, LocksExportProviderBase provider)
+		{
+			ExportResult result = ExportResult.FatalError;
+			try
+			{
+				provider.NotifyExportStarted(op);
+				result = ExportResult.Success;
+				foreach (ILock lockInfo in MockDB.Instance.GetLocks())
+				{
+					if (!provider.ProcessExportedItem(op, lockInfo))
+					{
+						result = ExportResult.Cancel;
+						break;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.LogError("LockInfoProvider", "Error exporting the locks: {0}", Log.LinePrintException(ex));
+				result = ExportResult.Error;
+			}
+			finally
+			{
+				provider.NotifyExportFinished(op, result);
+			}
 		}
 
 		public bool MarkLockInServiceAndEnsureFobsUpdated(ILock lockInfo, IFobInfo routeFob, IFobInfo zoneFob, DateTimeOffset date)
