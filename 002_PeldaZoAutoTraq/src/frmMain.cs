@@ -27,6 +27,7 @@ namespace PeldaZo.AutoTraq
             this.InitializeComponent();
 
             this.mnuFileExit.Click += this.mnuFileExit_Click;
+            this.AddExportMenuItems();
         }
 
         protected override void OnActivated(EventArgs e)

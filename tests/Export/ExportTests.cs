@@ -6,6 +6,7 @@ using System.Threading;
 using System.Xml.Linq;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
+using PeldaZo.AutoTraq.Dialogs;
 using PeldaZo.AutoTraq.Export;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.AutoTraq.Tests.RemoteDB;
@@ -195,6 +196,19 @@ namespace PeldaZo.AutoTraq.Tests.Export
             path = Path.Combine(_folder, "audit.csv");
             Assert.Equal(ExportResult.Success, ExportAuditTrails(new AuditTrailsCSVExportProvider(path, Fields), null));
             Assert.Equal(7, File.ReadAllLines(path).Length);
+        }
+
+        [Fact]
+        public void LocksExportHoldsTheLocks()
+        {
+            string path = Path.Combine(_folder, "locks.xls");
+            var provider = new LocksExcelExportProvider(path, ExportLocksDialog.GetExportFields());
+            Assert.Equal(ExportResult.Success, Run(provider, () => LockInfoProvider.Current.ExportLocks(provider)));
+
+            List<string[]> rows = ReadSheet(path, "Locks Report", 6);
+            Assert.Equal(ExportLocksDialog.GetExportFields().Select(f => f.Title), rows[0].Distinct());
+            Assert.Equal(MockDB.Instance.GetLocks().Select(l => l.LockID.ToString()).OrderBy(id => id), rows.Skip(1).Select(r => r[0]).OrderBy(id => id));
+            Assert.Equal(new[] { "8102", "EX-1", "CU-1", "11", "21", "2 Main St ", "Springfield", "IL", "62701", "" }, rows.Single(r => r[0] == "8102").Take(10));
         }
     }
 }

@@ -47,7 +47,14 @@ namespace PeldaZo.AutoTraq.Providers
 		/// </summary>
 		public ExportOperation ExportLocks(LocksExportProviderBase exportProvider)
 		{
-			ExportOperation op = ExportOperation.Create(MockDB.Instance.CountLocks());
+			// As with the audit trails, a failed count leaves -1 and the export still runs.
+			int count = -1;
+			try { count = MockDB.Instance.CountLocks(); }
+			catch (Exception ex)
+			{
+				Log.LogError("LockInfoProvider", "Error getting number of locks to export: {0}", Log.LinePrintException(ex));
+			}
+			ExportOperation op = ExportOperation.Create(count);
 			ThreadPool.QueueUserWorkItem(state => PerformExport(op, exportProvider));
 			return op;
 		}
