@@ -176,15 +176,20 @@ namespace PeldaZo.AutoTraq.Tests.Export
             Assert.Equal(Enumerable.Range(0, 3).Select(ExpectedRow), rows.Skip(1));
         }
 
-        [Fact]
-        public void CancelledExportReportsCancelled()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void CancelledExportReportsCancelled(int itemsBeforeCancel)
         {
             string path = Path.Combine(_folder, "cancelled.csv");
             var provider = new AuditTrailsCSVExportProvider(path, Fields);
-            provider.ItemExported += count => provider.Cancel();
+            if (itemsBeforeCancel == 0)
+                provider.Cancel();
+            else
+                provider.ItemExported += count => provider.Cancel();
 
             Assert.Equal(ExportResult.Cancelled, ExportAuditTrails(provider, null));
-            Assert.Equal(4, File.ReadAllLines(path).Length);
+            Assert.Equal(3 + itemsBeforeCancel, File.ReadAllLines(path).Length);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             };
         }
 
-        public static void Show(IWin32Window owner)
+        public static void Show(Form owner)
         {
             using (var saveDialog = new SaveFileDialog())
             {

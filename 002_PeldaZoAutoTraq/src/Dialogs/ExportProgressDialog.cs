@@ -195,48 +195,33 @@ namespace PeldaZo.AutoTraq.Dialogs
         /// the dialog; closing it while the export is pending cancels the export. Returns once the
         /// provider has finished.
         /// </summary>
-        internal static void ShowExport<T>(IWin32Window owner, ExportProviderBase<T> provider, Func<ExportOperation> startExport)
+        internal static void ShowExport<T>(Form owner, ExportProviderBase<T> provider, Func<ExportOperation> startExport)
         {
-            object sync = new object();
-            ExportProgressDialog shown = null;
-            ExportResult? earlyResult = null;
+            ExportProgressDialog dialog = null;
             var finished = new System.Threading.ManualResetEvent(false);
 
-            // The provider reports from its worker thread; the dialog marshals the calls itself.
-            provider.ItemExported += count =>
+            // The provider reports from its worker thread without waiting: the reports reach the
+            // dialog on the owner's thread, and only while the dialog is shown.
+            provider.ItemExported += count => owner.BeginInvoke(new Action(() =>
             {
-                ExportProgressDialog dialog;
-                lock (sync) dialog = shown;
-                if (dialog != null) dialog.UpdateProgress(count);
-            };
+                if (!dialog.IsDisposed && dialog.Visible) dialog.UpdateProgress(count);
+            }));
             provider.ExportFinished += result =>
             {
-                ExportProgressDialog dialog;
-                lock (sync)
+                owner.BeginInvoke(new Action(() =>
                 {
-                    dialog = shown;
-                    if (dialog == null) earlyResult = result;
-                }
-                if (dialog != null) dialog.NotifyComplete(result);
+                    if (!dialog.IsDisposed && dialog.Visible) dialog.NotifyComplete(result);
+                }));
                 finished.Set();
             };
 
             ExportOperation op = startExport();
-            using (var dialog = new ExportProgressDialog(op.AvailableItemsCount))
+            using (dialog = new ExportProgressDialog(op.AvailableItemsCount))
             {
-                // A handle now lets the worker's Invoke calls wait for the dialog's message loop.
-                dialog.CreateHandle();
-                lock (sync)
-                {
-                    shown = dialog;
-                }
-                if (earlyResult.HasValue)
-                    dialog.NotifyComplete(earlyResult.Value);
-
                 if (dialog.ShowDialog(owner) == DialogResult.Cancel)
                     provider.Cancel();
 
-                // The dialog stays alive (hidden) until the provider's last report has reached it.
+                // A cancelled export stops at its next item; the provider then closes its file.
                 while (!finished.WaitOne(20))
                     Application.DoEvents();
             }

@@ -889,6 +889,8 @@ namespace PeldaZo.AutoTraq.Providers
                     for (int itemIndex = 0; itemIndex < _currentExportOperation.AvailableItemsCount && continueExport != false; )
                     {
                         IList<IAuditEvent> items = token.GetAuditTrails(itemIndex, 1000, provider.CancellationToken);
+                        // A cancelled read returns no (or not all) items, so the offset would stop moving.
+                        provider.CancellationToken.ThrowIfCancellationRequested();
                         foreach (IAuditEvent item in items)
                         {
                             // export current item
