@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using PeldaZo.AutoTraq.Export;
 using PeldaZo.DBO;
 
 namespace PeldaZo.AutoTraq.Dialogs
@@ -189,6 +190,43 @@ namespace PeldaZo.AutoTraq.Dialogs
             this.exportPending = false;
         }
         
+        /// <summary>
+        /// Starts the export through startExport and shows its progress until the user closes
+        /// the dialog; closing it while the export is pending cancels the export. Returns once the
+        /// provider has finished.
+        /// </summary>
+        internal static void ShowExport<T>(Form owner, ExportProviderBase<T> provider, Func<ExportOperation> startExport)
+        {
+            ExportProgressDialog dialog = null;
+            var finished = new System.Threading.ManualResetEvent(false);
+
+            // The provider reports from its worker thread without waiting: the reports reach the
+            // dialog on the owner's thread, and only while the dialog is shown.
+            provider.ItemExported += count => owner.BeginInvoke(new Action(() =>
+            {
+                if (!dialog.IsDisposed && dialog.Visible) dialog.UpdateProgress(count);
+            }));
+            provider.ExportFinished += result =>
+            {
+                owner.BeginInvoke(new Action(() =>
+                {
+                    if (!dialog.IsDisposed && dialog.Visible) dialog.NotifyComplete(result);
+                }));
+                finished.Set();
+            };
+
+            ExportOperation op = startExport();
+            using (dialog = new ExportProgressDialog(op.AvailableItemsCount))
+            {
+                if (dialog.ShowDialog(owner) == DialogResult.Cancel)
+                    provider.Cancel();
+
+                // A cancelled export stops at its next item; the provider then closes its file.
+                while (!finished.WaitOne(20))
+                    Application.DoEvents();
+            }
+        }
+
         private void btnCancel_Click(object sender, EventArgs e)
         {
             this.stopWatch.Stop();

@@ -4,10 +4,8 @@ using System.Linq;
 
 using PeldaZo.AutoTraq.DBO;
 using Excel = Microsoft.Office.Interop.Excel;
-using PeldaZo.Cradle.BaseClasses;
 using Microsoft.Office.Interop.Excel;
 using System.Reflection;
-using PeldaZo.AutoTraq.DBO.SysConfig;
 using PeldaZo.DBO.Locks;
 using System.Threading;
 using PeldaZo.AutoTraq.Logging;
@@ -76,7 +74,7 @@ namespace PeldaZo.AutoTraq.Export
 
                 if ( sht != null )
                 {
-                    Marshal.ReleaseComObject( sht );
+                    ReleaseComObject( sht );
                     sht = null;
                 }
 
@@ -91,10 +89,10 @@ namespace PeldaZo.AutoTraq.Export
 					}
 					catch ( Exception ex )
 					{
-						Log.LogError( "AuditTrailsExcelExportProvider", "Error closing exported file: {0}", Log.LinePrintException( ex ) );
+						Log.LogError( "LocksExcelExportProvider", "Error closing exported file: {0}", Log.LinePrintException( ex ) );
 					}
 
-                    Marshal.ReleaseComObject( wbk );
+                    ReleaseComObject( wbk );
                 }
 
 				wbk = null;
@@ -108,7 +106,7 @@ namespace PeldaZo.AutoTraq.Export
 				}
 				catch ( Exception ex )
 				{
-					Log.LogError( "AuditTrailsExcelExportProvider", "Error restoring Excel settings: {0}", Log.LinePrintException( ex ) );
+					Log.LogError( "LocksExcelExportProvider", "Error restoring Excel settings: {0}", Log.LinePrintException( ex ) );
 				}
 
 				try
@@ -117,12 +115,12 @@ namespace PeldaZo.AutoTraq.Export
 				}
 				catch ( Exception ex )
 				{
-					Log.LogError( "AuditTrailsExcelExportProvider", "Error closing Excel application: {0}", Log.LinePrintException( ex ) );
+					Log.LogError( "LocksExcelExportProvider", "Error closing Excel application: {0}", Log.LinePrintException( ex ) );
 				}
 
                 // The Application object is released last, after Quit, once the sheet and workbook
                 // references are gone.
-                Marshal.ReleaseComObject( xcl );
+                ReleaseComObject( xcl );
             }
 
             xcl = null;
@@ -154,7 +152,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( books != null )
                 {
-                    Marshal.ReleaseComObject( books );
+                    ReleaseComObject( books );
                 }
                 books = null;
             }
@@ -178,7 +176,7 @@ namespace PeldaZo.AutoTraq.Export
                     {
                         if ( sht != null )
                         {
-                            Marshal.ReleaseComObject( sht );
+                            ReleaseComObject( sht );
                         }
                         sht = null;
                     }
@@ -199,7 +197,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( shts != null )
                 {
-                    Marshal.ReleaseComObject( shts );
+                    ReleaseComObject( shts );
                 }
                 shts = null;
             }
@@ -289,15 +287,15 @@ namespace PeldaZo.AutoTraq.Export
                 // COLUMNS only holds A to Z, so this and every other COLUMNS lookup needs 1 to 26
                 // columns; with no columns selected, columnCount - 1 is -1 and indexing throws.
                 // Example: 12 columns gives the range A6:L6.
-                wsRange = sht[ String.Format( "A{0}:{1}{2}", reportStartRow - 1, COLUMNS[ columnCount -1 ], reportStartRow - 1 ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A{0}:{1}{2}", reportStartRow - 1, COLUMNS[ columnCount -1 ], reportStartRow - 1 ), Missing.Value );
 
                 Excel.Font font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A1:{0}2", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A1:{0}2", COLUMNS[ columnCount - 1 ] ), Missing.Value );
                 wsRange.Merge( Missing.Value );
                 wsRange.Value2 = String.Format( "AutoTraq v{0} - Locks", Assembly.GetEntryAssembly().GetName().Version );
                 // -4108 is the Excel value for centered horizontal alignment.
@@ -305,21 +303,21 @@ namespace PeldaZo.AutoTraq.Export
 
                 font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A3:{0}3", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A3:{0}3", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 Range row = wsRange.EntireRow;
                 // Rows 3 and 5 are made thin spacer rows between the title, the date and the
                 // headers.
                 row.RowHeight = 5;
-                Marshal.ReleaseComObject( row );
+                ReleaseComObject( row );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A4:{0}4", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A4:{0}4", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 wsRange.Merge( Missing.Value );
                 wsRange.set_Value( Missing.Value, String.Format(
@@ -328,17 +326,17 @@ namespace PeldaZo.AutoTraq.Export
 
                 font = wsRange.Font;
                 font.Bold = true;
-                Marshal.ReleaseComObject( font );
+                ReleaseComObject( font );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
-                wsRange = sht[ String.Format( "A5:{0}5", COLUMNS[ columnCount - 1 ] ), Missing.Value ];
+                wsRange = sht.get_Range( String.Format( "A5:{0}5", COLUMNS[ columnCount - 1 ] ), Missing.Value );
 
                 row = wsRange.EntireRow;
                 row.RowHeight = 5;
-                Marshal.ReleaseComObject( row );
+                ReleaseComObject( row );
 
-                Marshal.ReleaseComObject( wsRange );
+                ReleaseComObject( wsRange );
 
                 Thread.Sleep( 1000 );
 
@@ -365,7 +363,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -382,7 +380,7 @@ namespace PeldaZo.AutoTraq.Export
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -399,14 +397,14 @@ namespace PeldaZo.AutoTraq.Export
             try
             {
                 string addr = String.Format( "{0}{1}", COLUMNS[ column - 1 ], row );
-                cell = sht[ addr, addr ] as Excel.Range;
+                cell = sht.get_Range( addr, addr ) as Excel.Range;
                 cell.Value2 = value;
             }
             finally
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
@@ -425,14 +423,14 @@ namespace PeldaZo.AutoTraq.Export
                 // must hold between 1 and 26 entries.
                 string to = String.Format( "{0}{1}", COLUMNS[ values.Length - 1 ], row );
 
-                cell = sht[ from, to ] as Excel.Range;
+                cell = sht.get_Range( from, to ) as Excel.Range;
                 cell.Value2 = values;
             }
             finally
             {
                 if ( cell != null )
                 {
-                    Marshal.ReleaseComObject( cell );
+                    ReleaseComObject( cell );
                 }
 
                 cell = null;
