@@ -188,9 +188,9 @@ namespace PeldaZo.AutoTraq.Printing
 				brush = Brushes.Black;
 				if( lockItem.AccessType.HasFlag( AccessType.Lock ) )
 				{
-					// Every flag appends a three-character " + " prefix (this first one uses "+ "
-					// plus a letter), and the prefix is stripped afterwards.
-					statusInfo += "+ L";
+					// Every flag appends a three-character " + " prefix, and the prefix is
+					// stripped afterwards.
+					statusInfo += " + L";
 				}
 				if( lockItem.AccessType.HasFlag( AccessType.Unlock ) )
 				{
@@ -209,7 +209,7 @@ namespace PeldaZo.AutoTraq.Printing
 					statusInfo += " + LB";
 				}
 				// Dropping the first three characters removes the leading separator, so " + U +
-				// BA" becomes "U + BA" and "+ L + LB" becomes "L + LB". An empty result stays
+				// BA" becomes "U + BA" and " + L + LB" becomes "L + LB". An empty result stays
 				// empty.
 				statusInfo = statusInfo.Length > 3 ? statusInfo.Substring( 3 ) : statusInfo;
 			}
