@@ -9,7 +9,6 @@ using System.Data.SQLite;
 using PeldaZo.AutoTraq.Logging;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.DBO;
-using PeldaZo.DBO.DataAccess;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Time;
 using PeldaZo.DBO.Users;
@@ -410,7 +409,7 @@ namespace PeldaZo.AutoTraq.DBO
                 return;
             }
 
-            LogMessageVerbose("Inserting a fob refresh record for fob: ", refreshRecord.Fob, refreshRecord.Fob != null ? refreshRecord.Fob.KeyIndex : 0);
+            LogMessageVerbose("Inserting a fob refresh record for fob: {0} (index {1})", refreshRecord.Fob, refreshRecord.Fob != null ? refreshRecord.Fob.KeyIndex : 0);
 
             EnsureInitialized();
 
