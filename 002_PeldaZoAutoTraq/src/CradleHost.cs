@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.AutoTraq.Logging;
 using PeldaZo.AutoTraq.Providers;
@@ -21,15 +20,15 @@ namespace PeldaZo.AutoTraq
         public event EventHandler<FobReadEventArgs> FobRead;
 
         /// <summary>
-        /// Resets the cradle on every serial port, listening before each reset, because a cradle
-        /// reports its docked fob right after the reset (a probe through CradleManager.EnumerateDevices
-        /// would read, and clear, an AutoTraq fob with nobody listening). Returns the cradles that
-        /// answered within the timeout.
+        /// Resets the cradle on each of the serial ports (SerialPort.GetPortNames()), listening
+        /// before each reset, because a cradle reports its docked fob right after the reset (a probe
+        /// through CradleManager.EnumerateDevices would read, and clear, an AutoTraq fob with nobody
+        /// listening). Returns the cradles that answered within the timeout.
         /// </summary>
-        public IList<CradleDevice> FindCradles(TimeSpan timeout)
+        public IList<CradleDevice> FindCradles(IEnumerable<string> ports, TimeSpan timeout)
         {
             List<KeyValuePair<CradleDevice, IAsyncResult>> probes = new List<KeyValuePair<CradleDevice, IAsyncResult>>();
-            foreach (string port in SerialPort.GetPortNames())
+            foreach (string port in ports)
             {
                 CradleDevice device = CradleManager.GetDevice(port, "AutoTraq");
                 this.Attach(device);
@@ -85,7 +84,7 @@ namespace PeldaZo.AutoTraq
             {
                 // the session clears the fob once this returns, so the events are stored first
                 MockLocalDB.Instance.InsertAuditTrails(session.SessionID, session.GetCurrentATEvents(),
-                    UsersInfoProvider.AuthenticatedUser, RemoteConnectionMonitor.Instance.IsConnected);
+                    UsersInfoProvider.Current.AuthenticatedUser, RemoteConnectionMonitor.Instance.IsConnected);
                 AuditTrailsProvider.Current.BeginUploadingAuditTrails();
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using MELNERA.Events;
@@ -45,7 +46,7 @@ namespace PeldaZo.AutoTraq
             this.lblStatus.Text = looking;
             Task.Factory.StartNew(() =>
             {
-                var cradles = this.cradleHost.FindCradles(TimeSpan.FromSeconds(2));
+                var cradles = this.cradleHost.FindCradles(SerialPort.GetPortNames(), TimeSpan.FromSeconds(2));
                 string text = cradles.Count == 0 ? "No cradle found" : string.Format("Cradle ready on {0}", cradles[0].COMPort);
                 // unless a docked fob was read meanwhile
                 this.BeginInvoke(new Action(() => this.lblStatus.Text = this.lblStatus.Text == looking ? text : this.lblStatus.Text));

@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using PeldaZo.AutoTraq.DBO;
+using PeldaZo.AutoTraq.Providers;
+using PeldaZo.AutoTraq.Tests.Cradle;
+using PeldaZo.Cradle;
+using Xunit;
+
+namespace PeldaZo.AutoTraq.Tests.CradleHost
+{
+    /// <summary>
+    /// Fobs read from the simulated cradle through the main window's CradleHost, with the local
+    /// database, the remote database on MariaDB and the printer (CUPS with the cups-pdf queue that
+    /// scripts/cups-pdf.sh makes the default, writing into CUPS_PDF_DIR).
+    /// </summary>
+    [Collection("RemoteDB")]
+    public class CradleHostTests
+    {
+        private static readonly string PdfFolder = Environment.GetEnvironmentVariable("CUPS_PDF_DIR") ?? "/tmp/autotraq-pdf";
+
+        // a day and minute of its own in the last year, so that no other upload falls in the window
+        private static readonly DateTime Start = DateTime.Today.AddDays(-2 - new Random().Next(300)).AddMinutes(new Random().Next(600));
+
+        private static FobReadEventArgs ReadFob(params string[] simulatorArgs)
+        {
+            using (SimulatedCradle cradle = new SimulatedCradle(simulatorArgs))
+            {
+                var host = new PeldaZo.AutoTraq.CradleHost();
+                FobReadEventArgs read = null;
+                var done = new ManualResetEventSlim();
+                host.FobRead += (s, e) =>
+                {
+                    read = e;
+                    done.Set();
+                };
+                Assert.Single(host.FindCradles(new[] { cradle.Port }, TimeSpan.FromSeconds(5)));
+                Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "No fob was read: " + cradle.Log);
+
+                // the upload the fob started
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (AuditTrailsProvider.Current.IsUploadingAuditTrails() && DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(100);
+                }
+                return read;
+            }
+        }
+
+        private static string Record(string lockID, DateTime time, string accessType)
+        {
+            return lockID + "/" + time.ToString("yyyyMMddHHmm") + "/" + accessType;
+        }
+
+        private static int RemoteCount(bool onlyInvalid)
+        {
+            return AuditTrailsProvider.Current.GetAuditTrailsCount(Start.AddMinutes(-1), Start.AddHours(2), false, false, onlyInvalid, null, null, null, null);
+        }
+
+        // an earlier test may have left the connection monitor disconnected; its timer finds the server again
+        private static void WaitConnected()
+        {
+            RemoteConnectionMonitor.Instance.HintConnectionLost();
+            var until = DateTime.UtcNow.AddSeconds(40);
+            while (!RemoteConnectionMonitor.Instance.IsConnected && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.True(RemoteConnectionMonitor.Instance.IsConnected);
+        }
+
+        [Fact]
+        public void AnAutoTraqFobsAuditTrailIsStoredUploadedAndClearedFromTheFob()
+        {
+            WaitConnected();
+
+            FobReadEventArgs read = ReadFob("--fob", "autotraq-route", "--key", "13456789",
+                "--record", Record("51525354", Start, "Accepted"),
+                "--record", Record("61626364", Start.AddMinutes(30), "Denied"));
+
+            Assert.Equal("AutoTraq Route fob " + read.Session.CurrentFobInfo.KeyLabel + ": 2 audit trail events stored, fob cleared", read.Status);
+            Assert.False(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
+            // the denied access to a lock not yet in service is not trusted and not uploaded
+            Assert.Equal(1, RemoteCount(false));
+            Assert.Equal(0, RemoteCount(true));
+        }
+
+        [Theory]
+        [InlineData("standard-route", "12345678", "Standard Route fob BGE1656")]
+        [InlineData("economy", "10203040", "Economy fob TU0064")]
+        public void AFobsIdentityIsShown(string kind, string key, string status)
+        {
+            Assert.Equal(status, ReadFob("--fob", kind, "--key", key).Status);
+        }
+    }
+}
