@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using PeldaZo.AutoTraq.DBO;
+using PeldaZo.DBO;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.AutoTraq.Tests.Cradle;
 using PeldaZo.Cradle;
@@ -85,6 +86,69 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
             // the denied access to a lock not yet in service is not trusted and not uploaded
             Assert.Equal(1, RemoteCount(false));
             Assert.Equal(0, RemoteCount(true));
+        }
+
+        [Fact]
+        public void WithAutoPrintOnTheUploadedEventsArePrinted()
+        {
+            WaitConnected();
+            PeldaZo.AutoTraq.Logging.Log.InitLog("/tmp/g-log"); //DEBUG
+            StationSettings station = StationSettings.CurrentSettings;
+            station.UpdateRegistration(new CradleID(0x2468ACE0), "Cradle-G", "Station G", "AT", "TEST-REG-G");
+            string[] before = Directory.Exists(PdfFolder) ? Directory.GetFiles(PdfFolder, "*.pdf") : new string[0];
+            SetAutoPrint(station, true);
+            try
+            {
+                Assert.True(station.AutoPrint);
+                PeldaZo.AutoTraq.Logging.Log.SetLogLevel(6); //DEBUG
+                FobReadEventArgs read = ReadFob("--fob", "autotraq-route", "--key", "13456789",
+                    "--record", Record("71727374", Start.AddMinutes(60), "Accepted"));
+
+                var evt = ((ATFobSession)read.Session).GetCurrentATEvents().Single();
+                string text = PdfText(before);
+                Assert.Contains("Audit Trails AutoPrint", text);
+                Assert.Contains("Lock: " + evt.AccessedLock.LockID, text);
+                Assert.Contains(evt.AccessTime.ToString(" HH:mm"), text);
+            }
+            finally
+            {
+                SetAutoPrint(station, false);
+            }
+        }
+
+        // what the start's synchronisation keeps locally from the remote settings, read back by the station
+        private static void SetAutoPrint(StationSettings station, bool autoPrint)
+        {
+            var settings = new StationInfoBuilder();
+            settings.SetStationID(station.StationID);
+            settings.SetStationName(station.StationName);
+            settings.SetTimezone(station.TimeZone);
+            settings.SetAutoPrint(autoPrint);
+            MockLocalDB.Instance.UpdateStationSettings(settings.Build());
+            Assert.True(station.Reload());
+        }
+
+        // the text of the PDF that cups-pdf writes for the print job
+        private static string PdfText(string[] before)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            string pdf = null;
+            while (pdf == null && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(500);
+                pdf = Directory.Exists(PdfFolder) ? Directory.GetFiles(PdfFolder, "*.pdf").Except(before).FirstOrDefault() : null;
+            }
+            Assert.True(pdf != null, "No PDF came out in " + PdfFolder);
+            Thread.Sleep(1000);
+            var start = new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process process = Process.Start(start))
+            {
+                string text = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return text;
+            }
         }
 
         [Theory]
