@@ -92,7 +92,6 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
         public void WithAutoPrintOnTheUploadedEventsArePrinted()
         {
             WaitConnected();
-            PeldaZo.AutoTraq.Logging.Log.InitLog("/tmp/g-log"); //DEBUG
             StationSettings station = StationSettings.CurrentSettings;
             station.UpdateRegistration(new CradleID(0x2468ACE0), "Cradle-G", "Station G", "AT", "TEST-REG-G");
             string[] before = Directory.Exists(PdfFolder) ? Directory.GetFiles(PdfFolder, "*.pdf") : new string[0];
@@ -100,9 +99,8 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
             try
             {
                 Assert.True(station.AutoPrint);
-                PeldaZo.AutoTraq.Logging.Log.SetLogLevel(6); //DEBUG
                 FobReadEventArgs read = ReadFob("--fob", "autotraq-route", "--key", "13456789",
-                    "--record", Record("71727374", Start.AddMinutes(60), "Accepted"));
+                    "--record", Record("71727374", Start.AddHours(3), "Accepted"));
 
                 var evt = ((ATFobSession)read.Session).GetCurrentATEvents().Single();
                 string text = PdfText(before);

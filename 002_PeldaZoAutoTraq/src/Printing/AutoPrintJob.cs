@@ -192,6 +192,13 @@ namespace PeldaZo.AutoTraq.Printing
         {
             // This is where the meat of the job is in printing a single page.
             Graphics g = e.Graphics;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono's printer graphics place text in points whatever the page unit, and shapes
+                // in the page unit: points scaled to hundredths of an inch put both where they belong.
+                g.PageUnit = GraphicsUnit.Point;
+                g.ScaleTransform(0.72f, 0.72f);
+            }
 
             // The graphics origin sits at the printer's hard margin, so the margin bounds are
             // shifted by it. The result is clamped at 0 when the margin is smaller than the hard
@@ -200,9 +207,10 @@ namespace PeldaZo.AutoTraq.Printing
             float top = Math.Max(e.MarginBounds.Top - e.PageSettings.HardMarginY, 0f);
 
             // The size is capped to the visible clip so that content is not drawn past the
-            // printable area.
-            var width = Math.Min((float)e.MarginBounds.Width, g.VisibleClipBounds.Width - left);
-            var height = Math.Min((float)e.MarginBounds.Height, g.VisibleClipBounds.Height - top);
+            // printable area. Mono's printer graphics report an empty clip; the page stands in.
+            RectangleF clip = g.VisibleClipBounds.IsEmpty ? (RectangleF)e.PageBounds : g.VisibleClipBounds;
+            var width = Math.Min((float)e.MarginBounds.Width, clip.Width - left);
+            var height = Math.Min((float)e.MarginBounds.Height, clip.Height - top);
             RectangleF absBounds = new RectangleF(left, top, width, height);
 
             e.HasMorePages = PrintItems(g, absBounds, e.PageSettings);
