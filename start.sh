@@ -2,7 +2,8 @@
 # Starts AutoTraq on this machine: builds it, starts MariaDB with the remote schema on 127.0.0.1:3306
 # (database AutoTraq, kept between starts), the web services stand-in (stubs/WebServices: registration
 # server, bug tracker, mail API; the program reaches it through http_proxy) and the simulated cradle with
-# one AutoTraq fob (stubs/CradleSimulator) on the first free /dev/ttyUSB<n>, then runs the program under
+# one AutoTraq fob (stubs/CradleSimulator) on the first free /dev/ttyUSB<n>, CUPS with the cups-pdf printer
+# as the default printer (scripts/cups-pdf.sh), then runs the program under
 # Mono, in a virtual display (Xvfb) when there is none. What it started stops again when the program ends.
 #   ./start.sh                the whole station
 #   ./start.sh --no-database  the same without MariaDB (the saved database cannot be reached)
@@ -46,6 +47,8 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=":$d"
   echo "AutoTraq shows in the virtual display $DISPLAY (look: import -display $DISPLAY -window root shot.png)"
 fi
+# the printer: cups-pdf as the default printer, so what the program prints comes out as a PDF
+scripts/cups-pdf.sh start
 for _ in $(seq 1 50); do [ -f "$run/server_pubkey.pem" ] && [ -e "/dev/ttyUSB$n" ] && break; sleep 0.2; done
 
 echo "Remote database: kind MySQL, server 127.0.0.1, database AutoTraq. Cradle: /dev/ttyUSB$n. Bug reports: $run/web/bugs"
