@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using PeldaZo.AutoTraq.DBO;
-using PeldaZo.DBO;
 using PeldaZo.AutoTraq.Providers;
 using PeldaZo.AutoTraq.Tests.Cradle;
 using PeldaZo.Cradle;
@@ -41,11 +40,7 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
                 Assert.True(done.Wait(TimeSpan.FromSeconds(30)), "No fob was read: " + cradle.Log);
 
                 // the upload the fob started
-                var until = DateTime.UtcNow.AddSeconds(30);
-                while (AuditTrailsProvider.Current.IsUploadingAuditTrails() && DateTime.UtcNow < until)
-                {
-                    Thread.Sleep(100);
-                }
+                WaitUploaded();
                 return read;
             }
         }
@@ -55,9 +50,18 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
             return lockID + "/" + time.ToString("yyyyMMddHHmm") + "/" + accessType;
         }
 
-        private static int RemoteCount(bool onlyInvalid)
+        private static int RemoteCount(DateTime from, DateTime to, bool onlyInvalid)
         {
-            return AuditTrailsProvider.Current.GetAuditTrailsCount(Start.AddMinutes(-1), Start.AddHours(2), false, false, onlyInvalid, null, null, null, null);
+            return AuditTrailsProvider.Current.GetAuditTrailsCount(from, to, false, false, onlyInvalid, null, null, null, null);
+        }
+
+        private static void WaitUploaded()
+        {
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (AuditTrailsProvider.Current.IsUploadingAuditTrails() && DateTime.UtcNow < until)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         // an earlier test may have left the connection monitor disconnected; its timer finds the server again
@@ -84,8 +88,27 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
             Assert.Equal("AutoTraq Route fob " + read.Session.CurrentFobInfo.KeyLabel + ": 2 audit trail events stored, fob cleared", read.Status);
             Assert.False(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
             // the denied access to a lock not yet in service is not trusted and not uploaded
-            Assert.Equal(1, RemoteCount(false));
-            Assert.Equal(0, RemoteCount(true));
+            Assert.Equal(1, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), false));
+            Assert.Equal(0, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), true));
+        }
+
+        [Fact]
+        public void WhatIsReadWhileDisconnectedStaysStoredUntilUploaded()
+        {
+            WaitConnected();
+            RemoteConnectionMonitor.Instance.MockSimulateDisconnect();
+            DateTime time = Start.AddHours(5);
+
+            Assert.EndsWith("1 audit trail events stored, fob cleared", ReadFob("--fob", "autotraq-route", "--key", "13456789",
+                "--record", Record("81828384", time, "Accepted")).Status);
+            Assert.True(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
+
+            // the "Upload audit trails" command once the server is back
+            WaitConnected();
+            AuditTrailsProvider.Current.BeginUploadingAuditTrails();
+            WaitUploaded();
+            Assert.False(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
+            Assert.Equal(1, RemoteCount(time.AddMinutes(-1), time.AddMinutes(1), false));
         }
 
         [Fact]
