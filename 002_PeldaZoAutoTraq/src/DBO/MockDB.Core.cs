@@ -208,7 +208,8 @@ namespace PeldaZo.AutoTraq.DBO
         }
 
         /// <summary>
-        /// True when a connection to the remote database opens and answers; never throws.
+        /// True when a connection to the remote database opens and answers with its schema version
+        /// (read again here, since a station that started isolated never read it); never throws.
         /// </summary>
         public bool CheckDBConnection()
         {
@@ -220,8 +221,8 @@ namespace PeldaZo.AutoTraq.DBO
                     using (IDbCommand command = connection.CreateCommand())
                     {
                         command.CommandType = CommandType.Text;
-                        command.CommandText = "SELECT 1";
-                        command.ExecuteScalar();
+                        command.CommandText = "SELECT DBVersion FROM TT_AT_GlobalSettings";
+                        _dbVersion = new Version((string)command.ExecuteScalar());
                     }
                 }
                 return true;
