@@ -20,7 +20,7 @@ namespace PeldaZo.AutoTraq
         public event EventHandler<FobReadEventArgs> FobRead;
 
         /// <summary>
-        /// Resets the cradle on each of the serial ports (SerialPort.GetPortNames()), listening
+        /// Resets the cradle on each of the given serial ports (the window gives them all), listening
         /// before each reset, because a cradle reports its docked fob right after the reset (a probe
         /// through CradleManager.EnumerateDevices would read, and clear, an AutoTraq fob with nobody
         /// listening). Returns the cradles that answered within the timeout.
