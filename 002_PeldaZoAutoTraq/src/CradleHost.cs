@@ -112,23 +112,20 @@ namespace PeldaZo.AutoTraq
             EventHandler<FobReadEventArgs> handler = this.FobRead;
             if (handler != null)
             {
-                handler(this, new FobReadEventArgs(e.Session, text));
+                handler(this, new FobReadEventArgs(text));
             }
         }
     }
 
     /// <summary>
-    /// One fob that was read: its session and the status line that says what was read.
+    /// One fob that was read: the status line that says what was read.
     /// </summary>
     internal class FobReadEventArgs : System.EventArgs
     {
-        public FobReadEventArgs(ICradleSession session, string status)
+        public FobReadEventArgs(string status)
         {
-            this.Session = session;
             this.Status = status;
         }
-
-        public ICradleSession Session { get; private set; }
 
         public string Status { get; private set; }
     }

@@ -85,7 +85,7 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
                 "--record", Record("51525354", Start, "Accepted"),
                 "--record", Record("61626364", Start.AddMinutes(30), "Denied"));
 
-            Assert.Equal("AutoTraq Route fob " + read.Session.CurrentFobInfo.KeyLabel + ": 2 audit trail events stored, fob cleared", read.Status);
+            Assert.Equal("AutoTraq Route fob BQR1929: 2 audit trail events stored, fob cleared", read.Status);
             Assert.False(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
             // the denied access to a lock not yet in service is not trusted and not uploaded
             Assert.Equal(1, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), false));
@@ -122,14 +122,12 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
             try
             {
                 Assert.True(station.AutoPrint);
-                FobReadEventArgs read = ReadFob("--fob", "autotraq-route", "--key", "13456789",
-                    "--record", Record("71727374", Start.AddHours(3), "Accepted"));
+                ReadFob("--fob", "autotraq-route", "--key", "13456789", "--record", Record("71727374", Start.AddHours(3), "Accepted"));
 
-                var evt = ((ATFobSession)read.Session).GetCurrentATEvents().Single();
                 string text = PdfText(before);
                 Assert.Contains("Audit Trails AutoPrint", text);
-                Assert.Contains("Lock: " + evt.AccessedLock.LockID, text);
-                Assert.Contains(evt.AccessTime.ToString(" HH:mm"), text);
+                Assert.Contains("Lock: 877748550", text);
+                Assert.Contains(Start.AddHours(3).ToString(" HH:mm"), text);
             }
             finally
             {
