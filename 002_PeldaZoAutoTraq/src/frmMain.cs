@@ -28,6 +28,7 @@ namespace PeldaZo.AutoTraq
             this.InitializeCradle();
 
             this.mnuFileExit.Click += this.mnuFileExit_Click;
+            this.AddExportMenuItems();
         }
 
         protected override void OnActivated(EventArgs e)

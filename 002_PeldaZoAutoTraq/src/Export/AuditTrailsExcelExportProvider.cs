@@ -12,7 +12,6 @@ using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.DBO.Fobs;
-using PeldaZo.AutoTraq.DBO.Fobs;
 using PeldaZo.DBO.Locks;
 using PeldaZo.AutoTraq.Logging;
 using PeldaZo.AutoTraq.Providers;
@@ -94,7 +93,7 @@ namespace PeldaZo.AutoTraq.Export
         if (this.sht != null) {
 
           // Release
-          Marshal.ReleaseComObject(this.sht);
+          ReleaseComObject(this.sht);
           this.sht = null;
 
         }
@@ -117,7 +116,7 @@ namespace PeldaZo.AutoTraq.Export
 
 
           // Release
-          Marshal.ReleaseComObject(this.wbk);
+          ReleaseComObject(this.wbk);
 
         }
 
@@ -161,7 +160,7 @@ namespace PeldaZo.AutoTraq.Export
         }
 
         // Release comobject
-        Marshal.ReleaseComObject(this.xcl);
+        ReleaseComObject(this.xcl);
 
       }
 
@@ -183,9 +182,8 @@ namespace PeldaZo.AutoTraq.Export
     /// </summary>
     public override void NotifyExportStarted(ExportOperation op) {
 
-      // First, create a new Excel Sheet. Use reflection to make sure COM objects are properly 
-      // released.  Use reflection so that the COM object isn't work until we need it.
-      this.xcl = (MSExcel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+      // First, create a new Excel Sheet.
+      this.xcl = new MSExcel.Application();
       // With alerts off, Excel does not stop for prompts during automation, such as the
       // confirmation when a sheet is deleted.
       this.xcl.DisplayAlerts = false;
@@ -208,7 +206,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (wbs != null)
-          Marshal.ReleaseComObject(wbs);
+          ReleaseComObject(wbs);
         wbs = null;
 
       }
@@ -234,7 +232,7 @@ namespace PeldaZo.AutoTraq.Export
 
             // Cleanup
             if (this.sht != null)
-              Marshal.ReleaseComObject(this.sht);
+              ReleaseComObject(this.sht);
             this.sht = null;
 
           }
@@ -251,7 +249,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (wshs != null)
-          Marshal.ReleaseComObject(wshs);
+          ReleaseComObject(wshs);
         wshs = null;
 
       }
@@ -357,8 +355,8 @@ namespace PeldaZo.AutoTraq.Export
       // Set up
       MSExcel.Font fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
 
       // Put the title on the top
@@ -375,8 +373,8 @@ namespace PeldaZo.AutoTraq.Export
       // Now configure to be 1 row taller
       fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
       // Set the height of the next row to be a bit smaller
       rng = this.sht.get_Range(
@@ -385,8 +383,8 @@ namespace PeldaZo.AutoTraq.Export
       MSExcel.Range rng2 = rng.EntireRow;
       // A height of 5 makes row 3 a thin spacer between the title and the date.
       rng2.RowHeight = 5;
-      Marshal.ReleaseComObject(rng2);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(rng2);
+      ReleaseComObject(rng);
 
 
       // Put the date next
@@ -399,8 +397,8 @@ namespace PeldaZo.AutoTraq.Export
           DateTimeHelper.GetLocalizedShortDateString(TimeProvider.GetLocalTime())));
       fnt = rng.Font;
       fnt.Bold = true;
-      Marshal.ReleaseComObject(fnt);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(fnt);
+      ReleaseComObject(rng);
 
       // Set the height of the next row to be a bit smaller
       rng = this.sht.get_Range(
@@ -408,8 +406,8 @@ namespace PeldaZo.AutoTraq.Export
         Missing.Value);
       rng2 = rng.EntireRow;
       rng2.RowHeight = 5;
-      Marshal.ReleaseComObject(rng2);
-      Marshal.ReleaseComObject(rng);
+      ReleaseComObject(rng2);
+      ReleaseComObject(rng);
 
 
 
@@ -439,7 +437,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -458,7 +456,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -483,7 +481,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
@@ -517,7 +515,7 @@ namespace PeldaZo.AutoTraq.Export
 
         // Cleanup
         if (rng != null)
-          Marshal.ReleaseComObject(rng);
+          ReleaseComObject(rng);
         rng = null;
 
       }
