@@ -7,6 +7,7 @@ dotnet build AutoTraq.slnx -v q -nologo
 # the preload library that lets Mono open the simulated cradle's PTY as a serial port (stubs/ptyserial)
 gcc -shared -fPIC -O2 -o stubs/ptyserial/libptyserial.so stubs/ptyserial/ptyserial.c -ldl
 scripts/mariadb.sh start   # the remote database (MariaDB) for tests/RemoteDB
+scripts/cups-pdf.sh start  # the default printer (cups-pdf, PDFs in /tmp/autotraq-pdf) for tests/CradleHost
 trap 'scripts/mariadb.sh stop' EXIT
 # the windows some tests open (the crash dialog) need a display: a virtual one when there is none
 display=(); [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)

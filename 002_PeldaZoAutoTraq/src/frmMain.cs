@@ -25,6 +25,7 @@ namespace PeldaZo.AutoTraq
         public frmMain()
         {
             this.InitializeComponent();
+            this.InitializeCradle();
 
             this.mnuFileExit.Click += this.mnuFileExit_Click;
             this.AddExportMenuItems();
