@@ -22,8 +22,9 @@ namespace PeldaZo.AutoTraq.Tests.Start
     {
         private const int MiB = 1048576;
 
-        // not in the temporary folder, whose attachments the crash handler deletes after sending
-        private readonly string _folder = Path.Combine(Path.GetDirectoryName(typeof(CrashReportTests).Assembly.Location), "crash-" + Guid.NewGuid().ToString("N"));
+        // not in the temporary folder (nor in a checkout below it), whose attachments the crash handler
+        // deletes after sending
+        private readonly string _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "autotraq-tests", "crash-" + Guid.NewGuid().ToString("N"));
         private readonly IWebProxy _proxy = WebRequest.DefaultWebProxy;
         private readonly Process _webServices;
 
