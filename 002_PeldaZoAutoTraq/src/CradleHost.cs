@@ -94,7 +94,11 @@ namespace PeldaZo.AutoTraq
             IFobInfo fob = e.Session.CurrentFobInfo;
             string text = fob == null ? "Unknown fob" : string.Format("{0} fob {1}", fob.Type, fob.KeyLabel);
             ATFobSession session = e.Session as ATFobSession;
-            if (session != null && (session.CurrentFobInfoPartsAvailable & FobInfoParts.ATEvents) == FobInfoParts.ATEvents)
+            if (e.EndingMode != SessionEndingMode.Normal)
+            {
+                text += string.Format(": read failed ({0})", e.EndingMode);
+            }
+            else if (session != null && (session.CurrentFobInfoPartsAvailable & FobInfoParts.ATEvents) == FobInfoParts.ATEvents)
             {
                 text += string.Format(": {0} audit trail events stored", session.GetCurrentATEvents().Count);
                 text += e.Error == null ? ", fob cleared" : string.Empty;

@@ -55,6 +55,10 @@ namespace PeldaZo.Cradle
             EconomySession.Initializer
         };
 
+        // The factories the sessions call keep their caches unlocked, so the sessions of all
+        // cradles take turns with a fob's first message and with each reply.
+        private static readonly object _sessionSynch = new object();
+
         private readonly object _stateSynch = new object();
         private readonly object _resetSynch = new object();
 
@@ -312,10 +316,13 @@ namespace PeldaZo.Cradle
             SetState(CradleState.Busy);
             LogCradleMessage(LogLevel.InfoPlus, "Session {0} started ({1})", session.SessionID, session.GetType().Name);
 
-            if (!session.InvokeCanHandleInitialFobMessage(frame) || !session.InvokeHandleInitialFobMessage(frame))
+            lock (_sessionSynch)
             {
-                ReportSessionError(session, ErrorMessage.InvalidInitialMessageReceived);
-                RequestEnd(session, SessionEndingMode.Error);
+                if (!session.InvokeCanHandleInitialFobMessage(frame) || !session.InvokeHandleInitialFobMessage(frame))
+                {
+                    ReportSessionError(session, ErrorMessage.InvalidInitialMessageReceived);
+                    RequestEnd(session, SessionEndingMode.Error);
+                }
             }
         }
 
@@ -410,7 +417,12 @@ namespace PeldaZo.Cradle
                     continue;
                 }
 
-                if (_session.InvokeHandleCommandComplete(frame))
+                bool handled;
+                lock (_sessionSynch)
+                {
+                    handled = _session.InvokeHandleCommandComplete(frame);
+                }
+                if (handled)
                 {
                     _lastReply = frame;
                     _lateReplies = retries;

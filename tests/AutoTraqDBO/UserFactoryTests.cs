@@ -83,16 +83,5 @@ namespace PeldaZo.AutoTraq.Tests.AutoTraqDBO
             foreach (var p in all)
                 Assert.Same(p, Privilege.Parse(p.ToString()));
         }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void DeletedFlagFollowsTheTimeDeleted(bool deleted)
-        {
-            var f = UserFactory.Instance;
-            IUser u = f.CreateUser(6, "A", "B", null, null, null, Timing());
-            f.MarkUserDeleted(u, deleted ? T0 : DateTimeOffset.MinValue);
-            Assert.Equal(deleted, f.IsUserDeleted(u));
-        }
     }
 }

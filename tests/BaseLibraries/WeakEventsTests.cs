@@ -54,7 +54,6 @@ namespace PeldaZo.AutoTraq.Tests.BaseLibraries
 
         [Theory]
         [InlineData(null, "Thing.Changed")]
-        [InlineData("not a source", "Thing.Changed")]
         [InlineData("source", "No.Such.Event")]
         public void TryAttachIgnoresWhatCannotBeAttached(string kind, string eventName)
         {

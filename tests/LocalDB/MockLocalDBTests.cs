@@ -285,6 +285,22 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
             Assert.NotEqual(DateTimeOffset.MinValue, db.LastSyncFobs);
         }
 
+        [Fact]
+        public void StoredCategorySurvivesASecondWriteOfTheSameSettingsWithoutOne()
+        {
+            var db = Open(InitResult.InitSuccess | InitResult.CreatedNew);
+            var now = BasicTimeProvider.Instance.GetLocalTime();
+            var category = FobCategoryFactory.Instance.CreateCategory(5, "Service", "Service staff", false, new SimpleTimingInfo(now, now));
+            var fob = (IAutoTraqFob)FobFactory.Instance.CreateFobInfo(Distributor(2, "Deux"), DefaultFobTypeFactory.Instance.AutoTraqZone, 703, 1);
+            var id = Guid.NewGuid();
+            foreach (var c in new[] { category, null })
+            {
+                db.InsertOrUpdateFob(fob, DefaultAutoTraqFobSettingsFactory.Instance.CreateFobSettings(id, fob, now, null, null, 1, c,
+                    DefaultFobConstraintsModeFactory.Instance.TotalAccesses, 10, 0, 24, 30, (byte)0x7F));
+            }
+            Assert.Equal(new[] { "703:5" }, Rows("SELECT FobCode, Category FROM Fobs"));
+        }
+
         private List<string> Rows(string sql)
         {
             var rows = new List<string>();

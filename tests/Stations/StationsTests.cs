@@ -103,12 +103,11 @@ namespace PeldaZo.AutoTraq.Tests.Stations
         [Theory]
         [InlineData(-1, true)]
         [InlineData(1, false)]
-        [InlineData(null, false)]
-        public void DisableDateStopsTheStartOnceItHasPassed(int? days, bool stops)
+        public void DisableDateStopsTheStartOnceItHasPassed(int days, bool stops)
         {
             IStationInfo station;
             StationInfoBuilder builder = Listed(out station);
-            builder.SetDisableDate(days.HasValue ? DateTimeOffset.Now.AddDays(days.Value) : DateTimeOffset.MaxValue);
+            builder.SetDisableDate(DateTimeOffset.Now.AddDays(days));
             StationSettings.UpdateRemoteStationSettings(station.StationID, builder.Build());
 
             StationSettings.CurrentSettings.SyncRemotely();

@@ -716,8 +716,8 @@ namespace PeldaZo.AutoTraq.DBO
                                 using (var cmd = cnn.CreateCommand())
                                 {
                                     cmd.CommandType = CommandType.StoredProcedure;
-                                    // The bracketed procedure name is passed to SQL Server as
-                                    // written.
+                                    // The procedure name goes without brackets, which both
+                                    // SQL Server and MySQL accept.
                                     cmd.CommandText = "TT_AT_recordFailedLoginAudit";
 
                                     var paramDBInstanceID = CreateParameter(cmd, "DBInstanceID", DbType.Guid);

@@ -143,9 +143,16 @@ namespace PeldaZo.AutoTraq.DBO
                                     // comparisons in the merge statement numeric.
                                     command.Parameters[8].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenFirstApplied);
                                     command.Parameters[9].Value = TimeProvider.ConvertToSeconds2KUTC(atfobsettings.DateWhenLastApplied);
-                                    // A missing category is written as 0, since the column is
-                                    // NOT NULL.
-                                    command.Parameters[10].Value = atfobsettings.Category == null ? 0 : atfobsettings.Category.CategoryID;
+                                    // A missing category is written as NULL on the merge path,
+                                    // where the CASE expression then keeps the stored one, and as
+                                    // 0 where the row is inserted or overwritten, since the column
+                                    // is NOT NULL.
+                                    if (atfobsettings.Category != null)
+                                        command.Parameters[10].Value = atfobsettings.Category.CategoryID;
+                                    else if (settingsID != Guid.Empty && atfobsettings.UniqueId.Equals(settingsID))
+                                        command.Parameters[10].Value = null;
+                                    else
+                                        command.Parameters[10].Value = 0;
                                     command.Parameters[11].Value = atfobsettings.RouteNumber;
                                     command.Parameters[12].Value = atfobsettings.ConstraintsMode;
                                     command.Parameters[13].Value = atfobsettings.AccessesAllowed;
