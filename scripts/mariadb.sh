@@ -31,9 +31,10 @@ launch() {
     --pid-file="$dir/mysqld.pid" --port="$port" --bind-address=127.0.0.1 \
     --log-error="$dir/error.log" --skip-name-resolve >/dev/null 2>&1 &
   for _ in $(seq 1 100); do
-    mariadb-admin --no-defaults --socket="$sock" -uroot ping >/dev/null 2>&1 && break
+    mariadb-admin --no-defaults --socket="$sock" -uroot ping >/dev/null 2>&1 && return
     sleep 0.2
   done
+  echo "MariaDB did not start:" >&2; cat "$dir/error.log" >&2; return 1
 }
 
 start() {

@@ -1385,7 +1385,6 @@ BEGIN
       SELECT s.SpanID FROM TT_AT_LockSpans s
       WHERE s.DBInstanceID = r.DBInstanceID AND s.LockID = r.AccessedLockID AND s.DateInService <= r.AccessTimestamp - o
       ORDER BY s.DateInService DESC, s.SpanID DESC LIMIT 1)
-  LEFT JOIN TT_AT_Users u ON u.DBInstanceID = r.DBInstanceID AND u.UserID = r.AccessUserID
   WHERE r.DBInstanceID = DBInstanceID
     AND (StartTime IS NULL OR r.AccessTimestamp - o >= StartTime) AND (EndTime IS NULL OR r.AccessTimestamp - o <= EndTime)
     AND (COALESCE(OnlyATAndP1, 0) = 0 OR r.AccessFobType IN ('AutoTraq Route', 'AutoTraq Zone', 'P1'))

@@ -61,11 +61,12 @@ namespace PeldaZo.AutoTraq
 
         private void mnuFileUploadAuditTrails_Click(object sender, EventArgs e)
         {
-            AuditTrailsProvider.Current.BeginUploadingAuditTrails();
-            if (!AuditTrailsProvider.Current.IsUploadingAuditTrails())
+            if (!RemoteConnectionMonitor.Instance.IsConnected)
             {
                 this.ShowStatus(this.lblUploadStatus, "Not connected to the remote database");
+                return;
             }
+            AuditTrailsProvider.Current.BeginUploadingAuditTrails();
         }
 
         private void ShowStatus(string text)

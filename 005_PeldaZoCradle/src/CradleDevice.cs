@@ -313,6 +313,7 @@ namespace PeldaZo.Cradle
             _pending = null;
             _endingMode = null;
             _lastError = null;
+            _lateReplies = 0;
             SetState(CradleState.Busy);
             LogCradleMessage(LogLevel.InfoPlus, "Session {0} started ({1})", session.SessionID, session.GetType().Name);
 

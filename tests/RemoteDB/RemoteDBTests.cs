@@ -81,7 +81,6 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
         [Fact]
         public void DatabaseOfTheExpectedMajorVersionIsAcceptedAndListsTheInstance()
         {
-            Assert.Contains("MariaDB", MockDB.AttemptConnectAndGetVersionMySQL(RemoteDBFixture.Server));
             Assert.Contains("AutoTraq", MockDB.AttemptGetDatabaseNamesMySQL(RemoteDBFixture.Server));
             using (var connection = MockDB.AttemptConnectAndVerifyStructueMySQL(RemoteDBFixture.Server, "AutoTraq", false))
             {

@@ -34,29 +34,6 @@ namespace PeldaZo.AutoTraq.DBO
         }
 
         /// <summary>
-        /// The server's version, or an empty string when it cannot be reached.
-        /// </summary>
-        public static string AttemptConnectAndGetVersionMySQL(string serverName, string dbName = null)
-        {
-            try
-            {
-                using (var connection = CreateMySqlConnection(serverName, dbName, 3, false))
-                {
-                    connection.Open();
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = "SELECT @@version";
-                        return (command.ExecuteScalar() as string) ?? String.Empty;
-                    }
-                }
-            }
-            catch
-            {
-                return String.Empty;
-            }
-        }
-
-        /// <summary>
         /// The names of the databases the login can see; those read before a failure are kept.
         /// </summary>
         public static IList<String> AttemptGetDatabaseNamesMySQL(string serverName)

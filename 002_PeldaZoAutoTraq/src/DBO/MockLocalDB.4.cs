@@ -90,9 +90,10 @@ namespace PeldaZo.AutoTraq.DBO
                                     // settings is merged. In the merge a NULL category keeps the
                                     // stored one, and timestamp columns keep the later of stored
                                     // and new.
+                                    bool merge = settingsID != Guid.Empty && atfobsettings.UniqueId.Equals(settingsID);
                                     if (settingsID == Guid.Empty)
                                         command.CommandText = "INSERT INTO Fobs (FobType, DistributorID, FobCode, FobIndex, FobVersion, LowBattery, FobTimezoneOffset, SettingsID, FirstApplied, LastApplied, Category, Route, ConstraintsMode, AccessesAllowed, StartHour, StopHour, ValidDOW, DaysUntilExpiration, AssignedUserID, AssignedUserFullName, TimeLastChangedUTC, TimeLastUploadedConstraintsUTC, ReportedExpirationDateUTC) VALUES (@FobType, @DistributorID, @FobCode, @FobIndex, @FobVersion, @LowBattery, @FobTimezoneOffset, @SettingsID, @FirstApplied, @LastApplied, @Category, @Route, @ConstraintsMode, @AccessesAllowed, @StartHour, @StopHour, @ValidDOW, @DaysUntilExpiration, @AssignedUserID, @AssignedUserFullName, @TimeLastChangedUTC, @TimeLastUploadedConstraintsUTC, @ReportedExpirationDateUTC)";
-                                    else if (!atfobsettings.UniqueId.Equals(settingsID))
+                                    else if (!merge)
                                         command.CommandText = "UPDATE Fobs SET FobVersion = @FobVersion, LowBattery = @LowBattery, FobTimezoneOffset = @FobTimezoneOffset, Category = @Category, Route = @Route, ConstraintsMode = @ConstraintsMode, AccessesAllowed = @AccessesAllowed, StartHour = @StartHour, StopHour = @StopHour, ValidDOW = @ValidDOW, DaysUntilExpiration = @DaysUntilExpiration, AssignedUserID = @AssignedUserID, AssignedUserFullName = @AssignedUserFullName, SettingsID = @SettingsID, FirstApplied = @FirstApplied, LastApplied = @LastApplied, TimeLastChangedUTC = @TimeLastChangedUTC, TimeLastUploadedConstraintsUTC = @TimeLastUploadedConstraintsUTC, ReportedExpirationDateUTC = @ReportedExpirationDateUTC WHERE FobType = @FobType AND DistributorID = @DistributorID AND FobCode = @FobCode AND FobIndex = @FobIndex";
                                     else
                                         command.CommandText = "UPDATE Fobs SET FobVersion = @FobVersion, LowBattery = @LowBattery, FobTimezoneOffset = @FobTimezoneOffset, Category = CASE WHEN @Category IS NULL THEN Category ELSE @Category END, Route = @Route, ConstraintsMode = @ConstraintsMode, AccessesAllowed = @AccessesAllowed, StartHour = @StartHour, StopHour = @StopHour, ValidDOW = @ValidDOW, DaysUntilExpiration = @DaysUntilExpiration, AssignedUserID = @AssignedUserID, AssignedUserFullName = @AssignedUserFullName, SettingsID = @SettingsID, FirstApplied = MAX(FirstApplied, @FirstApplied), LastApplied = MAX(LastApplied, @LastApplied), TimeLastChangedUTC = MAX(@TimeLastChangedUTC, TimeLastChangedUTC), TimeLastUploadedConstraintsUTC = MAX(@TimeLastUploadedConstraintsUTC, TimeLastUploadedConstraintsUTC), ReportedExpirationDateUTC = MAX(@ReportedExpirationDateUTC, ReportedExpirationDateUTC) WHERE FobType = @FobType AND DistributorID = @DistributorID AND FobCode = @FobCode AND FobIndex = @FobIndex";
@@ -149,7 +150,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     // is NOT NULL.
                                     if (atfobsettings.Category != null)
                                         command.Parameters[10].Value = atfobsettings.Category.CategoryID;
-                                    else if (settingsID != Guid.Empty && atfobsettings.UniqueId.Equals(settingsID))
+                                    else if (merge)
                                         command.Parameters[10].Value = null;
                                     else
                                         command.Parameters[10].Value = 0;

@@ -41,8 +41,7 @@ namespace PeldaZo.Locks.DBO
 
         public byte[] GetLockIDBytes()
         {
-            int id = this.LockID;
-            return new byte[] { (byte)(id >> 24), (byte)(id >> 16), (byte)(id >> 8), (byte)id };
+            return _factory.ConvertLockIDToBytes(this.LockID);
         }
 
         public bool IsFobSafe
