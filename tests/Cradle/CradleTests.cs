@@ -5,7 +5,6 @@ using System.Threading;
 
 using PeldaZo.Cradle;
 using PeldaZo.DBO.Audit;
-using PeldaZo.DBO.Factories;
 using Xunit;
 
 namespace PeldaZo.AutoTraq.Tests.Cradle
@@ -17,13 +16,7 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
     {
         static CradleTests()
         {
-            Repository.RegisterFactory(PeldaZo.DBO.Time.BasicTimeProvider.Instance);
-            Repository.RegisterFactory(PeldaZo.Fobs.DBO.DefaultFobTypeFactory.Instance);
-            Repository.RegisterFactory(PeldaZo.Fobs.DBO.DefaultFobConstraintsModeFactory.Instance);
-            Repository.RegisterFactory(PeldaZo.AutoTraq.DBO.DistributorFactory.Instance);
-            Repository.RegisterFactory(PeldaZo.AutoTraq.DBO.FobFactory.Instance);
-            Repository.RegisterFactory(PeldaZo.AutoTraq.DBO.LockFactory.Instance);
-            Repository.RegisterFactory(PeldaZo.AutoTraq.DBO.AuditTrailFactory.Instance);
+            RemoteDB.RemoteDBFixture.RegisterFactories();
         }
 
         [Fact]

@@ -8,7 +8,6 @@ using PeldaZo.AutoTraq.DBO;
 using PeldaZo.Cradle.AuditTrails;
 using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
-using PeldaZo.DBO.Factories;
 using PeldaZo.DBO.Fobs;
 using PeldaZo.DBO.Time;
 using PeldaZo.Fobs.DBO;
@@ -33,16 +32,7 @@ namespace PeldaZo.AutoTraq.Tests.LocalDB
         public MockLocalDBTests()
         {
             _file = Path.Combine(_folder, "v3", "LocalDB.s3db");
-            // What Program.RegisterFactories registers before the local database is used.
-            Repository.RegisterFactory(BasicTimeProvider.Instance);
-            Repository.RegisterFactory(DefaultFobTypeFactory.Instance);
-            Repository.RegisterFactory(DefaultFobConstraintsModeFactory.Instance);
-            Repository.RegisterFactory(DistributorFactory.Instance);
-            Repository.RegisterFactory(FobFactory.Instance);
-            Repository.RegisterFactory(LockFactory.Instance);
-            Repository.RegisterFactory(AuditTrailFactory.Instance);
-            Repository.RegisterFactory(FobCategoryFactory.Instance);
-            Repository.RegisterFactory(DefaultAutoTraqFobSettingsFactory.Instance);
+            RemoteDB.RemoteDBFixture.RegisterFactories();
         }
 
         public void Dispose()

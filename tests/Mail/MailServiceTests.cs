@@ -1,9 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using MELNERA.API;
 using MELNERA.API.Mail;
 using Xunit;
@@ -17,32 +13,16 @@ namespace PeldaZo.AutoTraq.Tests.Mail
     public class MailServiceTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "mail-" + Guid.NewGuid().ToString("N"));
-        private readonly Process _standIn;
-        private readonly IWebProxy _previousProxy = WebRequest.DefaultWebProxy;
+        private readonly WebServicesStandIn _standIn;
 
         public MailServiceTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(MailServiceTests).Assembly.Location), "../../../.."));
-            var start = new ProcessStartInfo("mono", string.Format("{0}/stubs/WebServices/bin/Debug/net48/WebServices.exe {1} {2}", root, port, _folder));
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            _standIn = Process.Start(start);
-            Assert.StartsWith("Listening", _standIn.StandardOutput.ReadLine());
-            ThreadPool.QueueUserWorkItem(_ => _standIn.StandardOutput.ReadToEnd());
-
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            _standIn = new WebServicesStandIn(_folder);
         }
 
         public void Dispose()
         {
-            WebRequest.DefaultWebProxy = _previousProxy;
-            _standIn.Kill();
-            _standIn.WaitForExit();
+            _standIn.Dispose();
             Directory.Delete(_folder, true);
         }
 

@@ -23,6 +23,23 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
 
         public RemoteDBFixture()
         {
+            RegisterFactories();
+
+            var localDB = new MockLocalDB(Path.Combine(_folder, "LocalDB.s3db"));
+            typeof(MockLocalDB).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, localDB);
+            Assert.True(localDB.Initialize().HasFlag(MockLocalDB.DatabaseInitResult.InitSuccess));
+            Assert.Same(localDB, MockLocalDB.Instance);
+
+            DatabaseInstanceIDProvider.Current.SetID(new Guid(1, 0, 0, new byte[8]));
+            Assert.True(MockDB.Initialize("MySQL", Server, "AutoTraq"));
+        }
+
+        /// <summary>
+        /// What Program.RegisterFactories registers, with the basic clock in place of the station's
+        /// (which reads the station settings).
+        /// </summary>
+        internal static void RegisterFactories()
+        {
             Repository.RegisterFactory(BasicTimeProvider.Instance);
             Repository.RegisterFactory(DefaultFobTypeFactory.Instance);
             Repository.RegisterFactory(DefaultFobConstraintsModeFactory.Instance);
@@ -34,14 +51,6 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
             Repository.RegisterFactory(AuditTrailFactory.Instance);
             Repository.RegisterFactory(FobCategoryFactory.Instance);
             Repository.RegisterFactory(DefaultAutoTraqFobSettingsFactory.Instance);
-
-            var localDB = new MockLocalDB(Path.Combine(_folder, "LocalDB.s3db"));
-            typeof(MockLocalDB).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, localDB);
-            Assert.True(localDB.Initialize().HasFlag(MockLocalDB.DatabaseInitResult.InitSuccess));
-            Assert.Same(localDB, MockLocalDB.Instance);
-
-            DatabaseInstanceIDProvider.Current.SetID(new Guid(1, 0, 0, new byte[8]));
-            Assert.True(MockDB.Initialize("MySQL", Server, "AutoTraq"));
         }
 
         /// <summary>

@@ -1,14 +1,12 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using PeldaZo.AutoTraq.Logging;
+using PeldaZo.AutoTraq.Tests.Mail;
 using Xunit;
 
 namespace PeldaZo.AutoTraq.Tests.Start
@@ -25,33 +23,17 @@ namespace PeldaZo.AutoTraq.Tests.Start
         // not in the temporary folder (nor in a checkout below it), whose attachments the crash handler
         // deletes after sending
         private readonly string _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "autotraq-tests", "crash-" + Guid.NewGuid().ToString("N"));
-        private readonly IWebProxy _proxy = WebRequest.DefaultWebProxy;
-        private readonly Process _webServices;
+        private readonly WebServicesStandIn _webServices;
 
         public CrashReportTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(CrashReportTests).Assembly.Location), "../../../.."));
-            var start = new ProcessStartInfo("mono", string.Format("{0}/stubs/WebServices/bin/Debug/net48/WebServices.exe {1} {2}/web", root, port, _folder));
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            _webServices = Process.Start(start);
-            Assert.StartsWith("Listening", _webServices.StandardOutput.ReadLine());
-            ThreadPool.QueueUserWorkItem(_ => _webServices.StandardOutput.ReadToEnd());
-
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+            _webServices = new WebServicesStandIn(Path.Combine(_folder, "web"));
             Log.InitLog(Path.Combine(_folder, "logs"));
         }
 
         public void Dispose()
         {
-            WebRequest.DefaultWebProxy = _proxy;
-            _webServices.Kill();
-            _webServices.WaitForExit();
+            _webServices.Dispose();
             Directory.Delete(_folder, true);
         }
 

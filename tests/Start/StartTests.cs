@@ -14,23 +14,22 @@ namespace PeldaZo.AutoTraq.Tests.Start
     {
         // The start registers the program's factories; the cradle sessions, the data objects and the
         // providers then find each one by the base they know.
-        [Theory]
-        [InlineData(typeof(PeldaZo.DBO.Time.TimeProvider), typeof(StationTimeProvider))]
-        [InlineData(typeof(PeldaZo.DBO.Fobs.FobTypeFactory), typeof(DefaultFobTypeFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Fobs.FobConstraintsModeFactory), typeof(DefaultFobConstraintsModeFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Fobs.FobSettingsTemplateFactory), typeof(DefaultFobSettingsTemplateFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Fobs.DistributorFactory), typeof(AutoTraq.DBO.DistributorFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Users.UserFactory), typeof(AutoTraq.DBO.UserFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Fobs.FobFactory), typeof(AutoTraq.DBO.FobFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Locks.LockFactory), typeof(AutoTraq.DBO.LockFactory))]
-        [InlineData(typeof(PeldaZo.DBO.Audit.AuditTrailFactory), typeof(AutoTraq.DBO.AuditTrailFactory))]
-        [InlineData(typeof(AutoTraq.DBO.FobCategoryFactory), typeof(AutoTraq.DBO.FobCategoryFactory))]
-        [InlineData(typeof(AutoTraq.DBO.AutoTraqFobSettingsFactory), typeof(AutoTraq.DBO.DefaultAutoTraqFobSettingsFactory))]
-        public void RegisterFactories_LetsEachBaseFindTheProgramsFactory(Type asked, Type registered)
+        [Fact]
+        public void RegisterFactories_LetsEachBaseFindTheProgramsFactory()
         {
             typeof(Program).GetMethod("RegisterFactories", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
-            Assert.IsType(registered, Repository.GetFactory(asked));
+            Assert.IsType<StationTimeProvider>(Repository.GetFactory(typeof(PeldaZo.DBO.Time.TimeProvider)));
+            Assert.IsType<DefaultFobTypeFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Fobs.FobTypeFactory)));
+            Assert.IsType<DefaultFobConstraintsModeFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Fobs.FobConstraintsModeFactory)));
+            Assert.IsType<DefaultFobSettingsTemplateFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Fobs.FobSettingsTemplateFactory)));
+            Assert.IsType<AutoTraq.DBO.DistributorFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Fobs.DistributorFactory)));
+            Assert.IsType<AutoTraq.DBO.UserFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Users.UserFactory)));
+            Assert.IsType<AutoTraq.DBO.FobFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Fobs.FobFactory)));
+            Assert.IsType<AutoTraq.DBO.LockFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Locks.LockFactory)));
+            Assert.IsType<AutoTraq.DBO.AuditTrailFactory>(Repository.GetFactory(typeof(PeldaZo.DBO.Audit.AuditTrailFactory)));
+            Assert.IsType<AutoTraq.DBO.FobCategoryFactory>(Repository.GetFactory(typeof(AutoTraq.DBO.FobCategoryFactory)));
+            Assert.IsType<AutoTraq.DBO.DefaultAutoTraqFobSettingsFactory>(Repository.GetFactory(typeof(AutoTraq.DBO.AutoTraqFobSettingsFactory)));
         }
     }
 }

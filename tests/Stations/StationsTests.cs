@@ -71,14 +71,14 @@ namespace PeldaZo.AutoTraq.Tests.Stations
 
             TimeZoneInfo zone = TimeZoneInfo.CreateCustomTimeZone("Test/Plus5", TimeSpan.FromHours(5), "Test +5", "Test +5");
             bool autoPrint = !settings.AutoPrint;
-            builder.SetExecuteUnattended(!settings.ExecuteUnattended);
+            bool unattended = !settings.ExecuteUnattended;
+            int isolated = settings.IsolatedRestartsAllowed + 3;
+            builder.SetExecuteUnattended(unattended);
             builder.SetAutoPrint(autoPrint);
             builder.SetTimezone(zone);
             builder.SetLogLevelOverride(5);
             builder.SetCradleLogLevelOverride(4);
-            builder.SetIsolatedRestartsAllowed(settings.IsolatedRestartsAllowed + 3);
-            bool unattended = !settings.ExecuteUnattended;
-            int isolated = settings.IsolatedRestartsAllowed + 3;
+            builder.SetIsolatedRestartsAllowed(isolated);
             StationSettings.UpdateRemoteStationSettings(station.StationID, builder.Build());
 
             // Nothing changes on the station until it syncs.
