@@ -232,11 +232,17 @@ namespace MELNERA.API.Runtime
                         else
                         {
                             // Loop through all the files
+                            var firstFile = true;
                             foreach (var file in filesToAttach)
                             {
                                 // Make sure the file exists before trying to send it.
                                 if (System.IO.File.Exists(file))
                                 {
+                                    // Each later part starts on a new line after the previous file's bytes
+                                    if (!firstFile)
+                                        reqWriter.Write("\r\n");
+                                    firstFile = false;
+
                                     var mimeType = GetMimeType(file);
 
                                     // Add attachment filename with an additional reference extension to fix a mime-type issue. The bug tracker removes the added .txt
@@ -759,7 +765,7 @@ namespace MELNERA.API.Runtime
         /// </summary>
         private DateTime RetrieveLinkerTimestamp(Assembly asm)
         {
-            string filePath = asm.Location;
+            string filePath;
             const int c_PeHeaderOffset = 60;
             const int c_LinkerTimestampOffset = 8;
 
@@ -768,6 +774,7 @@ namespace MELNERA.API.Runtime
 
             try
             {
+                filePath = asm.Location;
                 s = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 s.Read(b, 0, 2048);
             }
