@@ -41,7 +41,7 @@ namespace PeldaZo.AutoTraq.DBO
             {
                 // Bit 0x80 of ValidDOW stores the disabled flag; this setter and the ValidDOW
                 // setter keep the flag and the bit in step.
-                if (_isEnabled != value)
+                if (_isEnabled != value || ((_validDOW & 0x80) == 0) != value)
                 {
                     _isEnabled = value;
                     if (_isEnabled)
