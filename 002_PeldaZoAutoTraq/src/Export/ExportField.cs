@@ -93,7 +93,7 @@ namespace PeldaZo.AutoTraq.Export {
     public override int GetHashCode() {
 
       // The hash uses only Key. Selected and Title can differ between fields that hash the same.
-      return this.Key.GetHashCode();
+      return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Key);
     }
 
 
