@@ -123,8 +123,8 @@ namespace PeldaZo.AutoTraq.Printing
                 Duplex d;
                 if (this.PrintPreferences.Duplex != null)
                 {
-                    Enum.TryParse<Duplex>(this.PrintPreferences.Duplex, out d);
-                    pd.PrinterSettings.Duplex = d;
+                    if (Enum.TryParse<Duplex>(this.PrintPreferences.Duplex, out d) && Enum.IsDefined(typeof(Duplex), d))
+                        pd.PrinterSettings.Duplex = d;
                 }
 
                 if (this.PrintPreferences.PaperSource != null)
@@ -161,10 +161,13 @@ namespace PeldaZo.AutoTraq.Printing
             }
             finally
             {
-                if (_productionStopEvent != null)
+                lock (_itemsQueue)
                 {
-                    _productionStopEvent.Dispose();
-                    _productionStopEvent = null;
+                    if (_productionStopEvent != null)
+                    {
+                        _productionStopEvent.Dispose();
+                        _productionStopEvent = null;
+                    }
                 }
             }
 
