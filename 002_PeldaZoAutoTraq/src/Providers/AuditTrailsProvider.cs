@@ -901,6 +901,11 @@ namespace PeldaZo.AutoTraq.Providers
                             }
                         }
 
+                        if (items.Count == 0)
+                        {
+                            break;
+                        }
+
                         itemIndex += items.Count;
                     }
                 }
