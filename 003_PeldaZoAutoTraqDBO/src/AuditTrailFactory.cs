@@ -147,7 +147,11 @@ namespace PeldaZo.AutoTraq.DBO
             Array.Copy(lockIDbytes, 0, auditTrailBytes, 0, lockIDbytes.Length);
 
             //Hash and encrypt the lower 10 bytes to anonymize the data
-            byte[] hash = hashAlgo.ComputeHash(auditTrailBytes, 1, auditTrailBytes.Length - 1);
+            byte[] hash;
+            lock (hashAlgo)
+            {
+                hash = hashAlgo.ComputeHash(auditTrailBytes, 1, auditTrailBytes.Length - 1);
+            }
 
             // Each of the first ten bytes is folded from three SHA-256 bytes 11 apart, at most
             // index 31, which stays inside the 32-byte hash.
