@@ -155,7 +155,7 @@ namespace PeldaZo.AutoTraq.DBO
         }
 
         /// <summary>
-        /// Relays distributor and category changes as this fob's own change. Any other event name
+        /// Relays distributor, settings and category changes as this fob's own change. Any other event name
         /// is ignored.
         /// </summary>
         public void WeakEventNotification(IWeakEventSource source, string eventName, WeakEventArgs args)
@@ -164,6 +164,10 @@ namespace PeldaZo.AutoTraq.DBO
             switch (eventName)
             {
                 case "Distributor.Changed":
+                    InvokeFobChanged(args);
+                    break;
+
+                case "FobSettings.Changed":
                     InvokeFobChanged(args);
                     break;
 
