@@ -318,8 +318,8 @@ namespace PeldaZo.AutoTraq.DBO
                 this.SalesRouteNumber = atLockInfo.SalesRouteNumber;
                 this.ZoneRouteNumber = atLockInfo.ZoneRouteNumber;
 
-                // Only the local parameters are reassigned here, after the base constructor has
-                // already received them, so these fallbacks do not reach the base lock.
+                // The local parameters are reassigned here, after the base constructor has
+                // already received them, so the fallbacks are passed on through SetFobs below.
                 if ( ReferenceEquals( routeFob, null ) )
                 {
                     routeFob = atLockInfo.RouteFob;
@@ -331,6 +331,8 @@ namespace PeldaZo.AutoTraq.DBO
                 {
                     zoneFob = atLockInfo.ZoneFob;
                 }
+
+                this.SetFobs( routeFob, zoneFob );
 
                 this.InfoSource = atLockInfo.InfoSource;
                 this.IsInfoSourceTrusted = atLockInfo.IsInfoSourceTrusted;
@@ -378,6 +380,8 @@ namespace PeldaZo.AutoTraq.DBO
                 {
                     zoneFob = atLockInfo.ZoneFob;
                 }
+
+                this.SetFobs( routeFob, zoneFob );
 
                 this.InfoSource = atLockInfo.InfoSource;
                 this.IsInfoSourceTrusted = atLockInfo.IsInfoSourceTrusted;
