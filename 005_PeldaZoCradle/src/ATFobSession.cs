@@ -321,7 +321,7 @@ namespace PeldaZo.Cradle
             //let the base Session class treat this fob as an error condition. For 
             //Standard Zone fobs, AutoTraq zone fobs will not respond with the Master ID 
             //and thusly we will be notified of a timeout.            
-            if (CurrentCommand == CradleCommand.GetMasterID && CurrentFobInfo.IsBlankKey())                
+            if (CurrentCommand == CradleCommand.GetMasterID && !CurrentFobInfo.IsBlankKey())                
             {
                 _sessionHost.SESSION_HOST_LOG_MESSAGE(this, "ATSESSION", LogLevel.Info, "Handling command timeout due to incorrectly identifying a Standard Zone fob as AutoTraq Zone");
                 CurrentFobInfo = FobFactory.FobInfoFromBytes(CurrentFobInfo.EncodedBytes, FobTypeFactory.StandardZone);
