@@ -178,9 +178,9 @@ namespace PeldaZo.Cradle.AuditTrails
 			{
 				OnPreProcessingError(exc);
 
-				// A decode failure is reported and returns DateTimeOffset.MinValue instead of
-				// throwing, so the event is still built.
-				return DateTimeOffset.MinValue;
+				// A decode failure is reported and then rethrown, so the caller's fallback
+				// handling applies.
+				throw;
 			}
 		}
 
@@ -339,8 +339,7 @@ namespace PeldaZo.Cradle.AuditTrails
 				// Remove the top AT if required
 				if (generatedEvents[0].AccessedLock.IsFobSafe)
 				{
-					generatedEvents.RemoveAt(generatedEvents.Count - 1);
-					generatedEvents.RemoveAt(generatedEvents.Count - 1);
+					generatedEvents.RemoveAt(0);
 				}
 			}
 
