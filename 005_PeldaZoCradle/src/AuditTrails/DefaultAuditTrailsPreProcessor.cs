@@ -297,7 +297,7 @@ namespace PeldaZo.Cradle.AuditTrails
                     rawValue -= nonLeapThreshold;                                        
                     year = refreshYear + 1;
                 }
-                else if (rawValue > 86400)
+                else if (rawValue > 84960)
                 {
                     rawValue += 1440;
                     year = refreshYear;
