@@ -434,8 +434,9 @@ namespace PeldaZo.Cradle
             ATSequencePointer ret = new ATSequencePointer();
             ret.High = buffer[offset + 0];
             ret.Low = buffer[offset + 1];
-            // Value is not recomputed, so a deserialized pointer reports 0 until Increment runs.
+            // Value is recomputed from High and Low, as in Increment.
             ret.BlockNumber = (byte)(buffer[offset + 2] / 32);
+            ret.Value = (ret.High * 128) + (ret.Low / 2);
             return ret;
         }
     }
