@@ -201,7 +201,7 @@ namespace PeldaZo.Cradle
 			int currentDay = Convert_BCD2Dec(buffer[offset + 0xB]);
 			int currentHour = Convert_BCD2Dec(buffer[offset + 0xC]);
 			
-			int currentMinute = Convert_BCD2Dec(buffer[14]);
+			int currentMinute = Convert_BCD2Dec(buffer[offset + 0xD]);
 
 			DateTimeOffset currentFobTime = new DateTimeOffset(2000 + currentYear, currentMonth, currentDay, currentHour, currentMinute, 0, fobTimezoneOffset);
 
