@@ -130,6 +130,8 @@ namespace PeldaZo.Cradle
         /// </summary>
         public static FobInfoParts Retain(FobInfoParts first, FobInfoParts second)
         {
+            if ((object.ReferenceEquals(first, NONE)) || (object.ReferenceEquals(second, NONE)))
+                return NONE;
             if ((object.ReferenceEquals(second, null)) || (object.ReferenceEquals(second, NONE)))
                 return first;
             else
@@ -282,7 +284,7 @@ namespace PeldaZo.Cradle
                     }
 
                     // When no part was removed, this is returned instead of the copy.
-                    return (flag == true ? this : rt);
+                    if (flag == true) rt = this;
                 }
                 else
                     if (!object.ReferenceEquals(part, FobInfoParts.NONE))
@@ -337,7 +339,7 @@ namespace PeldaZo.Cradle
                             flag = false;
                     }
                      
-                    return (flag == true ? smaller : rt);
+                    return (flag == true ? smaller : (rt._parts.Count == 0 ? FobInfoParts.NONE : rt));
                 }
                 else
                     if (object.ReferenceEquals(part, FobInfoParts.NONE))
