@@ -188,10 +188,18 @@ namespace CradleSimulator
         }
 
         // access type (3 bits), zone flag, the fob's type code (route) or master id (zone), and the
-        // minutes since 1 January of the refresh year (20 bits)
+        // minutes since 1 January of the refresh year, leap days left out (20 bits)
         private byte[] Timestamp(AuditRecord record)
         {
             int minutes = (int)(record.Time - new DateTime(RefreshYear(), 1, 1)).TotalMinutes;
+            // the fob's clock knows no 29 February
+            for (int year = RefreshYear(); year <= record.Time.Year; year++)
+            {
+                if (DateTime.IsLeapYear(year) && record.Time >= new DateTime(year, 3, 1))
+                {
+                    minutes -= 1440;
+                }
+            }
             bool zone = _kind == FobKind.AutoTraqZone;
             int code = zone ? _key[0] : 0x02;
             return new byte[]
