@@ -64,9 +64,7 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
             {
                 SessionRecord session = ReadFob(cradle);
 
-                List<IAuditEvent> events = session.FobInfo
-                    .Where(e => e.NewFobInfoParts == FobInfoParts.PartialATEvents)
-                    .SelectMany(e => (IList<IAuditEvent>)e.Data).ToList();
+                List<IAuditEvent> events = session.Events;
                 Assert.Equal(2, events.Count);
                 Assert.Equal(first, events[0].AccessTime.DateTime);
                 Assert.Equal(AccessType.Accepted, events[0].AccessType);
@@ -79,6 +77,33 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
                 SessionRecord again = ReadFob(cradle);
                 Assert.Equal(0, ((ATFobSession)again.End.Session).CurrentATCount);
                 Assert.DoesNotContain(again.FobInfo, e => e.NewFobInfoParts == FobInfoParts.PartialATEvents);
+            }
+        }
+
+        [Fact]
+        public void DecodesAnAccessAfterTheLeapDayOfTheRefreshYear()
+        {
+            DateTime time = new DateTime(2024, 3, 1, 10, 0, 0);
+            using (SimulatedCradle cradle = new SimulatedCradle("--fob", "autotraq-route", "--key", "13456789",
+                "--record", "51525354/" + time.ToString("yyyyMMddHHmm") + "/Accepted"))
+            {
+                Assert.Equal(time, ReadFob(cradle).Events.Single().AccessTime.DateTime);
+            }
+        }
+
+        [Fact]
+        public void LeavesOutAFobSafesTopRecordAndReadsOn()
+        {
+            DateTime time = DateTime.Today.AddDays(-1).AddHours(9);
+            // 3A231233 is the fob safe 7F000001 as the fob stores it
+            using (SimulatedCradle cradle = new SimulatedCradle("--fob", "autotraq-route", "--key", "13456789",
+                "--record", "3A231233/" + time.ToString("yyyyMMddHHmm") + "/Accepted",
+                "--record", "51525354/" + time.AddHours(1).ToString("yyyyMMddHHmm") + "/Accepted"))
+            {
+                SessionRecord session = ReadFob(cradle);
+
+                Assert.Equal(time.AddHours(1), session.Events.Single().AccessTime.DateTime);
+                Assert.Equal(SessionEndingMode.Normal, session.End.EndingMode);
             }
         }
 
@@ -136,6 +161,15 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
             internal readonly ManualResetEvent Ended = new ManualResetEvent(false);
             internal bool TimedOut;
             internal SessionEndEventArgs End;
+
+            internal List<IAuditEvent> Events
+            {
+                get
+                {
+                    return FobInfo.Where(e => e.NewFobInfoParts == FobInfoParts.PartialATEvents)
+                        .SelectMany(e => (IList<IAuditEvent>)e.Data).ToList();
+                }
+            }
         }
     }
 }

@@ -98,6 +98,14 @@ namespace PeldaZo.AutoTraq.Tests.Start
             }
         }
 
+        [Fact]
+        public void Crash_SendsTheReportWhileAnAssemblyWithoutAFileIsLoaded()
+        {
+            AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Emitted"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
+
+            Assert.NotNull(Crash(new InvalidOperationException("Test crash")));
+        }
+
         /// <summary>
         /// Where part stands in the log, looked for from the end, since the log only grows; -1 when it
         /// does not.
