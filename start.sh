@@ -54,4 +54,4 @@ for _ in $(seq 1 50); do [ -f "$run/server_pubkey.pem" ] && [ -e "/dev/ttyUSB$n"
 echo "Remote database: kind MySQL, server 127.0.0.1, database AutoTraq. Cradle: /dev/ttyUSB$n. Bug reports: $run/web/bugs"
 cd "$run"
 http_proxy="http://127.0.0.1:$web_port" LD_PRELOAD="$root/stubs/ptyserial/libptyserial.so" \
-  mono "$root/002_PeldaZoAutoTraq/bin/Debug/net48/PeldaZo.AutoTraq.exe"
+  mono "$root/PeldaZo.AutoTraq/bin/Debug/net48/PeldaZo.AutoTraq.exe"

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts and stops a throwaway MariaDB server on 127.0.0.1 for the remote-database tests.
 #   scripts/mariadb.sh start   - new data folder, server on $MARIADB_PORT (default 33306), database
-#                                $MARIADB_DB (default AutoTraq) loaded with 002_PeldaZoAutoTraq/sql/remote-schema.mysql.sql
+#                                $MARIADB_DB (default AutoTraq) loaded with PeldaZo.AutoTraq/sql/remote-schema.mysql.sql
 #   scripts/mariadb.sh stop    - stops that server and removes its data folder
 #   scripts/mariadb.sh resume  - starts the server on the data folder an earlier start left (start when there is none)
 #   scripts/mariadb.sh halt    - stops the server and keeps its data folder (for ./start.sh)
@@ -44,7 +44,7 @@ start() {
     --auth-root-authentication-method=socket --skip-test-db >"$dir/install.log" 2>&1
   launch
   mariadb --no-defaults --socket="$sock" -uroot -e "CREATE DATABASE \`$db\`"
-  mariadb --no-defaults --socket="$sock" -uroot "$db" < 002_PeldaZoAutoTraq/sql/remote-schema.mysql.sql
+  mariadb --no-defaults --socket="$sock" -uroot "$db" < PeldaZo.AutoTraq/sql/remote-schema.mysql.sql
   echo "MariaDB on 127.0.0.1:$port, database $db"
 }
 
