@@ -85,17 +85,17 @@ namespace PeldaZo.AutoTraq.DBO
         {
             // The overloads all funnel into the full version, passing null for the user or the
             // pre-processing info.
-            return CreateEvent(accessTime, accessFob, accessedLock, accessType, (IUser)null, preProcessingInfo);
+            return CreateEvent(accessTime, accessFob, accessedLock, accessType, null, preProcessingInfo);
         }
 
         public override IAuditEvent CreateEvent(System.DateTimeOffset accessTime, IFobInfo accessFob, ILock accessedLock, AccessType accessType, IUser user)
         {
-            return CreateEvent(accessTime, accessFob, accessedLock, accessType, user, (object)null);
+            return CreateEvent(accessTime, accessFob, accessedLock, accessType, user, null);
         }
 
         public override IAuditEvent CreateEvent(System.DateTimeOffset accessTime, IFobInfo accessFob, ILock accessedLock, AccessType accessType)
         {
-            return CreateEvent(accessTime, accessFob, accessedLock, accessType, (IUser)null, (object)null);
+            return CreateEvent(accessTime, accessFob, accessedLock, accessType, null, null);
         }
 
         /// <summary>

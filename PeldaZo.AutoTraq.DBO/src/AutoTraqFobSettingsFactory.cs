@@ -113,28 +113,28 @@ namespace PeldaZo.AutoTraq.DBO
 
             //Build the mask
             if (constraints.IsValid(DayOfWeek.Sunday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Sunday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Sunday;
 
             if (constraints.IsValid(DayOfWeek.Monday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Monday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Monday;
 
             if (constraints.IsValid(DayOfWeek.Tuesday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Tuesday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Tuesday;
 
             if (constraints.IsValid(DayOfWeek.Wednesday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Wednesday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Wednesday;
 
             if (constraints.IsValid(DayOfWeek.Thursday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Thursday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Thursday;
 
             if (constraints.IsValid(DayOfWeek.Friday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Friday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Friday;
 
             if (constraints.IsValid(DayOfWeek.Saturday))
-                validDaysOfWeekMask |= (byte)(1 << (int)DayOfWeek.Saturday);
+                validDaysOfWeekMask |= 1 << (int)DayOfWeek.Saturday;
 
             if (constraints.IsEnabled == false)
-                validDaysOfWeekMask |= (byte)0x80;
+                validDaysOfWeekMask |= 0x80;
 
             return validDaysOfWeekMask;
         }

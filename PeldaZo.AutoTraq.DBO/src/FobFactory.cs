@@ -47,8 +47,8 @@ using PeldaZo.DBO.Fobs;
         /// </summary>
         public override IFobInfo CreateFobInfo(IDistributor distributor, IFobType fobtype, int keycode, int keyindex)
         {
-            if (((IComparable)fobtype).CompareTo(FobTypeFactory.AutoTraqRoute) == 0 ||
-                ((IComparable)fobtype).CompareTo(FobTypeFactory.AutoTraqZone) == 0)
+            if (fobtype.CompareTo(FobTypeFactory.AutoTraqRoute) == 0 ||
+                fobtype.CompareTo(FobTypeFactory.AutoTraqZone) == 0)
             {
                 AutoTraqFob cachedFob = null;
                 // Key is built before taking the lock, so only the lookup and insert are
@@ -80,7 +80,7 @@ using PeldaZo.DBO.Fobs;
                 }
                 return cachedFob;
             }
-            if (((IComparable)fobtype).CompareTo(FobTypeFactory.SwitchRouteEmulator) == 0)
+            if (fobtype.CompareTo(FobTypeFactory.SwitchRouteEmulator) == 0)
                 return new SwitchFobEmulator(distributor, fobtype, keycode, keyindex, this);
             return base.CreateFobInfo(distributor, fobtype, keycode, keyindex);
         }

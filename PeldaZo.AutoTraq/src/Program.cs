@@ -619,7 +619,7 @@ namespace PeldaZo.AutoTraq
             // The station counts as disabled once DisableDate is earlier than the station's local
             // time. The cast assumes StationTimeProvider is a TimeProvider; otherwise the call
             // throws and shellForm_Load reports an init error.
-            var stationNotEnabled = Providers.StationSettings.CurrentSettings.DisableDate < (Providers.StationTimeProvider.Instance as PeldaZo.DBO.Time.TimeProvider).GetLocalTime();
+            var stationNotEnabled = Providers.StationSettings.CurrentSettings.DisableDate < Providers.StationTimeProvider.Instance.GetLocalTime();
 
             if (stationNotEnabled)
             {

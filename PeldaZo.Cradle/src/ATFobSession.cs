@@ -181,8 +181,8 @@ namespace PeldaZo.Cradle
             //If G1/Military zone fob, use 0x01 for 0x03 and bit8=0. Convert the first two bytes and the lower nibble of the third BYTE as you have.
             else
             {
-                this.FobMaybeG1 = keyBytes[0] == (byte) 0x01;
-                this.FobMaybeAC = keyBytes[0] == (byte) 0x03;
+                this.FobMaybeG1 = keyBytes[0] == 0x01;
+                this.FobMaybeAC = keyBytes[0] == 0x03;
                 // Clears the zone marker bit that CanHandleInitialFobMessage required. The key
                 // code is then built without it.
                 keyBytes[1] &= 0x7F; //unset bit 8 of 2nd byte                            

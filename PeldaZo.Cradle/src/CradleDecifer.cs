@@ -137,7 +137,7 @@ namespace PeldaZo.Cradle
 			buffer[0x02] = (byte)Convert_Dec2BCD(expYear);
 			buffer[0x03] = (byte)Convert_Dec2BCD(expMonth);
 			buffer[0x04] = (byte)Convert_Dec2BCD(expDay);
-			buffer[0x05] = (byte)0;		// Permissions			
+			buffer[0x05] = 0;		// Permissions			
 			buffer[0x06] = (byte)Convert_Dec2BCD(constraints.StartTime);
 			buffer[0x07] = (byte)Convert_Dec2BCD(constraints.StopTime);
 			buffer[0x08] = validDOW;

@@ -302,7 +302,7 @@ namespace PeldaZo.Cradle
                     }
 
                 // An empty result becomes NONE, so an empty multi set never escapes.
-                if ((rt == (FobInfoParts)null) || (rt._parts.Count == 0))
+                if ((rt == null) || (rt._parts.Count == 0))
                     return FobInfoParts.NONE;
 
                 return rt;

@@ -211,7 +211,7 @@ namespace PeldaZo.Fobs.DBO
             for (i = 0; i < code.Length; i++)
             {
                 // places[0] is the last character. Values are zero-based here, with A = 0.
-                places[i] = (int)code[code.Length - i - 1] - 65;
+                places[i] = code[code.Length - i - 1] - 65;
             }
             int id = 0;
 

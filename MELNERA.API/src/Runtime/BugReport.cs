@@ -89,7 +89,7 @@ namespace MELNERA.API.Runtime
 
             try
             {
-                using (ZipOutputStream zipStream = new ZipOutputStream((System.IO.Stream)outputStream))
+                using (ZipOutputStream zipStream = new ZipOutputStream(outputStream))
                 {
                     // The archive writes straight into the HTTP request stream, so it must not
                     // close that stream; the closing boundary is still written to it after the

@@ -123,7 +123,7 @@ namespace PeldaZo.AutoTraq.DBO
                                         : (string)reader["CustomerTag"];
                                     if (!(reader["LockAssignedUserID"] is DBNull))
                                     {
-                                        lockInfo.AssignedUser = PeldaZo.AutoTraq.Providers.UsersInfoProvider.Current.GetUserOrStub((IComparable)(Guid)reader["LockAssignedUserID"]);
+                                        lockInfo.AssignedUser = PeldaZo.AutoTraq.Providers.UsersInfoProvider.Current.GetUserOrStub((Guid)reader["LockAssignedUserID"]);
                                     }
                                     // Without these columns the route numbers stay at their
                                     // defaults and the location name is not set.
@@ -207,7 +207,7 @@ namespace PeldaZo.AutoTraq.DBO
                                             ? null
                                             : (string)reader["LastName"];
 
-                                        user = PeldaZo.AutoTraq.Providers.UsersInfoProvider.Current.GetUserOrStub((IComparable)(Guid)reader["AccessUserID"], userFirstName, userLastName);
+                                        user = PeldaZo.AutoTraq.Providers.UsersInfoProvider.Current.GetUserOrStub((Guid)reader["AccessUserID"], userFirstName, userLastName);
                                     }
 
                                     // Guid.Empty stands for "no upload user". The insert side
@@ -587,7 +587,7 @@ namespace PeldaZo.AutoTraq.DBO
                     // Guid.Empty is written as DBNull, matching how the reader treats a missing
                     // upload user.
                     ((IDataParameter)_insertCommand.Parameters["UploadUserID"]).Value =
-                        preprocInfo.UploadUserID != Guid.Empty ? (object)preprocInfo.UploadUserID : DBNull.Value;
+                        preprocInfo.UploadUserID != Guid.Empty ? preprocInfo.UploadUserID : DBNull.Value;
                     ((IDataParameter)_insertCommand.Parameters["Connected"]).Value = preprocInfo.WasConnected ? 1 : 0;
                     // The Trusted column takes its value from IsTop, stored as 1 or 0.
                     ((IDataParameter)_insertCommand.Parameters["Trusted"]).Value = preprocInfo.IsTop ? 1 : 0;

@@ -282,8 +282,8 @@ namespace PeldaZo.AutoTraq.DBO
                         CreateParameter(command, "EndTime", DbType.Int32, true).Value = TimeProvider.ConvertToSeconds2KUTC(end);
                         CreateParameter(command, "AccessTimezoneOffset", DbType.Int32, true).Value = (int)TimeProvider.LocalTimeZone.BaseUtcOffset.TotalSeconds;
                         CreateParameter(command, "OnlyATAndP1", DbType.Int32, true).Value = onlyATandP1 ? 1 : 0;
-                        CreateParameter(command, "FilterUserID", DbType.Guid, true).Value = filterUserID.HasValue ? filterUserID.Value : (object)DBNull.Value;
-                        CreateParameter(command, "FilterLockID", DbType.Int32, true).Value = filterLockID.HasValue ? filterLockID.Value : (object)DBNull.Value;
+                        CreateParameter(command, "FilterUserID", DbType.Guid, true).Value = filterUserID.HasValue ? filterUserID.Value : DBNull.Value;
+                        CreateParameter(command, "FilterLockID", DbType.Int32, true).Value = filterLockID.HasValue ? filterLockID.Value : DBNull.Value;
                         CreateParameter(command, "FilterCustomerTag", DbType.String, true, 512).Value = filterCustomerTag ?? (object)DBNull.Value;
                         CreateParameter(command, "FilterAssetTag", DbType.String, true, 512).Value = filterAssetTag ?? (object)DBNull.Value;
                         CreateParameter(command, "FilterOnlyValid", DbType.Int32, true).Value = filterOnlyValid ? 1 : 0;

@@ -475,20 +475,20 @@ namespace PeldaZo.AutoTraq.DBO
 
                                     // A missing assigned or login user is stored as DBNull for
                                     // both the ID and the name.
-                                    assignedUserParam.Value = refreshRecord.AssignedUser == null ? DBNull.Value : (Object)refreshRecord.AssignedUser.UserID;
-                                    assignedUserNameParam.Value = refreshRecord.AssignedUser == null ? DBNull.Value : (Object)refreshRecord.AssignedUser.GetFullName();
-                                    loginUserParam.Value = refreshRecord.LoginUser == null ? DBNull.Value : (Object)refreshRecord.LoginUser.UserID;
-                                    loginUserNameParam.Value = refreshRecord.LoginUser == null ? DBNull.Value : (Object)refreshRecord.LoginUser.GetFullName();
+                                    assignedUserParam.Value = refreshRecord.AssignedUser == null ? DBNull.Value : refreshRecord.AssignedUser.UserID;
+                                    assignedUserNameParam.Value = refreshRecord.AssignedUser == null ? DBNull.Value : refreshRecord.AssignedUser.GetFullName();
+                                    loginUserParam.Value = refreshRecord.LoginUser == null ? DBNull.Value : refreshRecord.LoginUser.UserID;
+                                    loginUserNameParam.Value = refreshRecord.LoginUser == null ? DBNull.Value : refreshRecord.LoginUser.GetFullName();
                                     connectedParam.Value = refreshRecord.WasConnected ? 1 : 0;
                                     // A nullable value with no value is written as DBNull rather
                                     // than a default.
-                                    lowBatteryParam.Value = refreshRecord.LowBattery.HasValue ? refreshRecord.LowBattery.Value : (object)DBNull.Value;
-                                    appliedSettingsParam.Value = refreshRecord.AppliedSettingsID.HasValue ? refreshRecord.AppliedSettingsID.Value : (object)DBNull.Value;
+                                    lowBatteryParam.Value = refreshRecord.LowBattery.HasValue ? refreshRecord.LowBattery.Value : DBNull.Value;
+                                    appliedSettingsParam.Value = refreshRecord.AppliedSettingsID.HasValue ? refreshRecord.AppliedSettingsID.Value : DBNull.Value;
                                     // A negative count means the value was not reported and is
                                     // stored as DBNull. For example, -1 is stored as DBNull while
                                     // 0 is stored as 0.
-                                    reportedAuditRecordsetsCount.Value = refreshRecord.ReportedAuditRecordsetsAvailable < 0 ? DBNull.Value : (object)refreshRecord.ReportedAuditRecordsetsAvailable;
-                                    numUploadsParam.Value = refreshRecord.NumberAuditEventsProcessed < 0 ? DBNull.Value : (Object)refreshRecord.NumberAuditEventsProcessed;
+                                    reportedAuditRecordsetsCount.Value = refreshRecord.ReportedAuditRecordsetsAvailable < 0 ? DBNull.Value : refreshRecord.ReportedAuditRecordsetsAvailable;
+                                    numUploadsParam.Value = refreshRecord.NumberAuditEventsProcessed < 0 ? DBNull.Value : refreshRecord.NumberAuditEventsProcessed;
                                     reportedExpirationDateParam.Value = TimeProvider.ConvertToSeconds2KUTC(refreshRecord.ReportedExpirationDate);
                                     // The boolean is stored as a Byte parameter: 1 for true, 0 for
                                     // false.
@@ -579,18 +579,18 @@ namespace PeldaZo.AutoTraq.DBO
                                     // A null filter is sent as DBNull, which the documented
                                     // contract treats as "all" for station, distributor, code and
                                     // type.
-                                    stationIDParam.Value = stationID.HasValue ? stationID.Value : (object)DBNull.Value;
-                                    fobDistIDParam.Value = distribtor == null ? DBNull.Value : (object)distribtor.DistributorID;
-                                    fobCodeParam.Value = fobCode.HasValue ? fobCode.Value : (object)DBNull.Value;
-                                    fobIndexParam.Value = fobIndex.HasValue ? fobIndex.Value : (object)DBNull.Value;
-                                    fobTypeParam.Value = fobType == null ? DBNull.Value : (object)fobType.TypeName;
+                                    stationIDParam.Value = stationID.HasValue ? stationID.Value : DBNull.Value;
+                                    fobDistIDParam.Value = distribtor == null ? DBNull.Value : distribtor.DistributorID;
+                                    fobCodeParam.Value = fobCode.HasValue ? fobCode.Value : DBNull.Value;
+                                    fobIndexParam.Value = fobIndex.HasValue ? fobIndex.Value : DBNull.Value;
+                                    fobTypeParam.Value = fobType == null ? DBNull.Value : fobType.TypeName;
                                     // The date bounds are converted to 2K UTC seconds. A bound
                                     // that converts to 0 is sent as DBNull, meaning no bound on
                                     // that side.
                                     int start = TimeProvider.ConvertToSeconds2KUTC(startDate);
-                                    startDateParam.Value = start == 0 ? (object)DBNull.Value : start;
+                                    startDateParam.Value = start == 0 ? DBNull.Value : start;
                                     int end = TimeProvider.ConvertToSeconds2KUTC(endDate);
-                                    endDateParam.Value = end == 0 ? (object)DBNull.Value : end;
+                                    endDateParam.Value = end == 0 ? DBNull.Value : end;
 
                                     using (IDataReader dr = cmd.ExecuteReader())
                                     {

@@ -206,12 +206,12 @@ namespace PeldaZo.AutoTraq.DBO
                                                 // Any non-Guid value, such as DBNull, leaves the id
                                                 // null.
                                                 if ( reader[ "FobSettingsUserID" ] is Guid )
-                                                    fobSettingsUserId = ( IComparable )( Guid )reader[ "FobSettingsUserID" ];
+                                                    fobSettingsUserId = (Guid)reader["FobSettingsUserID"];
 
                                                 IComparable fobSettingsManagerId = null;
                                                 IUser manager = null;
                                                 if ( reader[ "FobSettingsManagerID" ] is Guid )
-                                                    fobSettingsManagerId = ( IComparable )( Guid )reader[ "FobSettingsManagerID" ];
+                                                    fobSettingsManagerId = (Guid)reader["FobSettingsManagerID"];
 
                                                 int fobSettingsRoute = Convert.ToInt32( reader[ "FobSettingsRoute" ] );
                                                 string fobSettingsConstraints = ( string )reader[ "FobSettingsConstraintsMode" ];

@@ -411,7 +411,7 @@ namespace PeldaZo.AutoTraq.DBO
 
 								((IDataParameter) cmd.Parameters[5]).Value =
 									TimeProvider.ConvertToSeconds2KUTC(dateWhenDeleted);
-								((IDataParameter)cmd.Parameters[6]).Value = user == null ? DBNull.Value : (object)user.UniqueId;
+								((IDataParameter)cmd.Parameters[6]).Value = user == null ? DBNull.Value : user.UniqueId;
 
 								// Now, exec the sproc to run the show.
 								cmd.ExecuteNonQuery();

@@ -315,9 +315,9 @@ namespace PeldaZo.AutoTraq.DBO
                            // assigned
                            ((IDataParameter)command.Parameters["AssetTag"]).Value = (object)autoTraqLockInfo.AssetTag ?? DBNull.Value;
                            ((IDataParameter)command.Parameters["CustomerTag"]).Value = (object)autoTraqLockInfo.CustomerTag ?? DBNull.Value;
-                           ((IDataParameter)command.Parameters["AssignedUser"]).Value = (autoTraqLockInfo.AssignedUser == null) ? DBNull.Value : (object)autoTraqLockInfo.AssignedUser.UserID;
-                           ((IDataParameter)command.Parameters["SalesRouteNumber"]).Value = (autoTraqLockInfo.SalesRouteNumber >= 0) ? autoTraqLockInfo.SalesRouteNumber : (object)DBNull.Value;
-                           ((IDataParameter)command.Parameters["ZoneRouteNumber"]).Value = (autoTraqLockInfo.ZoneRouteNumber >= 0) ? autoTraqLockInfo.ZoneRouteNumber : (object)DBNull.Value;
+                           ((IDataParameter)command.Parameters["AssignedUser"]).Value = (autoTraqLockInfo.AssignedUser == null) ? DBNull.Value : autoTraqLockInfo.AssignedUser.UserID;
+                           ((IDataParameter)command.Parameters["SalesRouteNumber"]).Value = (autoTraqLockInfo.SalesRouteNumber >= 0) ? autoTraqLockInfo.SalesRouteNumber : DBNull.Value;
+                           ((IDataParameter)command.Parameters["ZoneRouteNumber"]).Value = (autoTraqLockInfo.ZoneRouteNumber >= 0) ? autoTraqLockInfo.ZoneRouteNumber : DBNull.Value;
 
                            // location
                            ((IDataParameter)command.Parameters["Location"]).Value = (object)autoTraqLockInfo.LocationName ?? DBNull.Value;
@@ -599,7 +599,7 @@ namespace PeldaZo.AutoTraq.DBO
                         ((IDataParameter)command.Parameters["DateDeleted"]).Value = TimeProvider.ConvertToSeconds2KUTC(dateDeleted);
 
                         // optional authorized by user
-                        ((IDataParameter)command.Parameters["AuthorizedByUserID"]).Value = (authorizedBy == null) ? DBNull.Value : (object)authorizedBy.UserID;
+                        ((IDataParameter)command.Parameters["AuthorizedByUserID"]).Value = (authorizedBy == null) ? DBNull.Value : authorizedBy.UserID;
 
                         // optional trusted argument for non-secure connection
                         ((IDataParameter)command.Parameters["IsTrusted"]).Value = 1;

@@ -86,20 +86,20 @@ namespace PeldaZo.AutoTraq.DBO
 
                                     //  set the sqlParams from the parameters
                                     ((IDataParameter)command.Parameters[0]).Value = DatabaseInstanceIDProvider.Current.GetID();
-                                    ((IDataParameter)command.Parameters[1]).Value = (stationID.HasValue) ? stationID.Value : (object)DBNull.Value;
-                                    ((IDataParameter)command.Parameters[2]).Value = (distribtor != null) ? distribtor.DistributorID : (object)DBNull.Value;
-                                    ((IDataParameter)command.Parameters[3]).Value = (fobCode.HasValue) ? fobCode.Value : (object)DBNull.Value;
-                                    ((IDataParameter)command.Parameters[4]).Value = (fobIndex.HasValue) ? fobIndex.Value : (object)DBNull.Value;
-                                    ((IDataParameter)command.Parameters[5]).Value = (fobType == null) ? (object)DBNull.Value : fobType.TypeName;
+                                    ((IDataParameter)command.Parameters[1]).Value = (stationID.HasValue) ? stationID.Value : DBNull.Value;
+                                    ((IDataParameter)command.Parameters[2]).Value = (distribtor != null) ? distribtor.DistributorID : DBNull.Value;
+                                    ((IDataParameter)command.Parameters[3]).Value = (fobCode.HasValue) ? fobCode.Value : DBNull.Value;
+                                    ((IDataParameter)command.Parameters[4]).Value = (fobIndex.HasValue) ? fobIndex.Value : DBNull.Value;
+                                    ((IDataParameter)command.Parameters[5]).Value = (fobType == null) ? DBNull.Value : fobType.TypeName;
                                     // A converted value of 0 is sent as NULL, so a date that
                                     // converts to exactly 0 seconds is treated as "no start bound"
                                     // rather than as a real bound.
                                     var startDateSec = this.TimeProvider.ConvertToSeconds2KUTC(startDate);
-                                    ((IDataParameter)command.Parameters[6]).Value = (startDateSec != 0) ? startDateSec : (object)DBNull.Value;
+                                    ((IDataParameter)command.Parameters[6]).Value = (startDateSec != 0) ? startDateSec : DBNull.Value;
                                     // Same rule as the start date: a result of 0 is sent as NULL,
                                     // leaving the range open at the end.
                                     var endDateSed = this.TimeProvider.ConvertToSeconds2KUTC(endDate);
-                                    ((IDataParameter)command.Parameters[7]).Value = (endDateSed != 0) ? endDateSed : (object)DBNull.Value;
+                                    ((IDataParameter)command.Parameters[7]).Value = (endDateSed != 0) ? endDateSed : DBNull.Value;
                                     ((IDataParameter)command.Parameters[8]).Value = startOffset;
                                     ((IDataParameter)command.Parameters[9]).Value = countLimit;
 
@@ -300,7 +300,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     CreateParameter(command, "SettingsID", System.Data.DbType.Int32, true);
                                     command.Prepare();
                                     ((IDataParameter)command.Parameters[0]).Value = DatabaseInstanceIDProvider.Current.GetID();
-                                    ((IDataParameter)command.Parameters[1]).Value = (settingsid.HasValue) ? settingsid.Value : (object)DBNull.Value;
+                                    ((IDataParameter)command.Parameters[1]).Value = (settingsid.HasValue) ? settingsid.Value : DBNull.Value;
                                     using (IDataReader reader = command.ExecuteReader())
                                     {
                                         while (reader.Read())

@@ -324,7 +324,7 @@ namespace PeldaZo.AutoTraq.DBO
 									cmd.Prepare();
 									(cmd.Parameters[0] as IDataParameter).Value = DatabaseInstanceIDProvider.Current.GetID();
 									(cmd.Parameters[1] as IDataParameter).Value = username;
-									(cmd.Parameters[2] as IDataParameter).Value = (passwordHash != null) ? passwordHash as object : DBNull.Value;
+									(cmd.Parameters[2] as IDataParameter).Value = (passwordHash != null) ? passwordHash : DBNull.Value;
 
 									using (var res = cmd.ExecuteReader())
 									{

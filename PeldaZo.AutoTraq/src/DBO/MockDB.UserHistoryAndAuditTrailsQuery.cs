@@ -107,9 +107,8 @@ namespace PeldaZo.AutoTraq.DBO
                                     paramDeleted.Value = deleted ? 1 : 0;
                                     paramChangedCredentials.Value = changedCredentials ? 1 : 0;
                                     paramChangedPrivileges.Value = changedPrivileges ? 1 : 0;
-                                    var u = authUser as IUser;
-                                    paramChangedByUserID.Value = u.UserID;
-                                    paramChangedByUsername.Value = u.GetFullName();
+                                    paramChangedByUserID.Value = authUser.UserID;
+                                    paramChangedByUsername.Value = authUser.GetFullName();
                                     // The changing station is the station configured on this
                                     // machine, not the station of the edited user.
                                     paramChangeStationID.Value = ss;

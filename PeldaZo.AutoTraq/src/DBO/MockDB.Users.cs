@@ -477,7 +477,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     cmd.Prepare();
 
                                     ((IDataParameter)cmd.Parameters[0]).Value = ((IDBInstanceObject)updatedUser).DBInstanceID;
-                                    ((IDataParameter)cmd.Parameters[1]).Value = ((IDBObject)updatedUser).UniqueId;
+                                    ((IDataParameter)cmd.Parameters[1]).Value = updatedUser.UniqueId;
                                     ((IDataParameter)cmd.Parameters[2]).Value = updatedUser.FirstName.ToLowerInvariant() + @"." + updatedUser.LastName.ToLowerInvariant();
                                     ((IDataParameter)cmd.Parameters[3]).Value = updatedUser.FirstName;
                                     ((IDataParameter)cmd.Parameters[4]).Value = updatedUser.LastName;
@@ -590,7 +590,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     cmd.Prepare();
 
                                     ((IDataParameter)cmd.Parameters[0]).Value = ((IDBInstanceObject)user).DBInstanceID;
-                                    ((IDataParameter)cmd.Parameters[1]).Value = ((IDBObject)user).UniqueId;
+                                    ((IDataParameter)cmd.Parameters[1]).Value = user.UniqueId;
                                     ((IDataParameter)cmd.Parameters[2]).Value = newType.ToString();
                                     ((IDataParameter)cmd.Parameters[3]).Value = TimeProvider.ConvertToSeconds2KUTC(TimeProvider.GetLocalTime());
 
@@ -741,7 +741,7 @@ namespace PeldaZo.AutoTraq.DBO
                                         ((IDataParameter)cmd.Parameters[0]).Value = DatabaseInstanceIDProvider.Current.GetID();
                                     }
 
-                                    ((IDataParameter)cmd.Parameters[1]).Value = ((IDBObject)user).UniqueId;
+                                    ((IDataParameter)cmd.Parameters[1]).Value = user.UniqueId;
 
                                     using (var reader = cmd.ExecuteReader())
                                     {

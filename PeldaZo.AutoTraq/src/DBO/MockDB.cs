@@ -703,7 +703,7 @@ namespace PeldaZo.AutoTraq.DBO
                             command.Prepare();
                             ((IDataParameter)command.Parameters[0]).Value = dbInstanceID;
                             ((IDataParameter)command.Parameters[1]).Value = stationID;
-                            ((IDataParameter)command.Parameters[2]).Value = currUser == null ? (object)DBNull.Value : (object)currUser.UserID;
+                            ((IDataParameter)command.Parameters[2]).Value = currUser == null ? DBNull.Value : currUser.UserID;
                             ((IDataParameter)command.Parameters[3]).Value = currSettings.LogLevelOverride;
                             ((IDataParameter)command.Parameters[4]).Value = currSettings.CradleLogLevelOverride;
 

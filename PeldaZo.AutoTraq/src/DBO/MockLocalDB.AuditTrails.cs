@@ -333,7 +333,7 @@ namespace PeldaZo.AutoTraq.DBO
                                             }
                                         }
 
-                                        command.Parameters["UploadUserID"].Value = uploadedBy != null ? uploadedBy.UserID : (Guid?)null;
+                                        command.Parameters["UploadUserID"].Value = uploadedBy != null ? uploadedBy.UserID : null;
 
                                         command.Parameters["Connected"].Value = isconnected ? 1 : 0;
                                         // preprocessingData is dereferenced here without the null

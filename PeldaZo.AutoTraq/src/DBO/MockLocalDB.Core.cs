@@ -546,11 +546,11 @@ namespace PeldaZo.AutoTraq.DBO
                         {
                             settings.IsLandscape = Convert.ToString(reader["Orientation"]) == "LANDSCAPE";
                         }
-                        settings.MarginTop = reader["MarginTop"] is DBNull ? (int?)null : Convert.ToInt32(reader["MarginTop"]);
-                        settings.MarginBottom = reader["MarginBottom"] is DBNull ? (int?)null : Convert.ToInt32(reader["MarginBottom"]);
-                        settings.MarginLeft = reader["MarginLeft"] is DBNull ? (int?)null : Convert.ToInt32(reader["MarginLeft"]);
-                        settings.MarginRight = reader["MarginRight"] is DBNull ? (int?)null : Convert.ToInt32(reader["MarginRight"]);
-                        settings.UseColor = reader["UseColor"] is DBNull ? (bool?)null : Convert.ToInt32(reader["UseColor"]) != 0;
+                        settings.MarginTop = reader["MarginTop"] is DBNull ? null : Convert.ToInt32(reader["MarginTop"]);
+                        settings.MarginBottom = reader["MarginBottom"] is DBNull ? null : Convert.ToInt32(reader["MarginBottom"]);
+                        settings.MarginLeft = reader["MarginLeft"] is DBNull ? null : Convert.ToInt32(reader["MarginLeft"]);
+                        settings.MarginRight = reader["MarginRight"] is DBNull ? null : Convert.ToInt32(reader["MarginRight"]);
+                        settings.UseColor = reader["UseColor"] is DBNull ? null : Convert.ToInt32(reader["UseColor"]) != 0;
                         settings.Quality = reader["Quality"] as string;
                         settings.Duplex = reader["Duplex"] as string;
                         settings.PaperSource = reader["PaperSource"] as string;

@@ -60,7 +60,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     delFobCategory.Parameters.Add( new SQLiteParameter( "DistributorID", DbType.Int32 ) );
                                     delFobCategory.Prepare();
 
-                                    ((SQLiteParameter)delFobCategory.Parameters[0]).Value = dist.DistributorID;
+                                    delFobCategory.Parameters[0].Value = dist.DistributorID;
 
                                     delFobCategory.ExecuteNonQuery();
                                 }
@@ -138,8 +138,8 @@ namespace PeldaZo.AutoTraq.DBO
                                     insDistributorCmd.Parameters.Add( new SQLiteParameter( "Name", DbType.String ) );
                                     insDistributorCmd.Prepare();
 
-                                    ((SQLiteParameter)insDistributorCmd.Parameters[0]).Value = distributorID;
-                                    ((SQLiteParameter)insDistributorCmd.Parameters[1]).Value = distributorName;
+                                    insDistributorCmd.Parameters[0].Value = distributorID;
+                                    insDistributorCmd.Parameters[1].Value = distributorName;
 
                                     insDistributorCmd.ExecuteNonQuery();
                                 }
@@ -158,7 +158,7 @@ namespace PeldaZo.AutoTraq.DBO
                                         checkNameCommand.Parameters.Add( new SQLiteParameter( "DistributorID", DbType.Int32 ) );
                                         checkNameCommand.Prepare();
 
-                                        ((SQLiteParameter)checkNameCommand.Parameters[0]).Value = distributorID;
+                                        checkNameCommand.Parameters[0].Value = distributorID;
 
                                         using ( SQLiteDataReader rdr = checkNameCommand.ExecuteReader() )
                                         {
@@ -186,8 +186,8 @@ namespace PeldaZo.AutoTraq.DBO
                                             insDistributorCmd.Parameters.Add( new SQLiteParameter( "Name", DbType.String ) );
                                             insDistributorCmd.Prepare();
 
-                                            ((SQLiteParameter)insDistributorCmd.Parameters[0]).Value = distributorID;
-                                            ((SQLiteParameter)insDistributorCmd.Parameters[1]).Value = distributorName;
+                                            insDistributorCmd.Parameters[0].Value = distributorID;
+                                            insDistributorCmd.Parameters[1].Value = distributorName;
 
                                             insDistributorCmd.ExecuteNonQuery();
                                         }
@@ -363,8 +363,8 @@ namespace PeldaZo.AutoTraq.DBO
                                     // above has already run and the exception is rethrown.
                                     foreach ( IDistributor dist in distributors )
                                     {
-                                        ((SQLiteParameter)insFobCategory.Parameters[0]).Value = dist.DistributorID;
-                                        ((SQLiteParameter)insFobCategory.Parameters[1]).Value = dist.Name;
+                                        insFobCategory.Parameters[0].Value = dist.DistributorID;
+                                        insFobCategory.Parameters[1].Value = dist.Name;
 
                                         insFobCategory.ExecuteNonQuery();
                                     }
@@ -387,7 +387,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     // not.
                                     this.LastSyncDistributors = this.TimeProvider.GetLocalTime();
 
-                                    ((SQLiteParameter)updLastSync.Parameters[0]).Value = this.TimeProvider.ConvertToSeconds2KUTC( this.LastSyncDistributors );
+                                    updLastSync.Parameters[0].Value = this.TimeProvider.ConvertToSeconds2KUTC( this.LastSyncDistributors );
 
                                     updLastSync.ExecuteNonQuery();
                                 }
@@ -464,11 +464,11 @@ namespace PeldaZo.AutoTraq.DBO
                                     // field already held.
                                     this._currentAppSessionId = Guid.NewGuid();
 
-                                    ((SQLiteParameter)insCmd.Parameters["SessionID"]).Value = this._currentAppSessionId;
-                                    ((SQLiteParameter)insCmd.Parameters["StartTime"]).Value = this.TimeProvider.ConvertToSeconds2KUTC( this.TimeProvider.GetLocalTime() );
-                                    ((SQLiteParameter)insCmd.Parameters["MachineName"]).Value = Environment.MachineName;
-                                    ((SQLiteParameter)insCmd.Parameters["WindowsUser"]).Value = String.Format( "{0}\\{1}", Environment.UserDomainName, Environment.UserName );
-                                    ((SQLiteParameter)insCmd.Parameters["InteractiveSession"]).Value = ( this._currentAppSessionIsInteractive ? 1 : 0 );
+                                    insCmd.Parameters["SessionID"].Value = this._currentAppSessionId;
+                                    insCmd.Parameters["StartTime"].Value = this.TimeProvider.ConvertToSeconds2KUTC( this.TimeProvider.GetLocalTime() );
+                                    insCmd.Parameters["MachineName"].Value = Environment.MachineName;
+                                    insCmd.Parameters["WindowsUser"].Value = String.Format( "{0}\\{1}", Environment.UserDomainName, Environment.UserName );
+                                    insCmd.Parameters["InteractiveSession"].Value = ( this._currentAppSessionIsInteractive ? 1 : 0 );
 
                                     insCmd.ExecuteNonQuery();
                                 }
@@ -583,9 +583,9 @@ namespace PeldaZo.AutoTraq.DBO
                                     regShutCmd.Parameters.Add( new SQLiteParameter( "InteractiveUserType", DbType.String ) );
                                     regShutCmd.Prepare();
 
-                                    ((SQLiteParameter)regShutCmd.Parameters["SessionID"]).Value = this._currentAppSessionId;
-                                    ((SQLiteParameter)regShutCmd.Parameters["InteractiveSession"]).Value = ( this._currentAppSessionIsInteractive ? 1 : 0 );
-                                    ((SQLiteParameter)regShutCmd.Parameters["InteractiveUserType"]).Value = this._currentAppSessionHighestUserType;
+                                    regShutCmd.Parameters["SessionID"].Value = this._currentAppSessionId;
+                                    regShutCmd.Parameters["InteractiveSession"].Value = ( this._currentAppSessionIsInteractive ? 1 : 0 );
+                                    regShutCmd.Parameters["InteractiveUserType"].Value = this._currentAppSessionHighestUserType;
 
                                     regShutCmd.ExecuteNonQuery();
                                 }
@@ -652,8 +652,8 @@ namespace PeldaZo.AutoTraq.DBO
                                     regShutCmd.Parameters.Add( new SQLiteParameter( "EndTime", DbType.Int32 ) );
                                     regShutCmd.Prepare();
 
-                                    ((SQLiteParameter)regShutCmd.Parameters["SessionID"]).Value = this._currentAppSessionId;
-                                    ((SQLiteParameter)regShutCmd.Parameters["EndTime"]).Value = this.TimeProvider.ConvertToSeconds2KUTC( this.TimeProvider.GetLocalTime() );
+                                    regShutCmd.Parameters["SessionID"].Value = this._currentAppSessionId;
+                                    regShutCmd.Parameters["EndTime"].Value = this.TimeProvider.ConvertToSeconds2KUTC( this.TimeProvider.GetLocalTime() );
 
                                     regShutCmd.ExecuteNonQuery();
                                 }
@@ -825,9 +825,9 @@ namespace PeldaZo.AutoTraq.DBO
                                     // through, leaving only the rows inserted before it.
                                     foreach ( IFobCategory cat in categories )
                                     {
-                                        ((SQLiteParameter)insFobCategory.Parameters[0]).Value = cat.CategoryID;
-                                        ((SQLiteParameter)insFobCategory.Parameters[1]).Value = cat.CategoryName;
-                                        ((SQLiteParameter)insFobCategory.Parameters[2]).Value = cat.Description;
+                                        insFobCategory.Parameters[0].Value = cat.CategoryID;
+                                        insFobCategory.Parameters[1].Value = cat.CategoryName;
+                                        insFobCategory.Parameters[2].Value = cat.Description;
 
                                         insFobCategory.ExecuteNonQuery();
                                     }
@@ -849,7 +849,7 @@ namespace PeldaZo.AutoTraq.DBO
                                     // write leaves memory ahead of the stored value.
                                     this.LastSyncFobCategories = this.TimeProvider.GetLocalTime();
 
-                                    ((SQLiteParameter)updLastSync.Parameters[0]).Value = this.TimeProvider.ConvertToSeconds2KUTC( this.LastSyncFobCategories );
+                                    updLastSync.Parameters[0].Value = this.TimeProvider.ConvertToSeconds2KUTC( this.LastSyncFobCategories );
                                     
                                     updLastSync.ExecuteNonQuery();
                                 }
@@ -922,10 +922,10 @@ namespace PeldaZo.AutoTraq.DBO
                                     delFobCategory.Parameters.Add( new SQLiteParameter( "FobIndex", DbType.Int32 ) );
                                     delFobCategory.Prepare();
 
-                                    ((SQLiteParameter)delFobCategory.Parameters[0]).Value = fob.Type.TypeName;
-                                    ((SQLiteParameter)delFobCategory.Parameters[1]).Value = fob.Distributor.DistributorID;
-                                    ((SQLiteParameter)delFobCategory.Parameters[2]).Value = fob.KeyCode;
-                                    ((SQLiteParameter)delFobCategory.Parameters[3]).Value = fob.KeyIndex;
+                                    delFobCategory.Parameters[0].Value = fob.Type.TypeName;
+                                    delFobCategory.Parameters[1].Value = fob.Distributor.DistributorID;
+                                    delFobCategory.Parameters[2].Value = fob.KeyCode;
+                                    delFobCategory.Parameters[3].Value = fob.KeyIndex;
 
                                     delFobCategory.ExecuteNonQuery();
                                 }

@@ -105,21 +105,21 @@ namespace PeldaZo.AutoTraq.DBO
 
                         command.Prepare();
                         command.Parameters["ReportName"].Value = reportName;
-                        command.Parameters["PrinterName"].Value = reportPrintSettings.PrinterName == null ? System.DBNull.Value : (object)reportPrintSettings.PrinterName;
-                        command.Parameters["PaperSize"].Value = reportPrintSettings.PaperSize == null ? System.DBNull.Value : (object)reportPrintSettings.PaperSize;
+                        command.Parameters["PrinterName"].Value = reportPrintSettings.PrinterName == null ? System.DBNull.Value : reportPrintSettings.PrinterName;
+                        command.Parameters["PaperSize"].Value = reportPrintSettings.PaperSize == null ? System.DBNull.Value : reportPrintSettings.PaperSize;
                         if (reportPrintSettings.IsLandscape != null)
                             command.Parameters["Orientation"].Value = reportPrintSettings.IsLandscape.Value ? "LANDSCAPE" : "PORTRAIT";
                         else
                             command.Parameters["Orientation"].Value = System.DBNull.Value;
-                        command.Parameters["MarginTop"].Value = reportPrintSettings.MarginTop != null ? (object)reportPrintSettings.MarginTop : System.DBNull.Value;
-                        command.Parameters["MarginBottom"].Value = reportPrintSettings.MarginBottom != null ? (object)reportPrintSettings.MarginBottom : System.DBNull.Value;
-                        command.Parameters["MarginLeft"].Value = reportPrintSettings.MarginLeft != null ? (object)reportPrintSettings.MarginLeft : System.DBNull.Value;
-                        command.Parameters["MarginRight"].Value = reportPrintSettings.MarginRight != null ? (object)reportPrintSettings.MarginRight : System.DBNull.Value;
-                        command.Parameters["UseColor"].Value = reportPrintSettings.UseColor == null ? System.DBNull.Value : (object)(reportPrintSettings.UseColor.Value ? 1 : 0);
-                        command.Parameters["Quality"].Value = reportPrintSettings.Quality == null ? System.DBNull.Value : (object)reportPrintSettings.Quality;
-                        command.Parameters["Duplex"].Value = reportPrintSettings.Duplex == null ? System.DBNull.Value : (object)reportPrintSettings.Duplex;
-                        command.Parameters["PaperSource"].Value = reportPrintSettings.PaperSource == null ? System.DBNull.Value : (object)reportPrintSettings.PaperSource;
-                        command.Parameters["Fields"].Value = reportPrintSettings.Fields.Count <= 0 ? System.DBNull.Value : (object)string.Join(",", reportPrintSettings.Fields);
+                        command.Parameters["MarginTop"].Value = reportPrintSettings.MarginTop != null ? reportPrintSettings.MarginTop : System.DBNull.Value;
+                        command.Parameters["MarginBottom"].Value = reportPrintSettings.MarginBottom != null ? reportPrintSettings.MarginBottom : System.DBNull.Value;
+                        command.Parameters["MarginLeft"].Value = reportPrintSettings.MarginLeft != null ? reportPrintSettings.MarginLeft : System.DBNull.Value;
+                        command.Parameters["MarginRight"].Value = reportPrintSettings.MarginRight != null ? reportPrintSettings.MarginRight : System.DBNull.Value;
+                        command.Parameters["UseColor"].Value = reportPrintSettings.UseColor == null ? System.DBNull.Value : (reportPrintSettings.UseColor.Value ? 1 : 0);
+                        command.Parameters["Quality"].Value = reportPrintSettings.Quality == null ? System.DBNull.Value : reportPrintSettings.Quality;
+                        command.Parameters["Duplex"].Value = reportPrintSettings.Duplex == null ? System.DBNull.Value : reportPrintSettings.Duplex;
+                        command.Parameters["PaperSource"].Value = reportPrintSettings.PaperSource == null ? System.DBNull.Value : reportPrintSettings.PaperSource;
+                        command.Parameters["Fields"].Value = reportPrintSettings.Fields.Count <= 0 ? System.DBNull.Value : string.Join(",", reportPrintSettings.Fields);
 
                         command.ExecuteNonQuery();
                     }

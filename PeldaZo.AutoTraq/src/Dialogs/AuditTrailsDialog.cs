@@ -148,7 +148,7 @@ namespace PeldaZo.AutoTraq.Dialogs
             this.onlyValid = this.chkOnlyValid.Checked;
             this.onlyInvalid = this.chkOnlyInvalid.Checked;
             this.userID = this.cboUser.SelectedIndex > 0 ? this.users[this.cboUser.SelectedIndex - 1].UserID as Guid? : null;
-            this.lockID = this.txtLockID.Text.Trim().Length > 0 ? parsedLockID : (int?)null;
+            this.lockID = this.txtLockID.Text.Trim().Length > 0 ? parsedLockID : null;
             this.assetTag = this.txtAssetTag.Text.Trim().Length > 0 ? this.txtAssetTag.Text.Trim() : null;
             this.customerTag = this.txtCustomerTag.Text.Trim().Length > 0 ? this.txtCustomerTag.Text.Trim() : null;
 
@@ -355,7 +355,7 @@ namespace PeldaZo.AutoTraq.Dialogs
                     return;
 
                 AuditTrailsExportProviderBase provider = saveDialog.FilterIndex == 2
-                    ? (AuditTrailsExportProviderBase)new AuditTrailsExcelExportProvider(saveDialog.FileName, this.GetExportFields())
+                    ? new AuditTrailsExcelExportProvider(saveDialog.FileName, this.GetExportFields())
                     : new AuditTrailsCSVExportProvider(saveDialog.FileName, this.GetExportFields());
                 try
                 {

@@ -145,7 +145,7 @@ namespace PeldaZo.AutoTraq.Export
             Excel.Workbooks books = null;
             try
             {
-                books = xcl.Workbooks as Excel.Workbooks;
+                books = xcl.Workbooks;
                 wbk = books.Add( Missing.Value );
             }
             finally
@@ -161,7 +161,7 @@ namespace PeldaZo.AutoTraq.Export
             Excel.Sheets shts = null;
             try
             {
-                shts = xcl.Worksheets as Excel.Sheets;
+                shts = xcl.Worksheets;
 
                 // Deletes extra sheets until only one remains, so the saved file holds just the
                 // report sheet. Each sheet proxy is released right away so Excel can quit later.
@@ -397,7 +397,7 @@ namespace PeldaZo.AutoTraq.Export
             try
             {
                 string addr = String.Format( "{0}{1}", COLUMNS[ column - 1 ], row );
-                cell = sht.get_Range( addr, addr ) as Excel.Range;
+                cell = sht.get_Range( addr, addr );
                 cell.Value2 = value;
             }
             finally
@@ -423,7 +423,7 @@ namespace PeldaZo.AutoTraq.Export
                 // must hold between 1 and 26 entries.
                 string to = String.Format( "{0}{1}", COLUMNS[ values.Length - 1 ], row );
 
-                cell = sht.get_Range( from, to ) as Excel.Range;
+                cell = sht.get_Range( from, to );
                 cell.Value2 = values;
             }
             finally

@@ -212,8 +212,8 @@ namespace PeldaZo.AutoTraq.Printing
             // The size is capped to the visible clip so that content is not drawn past the
             // printable area. Mono's printer graphics report an empty clip; the page stands in.
             RectangleF clip = g.VisibleClipBounds.IsEmpty ? (RectangleF)e.PageBounds : g.VisibleClipBounds;
-            var width = Math.Min((float)e.MarginBounds.Width, clip.Width - left);
-            var height = Math.Min((float)e.MarginBounds.Height, clip.Height - top);
+            var width = Math.Min(e.MarginBounds.Width, clip.Width - left);
+            var height = Math.Min(e.MarginBounds.Height, clip.Height - top);
             RectangleF absBounds = new RectangleF(left, top, width, height);
 
             e.HasMorePages = PrintItems(g, absBounds, e.PageSettings);

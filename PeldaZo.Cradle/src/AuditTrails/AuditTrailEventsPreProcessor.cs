@@ -501,7 +501,7 @@ namespace PeldaZo.Cradle.AuditTrails
 						byte secondNibble = (byte)((timestamp[1] & 0xf0) >> 4);
 
 						// A route code other than 2 or 4 leaves the type null.
-						int ptype = (int)(firstNibble + secondNibble);
+						int ptype = firstNibble + secondNibble;
 
 					    if (ptype == 2)
 					    {
