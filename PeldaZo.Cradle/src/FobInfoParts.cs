@@ -214,23 +214,22 @@ namespace PeldaZo.Cradle
                 {
                     bool flag = true;
 
-                    MultiFobInfoParts smaller = this;
-                    MultiFobInfoParts larger = part as MultiFobInfoParts;
+                    MultiFobInfoParts larger = this;
+                    MultiFobInfoParts smaller = part as MultiFobInfoParts;
 
-                    // Swaps so that "smaller" is the set with more parts. The name does not match
-                    // what the variable holds after the swap.
-                    if (_parts.Count < larger._parts.Count)
+                    // Swaps so that "larger" is the set with more parts.
+                    if (_parts.Count < smaller._parts.Count)
                     {
-                        smaller = larger;
-                        larger = this;
+                        larger = smaller;
+                        smaller = this;
                     }
 
                     rt = new MultiFobInfoParts();
-                    foreach (KeyValuePair<String, FobInfoParts> kvp in smaller._parts)
+                    foreach (KeyValuePair<String, FobInfoParts> kvp in larger._parts)
                     {
                         rt._parts.Add(kvp.Key, kvp.Value);
                     }
-                    foreach (KeyValuePair<String, FobInfoParts> kvp in larger._parts)
+                    foreach (KeyValuePair<String, FobInfoParts> kvp in smaller._parts)
                     {
                         if (!rt._parts.ContainsKey(kvp.Key))
                         {
@@ -241,7 +240,7 @@ namespace PeldaZo.Cradle
 
                     // When the bigger set already has every part of the other, it is returned
                     // as-is instead of the copy.
-                    return (flag == true ? smaller : rt);
+                    return (flag == true ? larger : rt);
                 }
                 else
                     if (!_parts.ContainsKey(part.ToString()))
@@ -318,28 +317,28 @@ namespace PeldaZo.Cradle
 
                 if (part is MultiFobInfoParts)
                 {
-                    MultiFobInfoParts smaller = this;
-                    MultiFobInfoParts larger = part as MultiFobInfoParts;
+                    MultiFobInfoParts larger = this;
+                    MultiFobInfoParts smaller = part as MultiFobInfoParts;
 
-                    if (_parts.Count < larger._parts.Count)
+                    if (_parts.Count < smaller._parts.Count)
                     {
-                        smaller = larger;
-                        larger = this;
+                        larger = smaller;
+                        smaller = this;
                     }
 
                     // Equal counts plus full containment means the two sets hold the same parts,
                     // so an existing operand is returned.
-                    bool flag = (smaller._parts.Count == larger._parts.Count);
+                    bool flag = (larger._parts.Count == smaller._parts.Count);
                     rt = new MultiFobInfoParts();
-                    foreach (KeyValuePair<string, FobInfoParts> kvp in larger._parts)
+                    foreach (KeyValuePair<string, FobInfoParts> kvp in smaller._parts)
                     {
-                        if (smaller._parts.ContainsKey(kvp.Key))
+                        if (larger._parts.ContainsKey(kvp.Key))
                             rt._parts.Add(kvp.Key, kvp.Value);
                         else
                             flag = false;
                     }
                      
-                    return (flag == true ? smaller : (rt._parts.Count == 0 ? FobInfoParts.NONE : rt));
+                    return (flag == true ? larger : (rt._parts.Count == 0 ? FobInfoParts.NONE : rt));
                 }
                 else
                     if (object.ReferenceEquals(part, FobInfoParts.NONE))
