@@ -744,8 +744,7 @@ namespace PeldaZo.AutoTraq.DBO
             DateTimeOffset dateTimeLastUpdated = TimeProvider.GetLocalTimeFromSeconds2KUTC(timeLastUpdated, DateTimeOffset.MinValue);
 
 
-            SimpleTimingInfo timing = new SimpleTimingInfo(dateTimeCreated, dateTimeLastUpdated);
-            return timing;
+            return new SimpleTimingInfo(dateTimeCreated, dateTimeLastUpdated);
         }
 
         public ComparableTuple<int, int> GetFobCategoriesCRCFromDatabase()

@@ -203,8 +203,7 @@ namespace PeldaZo.Cradle.AuditTrails
 			Array.Copy(rawAT, 16, topLockBytes, 0, 4);
 			Array.Copy(rawAT, 20, topRawTimestamp, 0, 4);
 
-			byte[] uploadFobBytes = new byte[4];
-			uploadFobBytes = currentFobInfo.EncodedBytes;
+			byte[] uploadFobBytes = currentFobInfo.EncodedBytes;
 
 			byte[] rawTopAccessTimestamp = new byte[4];
 			Array.Copy(rawAT, 0, rawTopAccessTimestamp, 0, 4);

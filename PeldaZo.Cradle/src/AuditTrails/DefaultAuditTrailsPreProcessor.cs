@@ -69,8 +69,7 @@ namespace PeldaZo.Cradle.AuditTrails
             var originalInfo = originalPreProcessInfo as DefaultAuditEventPreProcessingInfo;
             // Only the timestamp type, access time and access type change; session, upload fob,
             // upload time, top flag and raw bytes are carried over unchanged.
-            var modEvent = this.CreateEventPreProcessingInfo(originalInfo.IsTop, originalInfo.UploadFob, originalInfo.RawTimestamp, timestampType, accessTime, accessType, originalInfo.SessionID, originalInfo.UploadTime);
-            return modEvent;
+            return this.CreateEventPreProcessingInfo(originalInfo.IsTop, originalInfo.UploadFob, originalInfo.RawTimestamp, timestampType, accessTime, accessType, originalInfo.SessionID, originalInfo.UploadTime);
         }
 
         /// <summary>
