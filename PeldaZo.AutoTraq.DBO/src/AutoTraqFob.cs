@@ -168,9 +168,6 @@ namespace PeldaZo.AutoTraq.DBO
                     break;
 
                 case "FobSettings.Changed":
-                    InvokeFobChanged(args);
-                    break;
-
                 case "FobCategory.Changed":
                     InvokeFobChanged(args);
                     break;

@@ -1,4 +1,4 @@
-// Part of the web services stand-in: the registration server that Uplink (004) talks to ("ttlsrq" requests,
+// Part of the web services stand-in: the registration server that Uplink (PeldaZo.AutoTraq.Registration) talks to ("ttlsrq" requests,
 // "ttlsrp" answers, one URL for all commands). It generates an RSA key pair at start and writes the public half
 // as a PEM file for the program (server_pubkey.pem); a HELO opens a session only when its session keys decrypt
 // with the private half. Later requests must carry the session's connection ID (X-DLI16) and the next nonce

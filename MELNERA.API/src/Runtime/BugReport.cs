@@ -765,7 +765,6 @@ namespace MELNERA.API.Runtime
         /// </summary>
         private DateTime RetrieveLinkerTimestamp(Assembly asm)
         {
-            string filePath;
             const int c_PeHeaderOffset = 60;
             const int c_LinkerTimestampOffset = 8;
 
@@ -774,7 +773,7 @@ namespace MELNERA.API.Runtime
 
             try
             {
-                filePath = asm.Location;
+                string filePath = asm.Location;
                 s = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 s.Read(b, 0, 2048);
             }
