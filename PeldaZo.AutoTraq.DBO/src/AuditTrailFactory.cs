@@ -150,7 +150,7 @@ namespace PeldaZo.AutoTraq.DBO
             byte[] hash;
             lock (hashAlgo)
             {
-                hash = hashAlgo.ComputeHash(auditTrailBytes, 1, auditTrailBytes.Length - 1);
+                hash = hashAlgo.ComputeHash(auditTrailBytes, 0, auditTrailBytes.Length);
             }
 
             // Each of the first ten bytes is folded from three SHA-256 bytes 11 apart, at most

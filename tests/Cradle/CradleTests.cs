@@ -92,6 +92,21 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
         }
 
         [Fact]
+        public void GivesAccessesInTheSameMinuteOnLocksThatDifferInTheirFirstByteTheirOwnIDs()
+        {
+            string time = DateTime.Today.AddDays(-1).AddHours(9).ToString("yyyyMMddHHmm");
+            using (SimulatedCradle cradle = new SimulatedCradle("--fob", "autotraq-route", "--key", "13456789",
+                "--record", "51525354/" + time + "/Accepted",
+                "--record", "61525354/" + time + "/Accepted"))
+            {
+                List<IAuditEvent> events = ReadFob(cradle).Events;
+
+                Assert.Equal(2, events.Count);
+                Assert.NotEqual(events[0].EventID, events[1].EventID);
+            }
+        }
+
+        [Fact]
         public void LeavesOutAFobSafesTopRecordAndReadsOn()
         {
             DateTime time = DateTime.Today.AddDays(-1).AddHours(9);
