@@ -195,6 +195,8 @@ namespace PeldaZo.Cradle
 
             if (this.CurrentFobInfo is IAutoTraqFobProperties)            
                 _currentATProperties = new ATProperties((IAutoTraqFobProperties)this.CurrentFobInfo);
+            else
+                _currentATProperties = new ATProperties(TimeSpan.MinValue);
             
             // These sentinels mean "not yet known" until the fob constraints are read or new
             // constraints are confirmed.
