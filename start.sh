@@ -32,6 +32,7 @@ csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microso
 
 # the registration server's public key goes where the program reads it: its working folder
 mkdir -p "$run"
+rm -f "$run/web/api.bugtracker.example.pem"
 mono stubs/WebServices/bin/Debug/net48/WebServices.exe "$web_port" "$run/web" "$run/server_pubkey.pem" >"$run/web.log" 2>&1 &
 pids+=($!)
 
@@ -49,9 +50,12 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 # the printer: cups-pdf as the default printer, so what the program prints comes out as a PDF
 scripts/cups-pdf.sh start
-for _ in $(seq 1 50); do [ -f "$run/server_pubkey.pem" ] && [ -e "/dev/ttyUSB$n" ] && break; sleep 0.2; done
+for _ in $(seq 1 50); do [ -f "$run/server_pubkey.pem" ] && [ -s "$run/web/api.bugtracker.example.pem" ] && [ -e "/dev/ttyUSB$n" ] && break; sleep 0.2; done
+# the program's Mono trusts the bug tracker's certificate, which the stand-in made at its start, in a store of its own
+rm -rf "$run/config"
+XDG_CONFIG_HOME="$run/config" cert-sync --quiet --user "$run/web/api.bugtracker.example.pem"
 
 echo "Remote database: kind MySQL, server 127.0.0.1, database AutoTraq. Cradle: /dev/ttyUSB$n. Bug reports: $run/web/bugs"
 cd "$run"
-http_proxy="http://127.0.0.1:$web_port" LD_PRELOAD="$root/stubs/ptyserial/libptyserial.so" \
+XDG_CONFIG_HOME="$run/config" http_proxy="http://127.0.0.1:$web_port" LD_PRELOAD="$root/stubs/ptyserial/libptyserial.so" \
   mono "$root/PeldaZo.AutoTraq/bin/Debug/net48/PeldaZo.AutoTraq.exe"

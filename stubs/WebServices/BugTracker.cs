@@ -1,5 +1,5 @@
 // Part of the web services stand-in: the bug tracker that BugReport.Submit posts crash reports to
-// (POST http://api.bugtracker.example/1.0/reportbugz). Each report is kept in its own folder
+// (POST https://api.bugtracker.example/1.0/reportbugz). Each report is kept in its own folder
 // <bugs>/<number>/ (report.txt with the fields, and the attachments), and the answer carries the new bug number.
 using System;
 using System.IO;

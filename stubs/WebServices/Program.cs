@@ -1,14 +1,17 @@
 // Stand-in for the web services the program calls at fixed hosts that these machines lack: the registration
 // server (Uplink), the bug tracker (BugReport) and the mail API (MailService). One HTTP server on this machine
 // answers all three; the program reaches it through http_proxy, so requests arrive in proxy form
-// ("POST http://api.bugtracker.example/1.0/reportbugz") and are served by host and path.
+// ("GET http://api.mailer.example/1.0/init") and are served by host and path. The bug
+// tracker answers only over https (CONNECT through the proxy, see TlsTunnel).
 //
 // Usage: mono WebServices.exe <port> <data folder> [<public key file>]
-//   The data folder keeps the bug reports (bugs/<number>/) and the sent mail (mail/<number>.txt); the
-//   registration server's public key is written to <public key file> (default <data folder>/server_pubkey.pem).
+//   The data folder keeps the bug reports (bugs/<number>/), the sent mail (mail/<number>.txt) and the bug
+//   tracker's certificate (api.bugtracker.example.pem); the registration server's public key is written to
+//   <public key file> (default <data folder>/server_pubkey.pem).
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace WebServices
@@ -36,10 +39,14 @@ namespace WebServices
             MailApi mail = new MailApi(Path.Combine(dataFolder, "mail"));
 
             // Mono's HttpListener hands a proxy-form request for another host only to a wildcard prefix, so
-            // it listens on every address and serves only this machine (see below).
+            // it listens on every address and serves only this machine (see below); the tunnel on the
+            // given port passes plain requests on to its first port and those from TLS to its second.
+            int plainPort = FreePort(), securePort = FreePort();
             HttpListener listener = new HttpListener();
-            listener.Prefixes.Add(string.Format("http://*:{0}/", port));
+            listener.Prefixes.Add(string.Format("http://*:{0}/", plainPort));
+            listener.Prefixes.Add(string.Format("http://*:{0}/", securePort));
             listener.Start();
+            new TlsTunnel(port, plainPort, securePort, BugTrackerHost, Path.Combine(dataFolder, BugTrackerHost + ".pem")).Start();
             Console.WriteLine("Listening on port {0} for {1}, {2} and the registration server (any other host); data in {3}; public key in {4}",
                 port, BugTrackerHost, MailHost, dataFolder, publicKeyPath);
 
@@ -51,7 +58,8 @@ namespace WebServices
                     string host = context.Request.Url.Host.ToLowerInvariant();
                     Console.WriteLine("{0:u} {1} {2}", DateTime.UtcNow, context.Request.HttpMethod, context.Request.RawUrl);
 
-                    if (!IPAddress.IsLoopback(context.Request.RemoteEndPoint.Address))
+                    if (!IPAddress.IsLoopback(context.Request.RemoteEndPoint.Address) ||
+                        (host == BugTrackerHost && context.Request.LocalEndPoint.Port != securePort))
                         context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
                     else if (host == BugTrackerHost)
                         bugTracker.Handle(context);
@@ -70,6 +78,15 @@ namespace WebServices
                     context.Response.Close();
                 }
             }
+        }
+
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>

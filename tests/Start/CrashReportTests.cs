@@ -13,7 +13,7 @@ namespace PeldaZo.AutoTraq.Tests.Start
 {
     /// <summary>
     /// The crash report through Program's own crash handler: the newest log goes to the bug tracker
-    /// stand-in (stubs/WebServices, reached through a proxy setting) and the crash dialog shows the number
+    /// stand-in (stubs/WebServices, reached through a proxy setting, over https) and the crash dialog shows the number
     /// the tracker answered. The dialog needs a display (test.sh gives one).
     /// </summary>
     public class CrashReportTests : IDisposable

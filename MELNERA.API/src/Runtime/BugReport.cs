@@ -894,7 +894,7 @@ namespace MELNERA.API.Runtime
         /// </summary>
         public bool ZipAttachements { get; set; }
 
-        private static readonly Uri _bugReportUrl = new Uri("http://api.bugtracker.example/1.0/reportbugz");
+        private static readonly Uri _bugReportUrl = new Uri("https://api.bugtracker.example/1.0/reportbugz");
 
         private List<string> filesToAttach = new List<string>();
     }
