@@ -83,12 +83,14 @@ namespace PeldaZo.AutoTraq.Tests.CradleHost
 
             FobReadEventArgs read = ReadFob("--fob", "autotraq-route", "--key", "13456789",
                 "--record", Record("51525354", Start, "Accepted"),
-                "--record", Record("61626364", Start.AddMinutes(30), "Denied"));
+                "--record", Record("61626364", Start.AddMinutes(30), "Denied"),
+                "--record", Record("71525354", Start.AddMinutes(40), "BatteryLowAccept"));
 
-            Assert.Equal("AutoTraq Route fob BQR1929: 2 audit trail events stored, fob cleared", read.Status);
+            Assert.Equal("AutoTraq Route fob BQR1929: 3 audit trail events stored, fob cleared", read.Status);
             Assert.False(AuditTrailsProvider.Current.HasLocalAuditTrailsToUpload());
-            // the denied access to a lock not yet in service is not trusted and not uploaded
-            Assert.Equal(1, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), false));
+            // the denied access to a lock not yet in service is not trusted and not uploaded; an
+            // accepted one with a low battery is
+            Assert.Equal(2, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), false));
             Assert.Equal(0, RemoteCount(Start.AddMinutes(-1), Start.AddHours(2), true));
         }
 
