@@ -204,6 +204,20 @@ namespace PeldaZo.AutoTraq.Tests.Export
         }
 
         [Fact]
+        public void ExportWhileTheServerCannotBeReachedReportsAnError()
+        {
+            Assert.True(MockDB.Initialize("MySQL", "127.0.0.1:1", "AutoTraq"));
+            try
+            {
+                Assert.Equal(ExportResult.Error, ExportAuditTrails(new AuditTrailsCSVExportProvider(Path.Combine(_folder, "audit.csv"), Fields), null));
+            }
+            finally
+            {
+                Assert.True(MockDB.Initialize("MySQL", RemoteDBFixture.Server, "AutoTraq"));
+            }
+        }
+
+        [Fact]
         public void LocksExportHoldsTheLocks()
         {
             string path = Path.Combine(_folder, "locks.xls");

@@ -886,7 +886,8 @@ namespace PeldaZo.AutoTraq.Providers
                 {
                     // Items are fetched in pages of up to 1000. The offset moves by the number of
                     // items actually returned. Example: 2500 items are read as 1000, 1000 and 500.
-                    for (int itemIndex = 0; itemIndex < _currentExportOperation.AvailableItemsCount && continueExport != false; )
+                    // With the count unknown (-1) the pages are read until one comes back empty.
+                    for (int itemIndex = 0; (_currentExportOperation.AvailableItemsCount < 0 || itemIndex < _currentExportOperation.AvailableItemsCount) && continueExport != false; )
                     {
                         IList<IAuditEvent> items = token.GetAuditTrails(itemIndex, 1000, provider.CancellationToken);
                         // A cancelled read returns no (or not all) items, so the offset would stop moving.
