@@ -81,6 +81,17 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
         }
 
         [Fact]
+        public void DecodesAnAutoTraqZoneFobsAccessTime()
+        {
+            DateTime time = DateTime.Today.AddDays(-2).AddHours(10);
+            using (SimulatedCradle cradle = new SimulatedCradle("--fob", "autotraq-zone", "--key", "03456789",
+                "--record", "51525354/" + time.ToString("yyyyMMddHHmm") + "/Accepted"))
+            {
+                Assert.Equal(time, ReadFob(cradle).Events.Single().AccessTime.DateTime);
+            }
+        }
+
+        [Fact]
         public void DecodesAnAccessAfterTheLeapDayOfTheRefreshYear()
         {
             DateTime time = new DateTime(2024, 3, 1, 10, 0, 0);

@@ -204,6 +204,9 @@ namespace PeldaZo.Cradle.AuditTrails
 			Array.Copy(rawAT, 20, topRawTimestamp, 0, 4);
 
 			byte[] uploadFobBytes = currentFobInfo.EncodedBytes;
+			// The session clears the AutoTraq zone bit from the key (ATFobSession); DetermineFobType reads it.
+			if (currentFobInfo.IsAutotraq() && currentFobInfo.IsZone())
+				uploadFobBytes[1] |= 0x80;
 
 			byte[] rawTopAccessTimestamp = new byte[4];
 			Array.Copy(rawAT, 0, rawTopAccessTimestamp, 0, 4);
