@@ -129,7 +129,7 @@ namespace PeldaZo.AutoTraq.DBO
             auditTrailBytes[13] = (byte)(((accessTime.Hour & 0x03) << 6) | (accessTime.Minute & 0x3F));
             // Seconds fill the top six bits; the low two bits stay zero.
             auditTrailBytes[14] = (byte)((accessTime.Second & 0x3F) << 2);
-            auditTrailBytes[15] = 0x00; //Upper 8 milliseconds
+            auditTrailBytes[15] = (byte)((int)accessType >> 8); //The access type's second byte, where the upper 8 milliseconds would go
 
             //Encode the fob type
             auditTrailBytes[8] = (byte)(accessFob.Type.TypeID);
@@ -163,7 +163,7 @@ namespace PeldaZo.AutoTraq.DBO
             //Finally, do something tiny to encrypt the lock ID hash part a little more
             auditTrailBytes[0] = (byte)(auditTrailBytes[6] ^ hash[10]);
             // This runs after the loop, so the loop's values in bytes 0 and 9 are overwritten;
-            // byte 9 mixes the constant zero in byte 15 with a hash byte.
+            // byte 9 mixes byte 15 (the access type's second byte) with a hash byte.
             auditTrailBytes[9] = (byte)(auditTrailBytes[15] ^ hash[21]);
 
             //Finished, convert to a guid unique ID

@@ -102,13 +102,17 @@ namespace PeldaZo.AutoTraq.Tests.Cradle
             }
         }
 
-        [Fact]
-        public void GivesAccessesInTheSameMinuteOnLocksThatDifferInTheirFirstByteTheirOwnIDs()
+        // two accesses in one minute by one fob: on locks that differ only in the first byte of their
+        // ID, or of types that differ only above their first byte
+        [Theory]
+        [InlineData("61525354", "Accepted", "Accepted")]
+        [InlineData("51525354", "ClearValidationPeriod", "NextOpenAccepted")]
+        public void GivesTwoAccessesInTheSameMinuteTheirOwnIDs(string secondLock, string firstType, string secondType)
         {
             string time = DateTime.Today.AddDays(-1).AddHours(9).ToString("yyyyMMddHHmm");
             using (SimulatedCradle cradle = new SimulatedCradle("--fob", "autotraq-route", "--key", "13456789",
-                "--record", "51525354/" + time + "/Accepted",
-                "--record", "61525354/" + time + "/Accepted"))
+                "--record", "51525354/" + time + "/" + firstType,
+                "--record", secondLock + "/" + time + "/" + secondType))
             {
                 List<IAuditEvent> events = ReadFob(cradle).Events;
 
