@@ -40,7 +40,7 @@ namespace PeldaZo.AutoTraq.Tests.Export
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid().ToString("N"));
 
         // Lock ID, asset and address are shown; the customer number is not.
-        private static readonly ExportField[] Fields =
+        internal static readonly ExportField[] Fields =
         {
             new ExportField("AccessTime", "Access Time", true),
             new ExportField("UserName", "User", true),
@@ -113,7 +113,7 @@ namespace PeldaZo.AutoTraq.Tests.Export
             return result;
         }
 
-        private static ExportResult ExportAuditTrails(AuditTrailsExportProviderBase provider, int? lockID)
+        internal static ExportResult ExportAuditTrails(AuditTrailsExportProviderBase provider, int? lockID)
         {
             return Run(provider, () => AuditTrailsProvider.Current.ExportAuditTrails(provider, Start.AddHours(-1), Start.AddHours(1),
                 false, false, false, null, lockID, null, null, SortColumn.AccessTime, true));
@@ -201,20 +201,6 @@ namespace PeldaZo.AutoTraq.Tests.Export
             path = Path.Combine(_folder, "audit.csv");
             Assert.Equal(ExportResult.Success, ExportAuditTrails(new AuditTrailsCSVExportProvider(path, Fields), null));
             Assert.Equal(7, File.ReadAllLines(path).Length);
-        }
-
-        [Fact]
-        public void ExportWhileTheServerCannotBeReachedReportsAnError()
-        {
-            Assert.True(MockDB.Initialize("MySQL", "127.0.0.1:1", "AutoTraq"));
-            try
-            {
-                Assert.Equal(ExportResult.Error, ExportAuditTrails(new AuditTrailsCSVExportProvider(Path.Combine(_folder, "audit.csv"), Fields), null));
-            }
-            finally
-            {
-                Assert.True(MockDB.Initialize("MySQL", RemoteDBFixture.Server, "AutoTraq"));
-            }
         }
 
         [Fact]

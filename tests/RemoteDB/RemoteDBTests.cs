@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using MELNERA.Events;
 using PeldaZo.AutoTraq.DBO;
 using PeldaZo.AutoTraq.DBO.HelperTypes;
+using PeldaZo.AutoTraq.Export;
 using PeldaZo.AutoTraq.Providers;
+using PeldaZo.AutoTraq.Tests.Export;
 using PeldaZo.Cradle.AuditTrails;
 using PeldaZo.DBO;
 using PeldaZo.DBO.Audit;
@@ -203,6 +206,10 @@ namespace PeldaZo.AutoTraq.Tests.RemoteDB
             {
                 Assert.True(MockDB.Initialize("MySQL", "127.0.0.1:1", "AutoTraq"));
                 Assert.False(MockDB.Instance.CheckDBConnection());
+                // an audit trail export, which can neither count nor read the events, fails
+                string path = Path.Combine(Path.GetTempPath(), "unreachable-" + Guid.NewGuid().ToString("N") + ".csv");
+                Assert.Equal(ExportResult.Error, ExportTests.ExportAuditTrails(new AuditTrailsCSVExportProvider(path, ExportTests.Fields), null));
+                File.Delete(path);
 
                 RemoteConnectionMonitor.Instance.HintConnectionLost();
                 Assert.True(listener.Changed.Wait(TimeSpan.FromSeconds(20)));
