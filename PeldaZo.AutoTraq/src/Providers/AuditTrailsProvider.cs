@@ -558,7 +558,7 @@ namespace PeldaZo.AutoTraq.Providers
                             // route and zone fob data is used as the lock's service record. For an
                             // invalid access, neither the top event nor its details are inserted,
                             // but all of them are still deleted locally below.
-                            if ((events[i].AccessType & AccessType.Valid) != 0)
+                            if (events[i].AccessType.HasFlag(AccessType.Valid))
                             {
                                 retrieveToken.NotifyComment(string.Format("LockInfo: [{0}] ... NEW LOCK; this is AT event so we can just use this info to add lock to DB", newLock));
 
@@ -612,13 +612,13 @@ namespace PeldaZo.AutoTraq.Providers
                             #region Fix the Lock's MarkInService / RouteAndZoneFob Info
                             if ((events[i].AccessedLock.RouteFob != lockinf.RouteFob
                                 || events[i].AccessedLock.ZoneFob != lockinf.ZoneFob)
-                                && (events[i].AccessType & AccessType.Valid) != 0)
+                                && events[i].AccessType.HasFlag(AccessType.Valid))
                             {
                                 Log(5, "Checking lock information for top AuditTrailsEvent #" + i + ": " + events[i].EventID + " event was a valid access and the lock service history (rt/zn fob information) will be updated.. ");
 
                                 LockInfoProvider.Current.MarkLockInServiceAndEnsureFobsUpdated(lockinf, events[i].AccessedLock.RouteFob, events[i].AccessedLock.ZoneFob, events[i].AccessTime);
                             }
-                            else if((events[i].AccessType & AccessType.Valid) != 0)
+                            else if(events[i].AccessType.HasFlag(AccessType.Valid))
                             {
                                 Log(5, "Checking lock information for top AuditTrailsEvent #" + i + ": " + events[i].EventID + " lock doesn't need updating (in service and rt/zn fobs information matches).. ");
 
